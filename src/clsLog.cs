@@ -19,7 +19,7 @@ namespace caldatec
             {
                 // Rebuilds the Logs path on its own, so logging does not depend on
                 // clsVariables.Start having run.
-                string strDirGeneral = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "SERVER_SARV_MONO").ToString();
+                string strDirGeneral = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SERVER_SARV_MONO").ToString();
                 string strDirLogs = Path.Combine(strDirGeneral, "Logs").ToString();
                 ArchivoLog = Path.Combine(strDirLogs, "Log-" + paso + ".txt");
                 // Each run of a step begins a fresh log and drops the previous run's content.

@@ -137,9 +137,8 @@ namespace caldatec
                 lstDir = lstDir.Select(o => o.Replace(clsVariables.strDirHuellasProgramacion, String.Empty).Replace("/", String.Empty)).ToList();
                 Procesados = lstDir.Count;
 
-                DriveInfo[] allDrives = DriveInfo.GetDrives();
-                // Only the first drive reported is measured.
-                DriveInfo d = allDrives[0];
+                // The drive measured is the one that holds the recordings.
+                DriveInfo d = new DriveInfo(clsVariables.strDirGrabacion);
                 strHD = ((double)d.AvailableFreeSpace * 100 / (double)d.TotalSize);
                 // Stores percent used, not free: 25% free is stored as 75.
                 strHD = 100 - strHD;

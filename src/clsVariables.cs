@@ -55,7 +55,7 @@ namespace caldatec
         public static void Start()
         {
             //Directorios Generales
-            strDirGeneral = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "SERVER_SARV_MONO").ToString();
+            strDirGeneral = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SERVER_SARV_MONO").ToString();
             strDirGrabacion = Path.Combine(strDirGeneral, "VideosBase").ToString();
             strArchivoParametros = Path.Combine(strDirGeneral, "parametros_sarv_java.txt").ToString();
             // MPG lives inside VideosBase, so strDirGrabacion has to be set before this line.

@@ -108,7 +108,7 @@ namespace caldatec
                     sw1.Start();
                     clsLogRadio.WriteStatus(36300, 0, 0, 0, "Iniciando ciclo de fecha", dia);
                     paso_6121 PS = new paso_6121(Convert.ToInt32(pais), dia);
-                    PS.Start(esNormal: true);
+                    PS.Start(_esReproceso: false);
 
                     clsLogRadio.WriteStatus(36300, 0, sw1.Elapsed.TotalSeconds, 1, "Finalizando ciclo de fecha", dia);
                 }

@@ -1,0 +1,7 @@
+namespace libsarvmono
+{
+    public class SpeechAlternativeIBM
+    {
+        public string transcript { get; set; }
+    }
+}

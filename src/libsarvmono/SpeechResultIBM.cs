@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace libsarvmono
+{
+    public class SpeechResultIBM
+    {
+        public List<SpeechAlternativeIBM> alternatives { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace libsarvmono
+{
+    public class UrlHelper
+    {
+        public static string Encode(string texto)
+        {
+            return Uri.EscapeDataString(texto ?? string.Empty);
+        }
+    }
+}
