@@ -14,14 +14,7 @@ namespace caldatec.Tests
     {
         const string Central = "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;";
 
-        static string DirConLlaves()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "llaves_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            clsUtilidades.DownloadFile("http://s3.amazonaws.com/sarv/param_llaves.txt", Path.Combine(dir, "param_llaves.txt"));
-            clsVariables.strDirGeneral = dir;
-            return dir;
-        }
+        static string DirConLlaves() => Programa.DirConLlaves();
 
         [Fact]
         public void SqlHelpers()
