@@ -57,6 +57,14 @@ namespace caldatec.Tests
             }
         }
 
+        /// <summary>The repository's root folder.</summary>
+        public static string Repo()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+
         /// <summary>A folder holding the key file, set as the library's strDirGeneral.</summary>
         public static string DirConLlaves()
         {
