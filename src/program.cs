@@ -630,12 +630,10 @@ namespace caldatec
 			clsLog.WriteLog("---------------Finalizado paso 1250 --------------");
 			clsLog.WriteLog(String.Format("\t\tTiempo: {0} segundos", _sw.Elapsed.TotalSeconds));
 
-			// This block is labeled 1240 but constructs paso_1250 and calls it with IDPais, so
-			// 1250 runs a second time under that label.
 			_sw.Restart();
 			clsLog.WriteLog("Paso 1240");
-			paso_1250 _p1240 = new paso_1250();
-			_p1240.Start(parametros.IDPais);
+			paso_1240 _p1240 = new paso_1240();
+			_p1240.Start();
 			_tiempos.Add(Tuple.Create<String, double>("Paso 1240", _sw.Elapsed.TotalSeconds));
 			clsLog.WriteLog("---------------Finalizado paso 1240 --------------");
 			clsLog.WriteLog(String.Format("\t\tTiempo: {0} segundos", _sw.Elapsed.TotalSeconds));

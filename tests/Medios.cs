@@ -1,0 +1,30 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Text;
+
+namespace caldatec.Tests
+{
+    /// <summary>Small test media made with ffmpeg's lavfi sources.</summary>
+    public static class Medios
+    {
+        public static void Ffmpeg(string argumentos)
+        {
+            using (var p = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y " + argumentos) { UseShellExecute = false }))
+                p.WaitForExit();
+        }
+
+        /// <summary>A 25 fps video of half-second blocks of random colours, with a tone.</summary>
+        public static void VideoColores(string destino, int segundos, int semilla)
+        {
+            var azar = new Random(semilla);
+            int bloques = segundos * 2;
+            var entradas = new StringBuilder();
+            for (int i = 0; i < bloques; i++)
+                entradas.AppendFormat("-f lavfi -i color=c=0x{0:X6}:s=160x120:r=25:d=0.5 ", azar.Next(0, 0xFFFFFF));
+            string cadena = string.Concat(Enumerable.Range(0, bloques).Select(i => "[" + i + "]")) + "concat=n=" + bloques + ":v=1[v]";
+            Ffmpeg(entradas + "-f lavfi -i sine=f=300:d=" + segundos + " -filter_complex " + cadena
+                + " -map [v] -map " + bloques + ":a -t " + segundos + " \"" + destino + "\"");
+        }
+    }
+}
