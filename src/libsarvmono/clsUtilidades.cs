@@ -260,7 +260,7 @@ namespace libsarvmono
 
         public static void UploadOVH(string Archivo, string Contenedor, string Carpeta, string Nombre, string Script)
         {
-            ExecuteShellCommand(Script + " \"" + Archivo + "\" " + Contenedor + " " + Carpeta + " " + Nombre, "python");
+            ExecuteShellCommand("\"" + Script + "\" \"" + Archivo + "\" \"" + Contenedor + "\" \"" + Carpeta + "\" \"" + Nombre + "\"", "python");
         }
 
         public static void UploadOVH(string Archivo, string Contenedor, string Carpeta, string Script, bool Mensajes)
