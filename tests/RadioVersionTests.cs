@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using libsarvmono;
+using Xunit;
+
+namespace caldatec.Tests
+{
+    /// <summary>Radio and TV version fingerprints (5500, 4100).</summary>
+    [Collection("stand-ins")]
+    public class RadioVersionTests
+    {
+        static readonly Random Azar = new Random();
+        const string Dbphash = "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;";
+
+        static void Subir(string archivo, string bucket, string carpeta) =>
+            clsUtilidades.UploadAWS(archivo, bucket, carpeta, Programa.DirConLlaves());
+
+        [Fact]
+        public void Paso5500FingerprintsRadioVersions()
+        {
+            int v = Azar.Next(100000, 999999), sinAudio = v + 1;
+            var p = new Programa();
+            string mp3 = Path.Combine(p.Home, v + ".mp3");
+            Medios.Tonos(mp3, 6, v);
+            Subir(mp3, "media.example", "Audioteca/CL");
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 503, 3), ({sinAudio}, 503, 3)", Dbphash);
+
+            p.Run("5500");
+
+            double hashes = Programa.Scalar("SELECT COUNT(*) FROM tbl_hash_versiones WHERE IDPais=503 AND IDVersion=" + v);
+            Assert.True(hashes > 100);
+            Assert.Equal(hashes, Programa.Scalar("SELECT Huellas FROM tbl_versiones WHERE IDVersion=" + v));
+            Assert.Equal(1, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Dbphash));
+            Assert.Equal(-1, Programa.Scalar("SELECT Huellas FROM tbl_versiones WHERE IDVersion=" + sinAudio));
+        }
+
+        [Fact]
+        public void Paso4100FingerprintsTvVersions()
+        {
+            int v = Azar.Next(100000, 999999);
+            var p = new Programa();
+            string mp3 = Path.Combine(p.Home, "a.mp3"), mpg = Path.Combine(p.Home, v + ".mpg");
+            Medios.Tonos(mp3, 6, v);
+            Medios.Ffmpeg("-f lavfi -i color=c=blue:s=160x120:r=25:d=6 -i " + mp3 + " -shortest " + mpg);
+            Subir(mpg, "media.example", "videoteca/co");
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 504, 1)", Dbphash);
+
+            p.Run("4100");
+
+            const string tv = "server=127.0.0.2;uid=sa;pwd=<password>;database=db_sarv_tv;";
+            double hashes = Programa.Scalar("SELECT COUNT(*) FROM tbl_hash_versiones WHERE IDPais=504 AND IDVersion=" + v, tv);
+            Assert.True(hashes > 100);
+            Assert.Equal(hashes, Programa.Scalar("SELECT Huellas FROM tbl_versiones WHERE IDVersion=" + v, tv));
+            Assert.Equal(1, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Dbphash));
+            Assert.Empty(Directory.GetFiles(p.Dir("Huellas_Versiones", "Trabajo", "504")));
+        }
+    }
+}
