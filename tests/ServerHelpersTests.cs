@@ -23,6 +23,7 @@ namespace caldatec.Tests
             clsUtilidades.ExecuteSQLConn("DELETE FROM tbl_prueba_sql", Central);
             Assert.Equal(2, clsUtilidades.ExecuteSQLConn("INSERT INTO tbl_prueba_sql VALUES (1, NULL), (2, 5)", Central));
             Assert.Equal(-1, clsUtilidades.ExecuteSQLConn("INSERT INTO tabla_que_no_existe VALUES (1)", Central));
+            Assert.Equal(0, clsUtilidades.ExecuteSQLConn("SELECT ID FROM tbl_prueba_sql", Central));
             Assert.Equal(-1, clsUtilidades.ExecuteSQL_ScalarConn("SELECT Valor FROM tbl_prueba_sql WHERE ID=1", Central));
             Assert.Equal(-1, clsUtilidades.ExecuteSQL_ScalarConn("SELECT Valor FROM tbl_prueba_sql WHERE ID=9", Central));
             Assert.Equal(5, clsUtilidades.ExecuteSQL_ScalarConn("SELECT Valor FROM tbl_prueba_sql WHERE ID=2", Central));

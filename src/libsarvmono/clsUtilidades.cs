@@ -25,7 +25,7 @@ namespace libsarvmono
 
         // ---------- SQL ----------
 
-        /// <summary>Rows affected, -1 on any error.</summary>
+        /// <summary>Rows affected (0 for a query that changes none, such as a SELECT), -1 on any error.</summary>
         public static int ExecuteSQLConn(string sql, string conn)
         {
             try
@@ -34,7 +34,7 @@ namespace libsarvmono
                 using (var command = new MySqlCommand(sql, connection))
                 {
                     connection.Open();
-                    return command.ExecuteNonQuery();
+                    return Math.Max(0, command.ExecuteNonQuery());
                 }
             }
             catch (Exception ex)
