@@ -30,17 +30,16 @@ namespace caldatec
             IDPais = _IDPais;
         }
         /// <summary>
-        /// Picks one recording out of the first ten by IDRegistro from the last 30 days, matches
-        /// it, then calls itself again; it stops only when the query returns no rows.
+        /// Picks one unreviewed recording out of the first ten by IDRegistro from the last 30 days,
+        /// matches it and marks it reviewed, then calls itself again; it stops when none is left.
         /// </summary>
         public void Start()
         {
             clsLogRadio.WriteLog(5130, "Inicio Matcher 5130 ");
-            // There is no filter on Sum(Revision) here, so recordings already marked as reviewed
-            // can still be returned and picked again.
+            // Only recordings not yet marked as reviewed are picked.
             string strSql = " Select IDRegistro, Sum(Revision) from tbl_programacion " +
                                         "Where IDPais=" + IDPais + " and Stamp>'" + DateTime.Now.AddDays(-30).ToString("yyyy-MM-dd") + "' " +
-                                        "Group By IDRegistro Order By IDRegistro Limit 10";
+                                        "Group By IDRegistro Having Sum(Revision)=0 Order By IDRegistro Limit 10";
             DataTable dtbl = clsUtilidades.get_DataTableSQLConn(strSql, strConnLocal);
 
             if (dtbl.Rows.Count == 0)
@@ -56,6 +55,7 @@ namespace caldatec
             // Both log entries use code 5132 and the same IDRegistro, so a single entry with no
             // second one marks a recording whose matching never finished.
             ProcesarIDRegistroDB(IDRegistro);
+            clsUtilidades.ExecuteSQLConn("Update tbl_programacion Set Revision=1 Where IDRegistro=" + IDRegistro, strConnLocal);
             clsLogRadio.WriteLog(5132, IDRegistro.ToString());
             Start();
 
