@@ -101,8 +101,7 @@ namespace caldatec
 
 			if (args[0] == "6510")
 			{
-
-
+				new paso_6510(clsVariables.param.IDPais, DateTime.Now).Start();
 			}
 
 			// This is a substring match, not equality. Any argument containing "2100", such as
