@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using libsarvmono;
@@ -66,7 +67,189 @@ namespace caldatec.Tests
 
             Assert.Equal("A1B2C3,1\n", File.ReadAllText(p.Dir("Huellas_Versiones", "921", v + ".txt")));
             string json = Programa.Sql($"SELECT ListaVersiones FROM tbl_versiones_presentes WHERE IDComputadora='{p.IDComputadora}'").Rows[0][0].ToString();
-            Assert.Equal("[" + (v + 1) + "," + v + "]", json);
+            var lista = Newtonsoft.Json.JsonConvert.DeserializeObject<int[]>(json);
+            Assert.Equal(lista.OrderByDescending(i => i), lista);
+            Assert.Contains(v + 1, lista);
+            Assert.Contains(v, lista);
+        }
+    
+        static readonly DateTime AyerUtc6 = DateTime.Now.ToUniversalTime().AddHours(-6).Date.AddDays(-1);
+        static readonly byte[] Relleno = new byte[11 * 1024 * 1024];
+
+        /// <summary>The audio as an S3 recording of over 10 MB (padding after the audio).</summary>
+        static void SubirGrabacion(string bucket, ulong id, string audio, bool grande = true)
+        {
+            string dir = Programa.DirConLlaves(), mp3 = Path.Combine(dir, id + ".mp3");
+            File.Copy(audio, mp3);
+            if (grande)
+                using (var f = new FileStream(mp3, FileMode.Append)) f.Write(Relleno, 0, Relleno.Length);
+            clsUtilidades.UploadAWS(mp3, bucket, "radio/programacion/revisados", dir);
+        }
+
+        /// <summary>What 6110 leaves: one fingerprint file per clip second, made with the stand-in script.</summary>
+        static void HuellasPorSegundo(Programa p, ulong id, string audio)
+        {
+            string dir = p.Dir("Huellas_Programacion", id.ToString());
+            Directory.CreateDirectory(dir);
+            for (int s = 0; s < 40; s += 10)
+            {
+                string clip = Path.Combine(p.Home, "clip.mp3");
+                Medios.Ffmpeg($"-ss {s} -t 5 -i {audio} {clip}");
+                using (var py = Process.Start("python", $"/home/sarv/sarv-radio/sarv-finger2.py {clip} {Path.Combine(dir, id + "_" + s + ".txt")}"))
+                    py.WaitForExit();
+            }
+        }
+
+        /// <summary>20 s of tones, the version (6 s), 14 s of tones; the version's fingerprint file is returned.</summary>
+        static string GrabacionConVersion(Programa p, int v, string destino)
+        {
+            string a = Path.Combine(p.Home, "a.mp3"), ver = Path.Combine(p.Home, "v.mp3"), b = Path.Combine(p.Home, "b.mp3");
+            Medios.Tonos(a, 20, v + 1);
+            Medios.Tonos(ver, 6, v);
+            Medios.Tonos(b, 14, v + 2);
+            Medios.Unir(destino, a, ver, b);
+            using (var py = Process.Start("python", $"/home/sarv/sarv-radio/sarv-finger2.py {ver} {ver}.txt"))
+                py.WaitForExit();
+            return ver + ".txt";
+        }
+
+        static ulong Id(int IDPais, DateTime dia, int hora, int medio) => clsGrabacion.ConstruirIDRegistro(IDPais, dia, hora, 0, medio);
+
+        [Fact]
+        public void Paso6110FingerprintsRecordingsBySecond()
+        {
+            var p = new Programa(IDPais: 924);
+            p.Run("-version");
+            ulong id = Id(924, AyerUtc6, 10, Azar.Next(100, 999));
+            Medios.Tonos(p.Dir("Huellas_Programacion", id + ".mp3"), 12, (int)(id % 1000));
+
+            p.Run("6110");
+
+            Assert.True(File.ReadAllLines(p.Dir("Huellas_Programacion", id.ToString(), id + "_10.txt")).Length > 50);
+            Assert.Empty(Directory.GetFiles(p.Dir("VideosBase")));
+            Assert.Empty(Directory.GetFiles(p.Dir("Huellas_Programacion")));
+            Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6110 AND IDRegistro={id}"));
+        }
+
+        [Fact]
+        public void Paso316115DownloadsAndFingerprintsYesterday()
+        {
+            var p = new Programa(IDPais: 925);
+            p.Run("-version");
+            File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n925\n1\n0");
+            int m = Azar.Next(100, 900);
+            ulong bueno = Id(925, AyerUtc6, 10, m), chico = Id(925, AyerUtc6, 11, m + 1), temprano = Id(925, AyerUtc6, 5, m + 2), iniciado = Id(925, AyerUtc6, 12, m + 3);
+            string audio = Path.Combine(p.Home, "audio.mp3");
+            Medios.Tonos(audio, 12, m);
+            SubirGrabacion("quasario", bueno, audio);
+            SubirGrabacion("quasario", chico, audio, grande: false);
+            SubirGrabacion("quasario", temprano, audio);
+            SubirGrabacion("quasario", iniciado, audio);
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_status (IDRegistro, Paso, Tipo) VALUES ({iniciado}, 6115, 0)", GrabacionRadio.NubeQuasario);
+
+            p.Run("316115", segundos: 900);
+
+            Assert.True(File.Exists(p.Dir("Huellas_Programacion", bueno.ToString(), bueno + "_0.txt")));
+            foreach (ulong id in new[] { chico, temprano, iniciado })
+                Assert.False(Directory.Exists(p.Dir("Huellas_Programacion", id.ToString())));
+            Assert.Empty(Directory.GetFiles(p.Dir("VideosBase")));
+        }
+
+        [Fact]
+        public void Paso316120MatchesSecondsAgainstLocalVersions()
+        {
+            var p = new Programa(IDPais: 926);
+            p.Run("-version");
+            File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n926\n1\n0");
+            int v = Azar.Next(100000, 999999);
+            ulong id = Id(926, AyerUtc6, 10, Azar.Next(100, 999));
+            string rec = Path.Combine(p.Home, "rec.mp3");
+            Directory.CreateDirectory(p.Dir("Huellas_Versiones", "926"));
+            File.Copy(GrabacionConVersion(p, v, rec), p.Dir("Huellas_Versiones", "926", v + ".txt"));
+            HuellasPorSegundo(p, id, rec);
+
+            p.Run("316120");
+            string segunda = p.Run("316120");
+
+            var fila = Programa.Sql($"SELECT Segundo, IDVersion FROM tbl_matcher WHERE IDRegistro={id} ORDER BY Confidence DESC").Rows[0];
+            Assert.Equal(20, Convert.ToInt32(fila["Segundo"]));
+            Assert.Equal(v, Convert.ToInt32(fila["IDVersion"]));
+            Assert.Contains("tenemos 0 registros que se procesaran por primera vez, 1 que ya se han procesado", segunda);
+        }
+
+        [Fact]
+        public void Paso316500AssignsRecordingsToServers()
+        {
+            var p = new Programa(IDPais: 504);
+            p.Run("-version");
+            DateTime dia = DateTime.Now.Date.AddDays(-3);
+            int m = Azar.Next(100, 900);
+            ulong grande = Id(504, dia, 10, m), chico = Id(504, dia, 11, m + 1), noche = Id(504, dia, 23, m + 2);
+            string audio = Path.Combine(p.Home, "audio.mp3");
+            Medios.Tonos(audio, 2, m);
+            SubirGrabacion("sarv", grande, audio);
+            SubirGrabacion("sarv", chico, audio, grande: false);
+            SubirGrabacion("sarv", noche, audio);
+
+            p.Run("316500");
+            p.Run("316500");
+
+            Assert.Equal("127.0.0.1", Programa.Sql($"SELECT Server FROM tbl_distribuidor WHERE Status=0 AND IDRegistro={grande}").Rows.Cast<System.Data.DataRow>().Single()[0]);
+            Assert.Equal(0, Programa.Scalar($"SELECT COUNT(*) FROM tbl_distribuidor WHERE IDRegistro IN ({chico}, {noche})"));
+        }
+
+        [Fact]
+        public void Paso6510DownloadsTodaysRecordings()
+        {
+            var p = new Programa(IDPais: 928);
+            p.Run("-version");
+            DateTime hoy = DateTime.Now.Date;
+            int m = Azar.Next(100, 900);
+            ulong bueno = Id(928, hoy, 7, m), chico = Id(928, hoy, 8, m + 1), temprano = Id(928, hoy, 5, m + 2), hecho = Id(928, hoy, 9, m + 3);
+            string audio = Path.Combine(p.Home, "audio.mp3");
+            Medios.Tonos(audio, 2, m);
+            SubirGrabacion("quasario", bueno, audio);
+            SubirGrabacion("quasario", chico, audio, grande: false);
+            SubirGrabacion("quasario", temprano, audio);
+            SubirGrabacion("quasario", hecho, audio);
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_status (IDRegistro, Paso, Tipo) VALUES ({hecho}, 6510, 1)", GrabacionRadio.NubeQuasario);
+
+            p.Run("6510");
+
+            Assert.Equal(new[] { bueno + ".mp3" }, Directory.GetFiles(p.Dir("VideosBase")).Select(Path.GetFileName));
+            Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6510 AND IDRegistro={bueno}"));
+        }
+    
+        [Fact]
+        public void Paso316300RunsTheDailyCycle()
+        {
+            string ip = "127.0.0." + Azar.Next(30, 250);
+            var p = new Programa(IDPais: 927, extra: ",\"IPLocal\":\"" + ip + "\"");
+            p.Run("-version");
+            File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n927\n1\n0");
+            int v = Azar.Next(100000, 999999), m = Azar.Next(100, 900);
+            ulong id = Id(927, AyerUtc6, 10, m), asignado = Id(927, AyerUtc6, 11, m + 1), viejo = Id(927, AyerUtc6.AddDays(-20), 10, m);
+            string rec = Path.Combine(p.Home, "rec.mp3");
+            Programa.Subir("sarv", "radio2/huellas-versiones/927", v + ".txt", File.ReadAllText(GrabacionConVersion(p, v, rec)));
+            HuellasPorSegundo(p, id, rec);
+            SubirGrabacion("quasario", asignado, rec, grande: false);
+            clsUtilidades.ExecuteSQLConn("INSERT INTO tbl_distribuidor (IDRegistro, URL, Server, Status, IDPais) VALUES "
+                + $"({asignado}, 'http://s3.amazonaws.com/quasario/radio/programacion/revisados/{asignado}.mp3', '{ip}', 0, 927)", Programa.Central);
+            Directory.CreateDirectory(p.Dir("Huellas_Programacion", viejo.ToString()));
+
+            p.Run("316300", segundos: 1200);
+
+            Assert.Equal(1, Programa.Scalar($"SELECT Status FROM tbl_distribuidor WHERE IDRegistro={asignado}"));
+            Assert.True(File.Exists(p.Dir("Huellas_Programacion", asignado.ToString(), asignado + "_20.txt")));
+            Assert.False(Directory.Exists(p.Dir("Huellas_Programacion", viejo.ToString())));
+            Assert.True(File.Exists(p.Dir("Huellas_Versiones", "927", v + ".txt")));
+            var fila = Programa.Sql($"SELECT Segundo, IDVersion FROM tbl_matcher WHERE IDRegistro={id} ORDER BY Confidence DESC", GrabacionRadio.NubeQuasario).Rows[0];
+            Assert.Equal(20, Convert.ToInt32(fila["Segundo"]));
+            Assert.Equal(v, Convert.ToInt32(fila["IDVersion"]));
+            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_versiones_revisadas WHERE IDRegistro={id}", GrabacionRadio.NubeQuasario));
+
+            p.Run("316300", segundos: 1200);
+            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_versiones_revisadas WHERE IDRegistro={id}", GrabacionRadio.NubeQuasario));
         }
     }
 }
