@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using libsarvmono;
 
 namespace caldatec.Tests
@@ -82,6 +83,13 @@ namespace caldatec.Tests
             File.WriteAllText(Path.Combine(dir, nombre), contenido);
             clsUtilidades.UploadAWS(Path.Combine(dir, nombre), bucket, carpeta, dir);
         }
+
+        /// <summary>Stores a local file at bucket/folder/its name, public-read.</summary>
+        public static void SubirArchivo(string bucket, string carpeta, string archivo) =>
+            clsUtilidades.UploadAWS(archivo, bucket, carpeta, DirConLlaves());
+
+        public static bool ExisteEnS3(string bucket, string clave) =>
+            clsUtilidades.get_S3Files(bucket, clave, DirConLlaves()).Any(t => t.Item1 == clave);
 
         public static DataTable Sql(string sql, string conn = Central) => clsUtilidades.get_DataTableSQLConn(sql, conn);
 

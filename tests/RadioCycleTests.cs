@@ -14,15 +14,12 @@ namespace caldatec.Tests
         static readonly Random Azar = new Random();
         const string Dbphash = "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;";
 
-        static bool ExisteEnS3(string bucket, string clave) =>
-            clsUtilidades.get_S3Files(bucket, clave, Programa.DirConLlaves()).Any(t => t.Item1 == clave);
-
         static int VersionEnAudioteca(Programa p, int IDPais, string pais)
         {
             int v = Azar.Next(100000, 999999);
             string mp3 = Path.Combine(p.Home, v + ".mp3");
             Medios.Tonos(mp3, 6, v);
-            clsUtilidades.UploadAWS(mp3, "media.example", "Audioteca/" + pais, Programa.DirConLlaves());
+            Programa.SubirArchivo("media.example", "Audioteca/" + pais, mp3);
             clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, {IDPais}, 3)", Dbphash);
             return v;
         }
@@ -36,7 +33,7 @@ namespace caldatec.Tests
 
             p.Run("6100");
 
-            Assert.True(ExisteEnS3("sarv", "radio2/huellas-versiones/502/" + v + ".txt"));
+            Assert.True(Programa.ExisteEnS3("sarv", "radio2/huellas-versiones/502/" + v + ".txt"));
             Assert.Equal(2, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Dbphash));
             Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6100 AND Mensaje='502' AND IDComputadora='{p.IDComputadora}'"));
         }
@@ -50,7 +47,7 @@ namespace caldatec.Tests
 
             p.Run("316100");
 
-            Assert.True(ExisteEnS3("sarv", "radio2/huellas-versiones/506/" + v + ".txt"));
+            Assert.True(Programa.ExisteEnS3("sarv", "radio2/huellas-versiones/506/" + v + ".txt"));
             foreach (int pais in new[] { 502, 503, 504, 505, 506 })
                 Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6100 AND Mensaje='{pais}' AND IDComputadora='{p.IDComputadora}'"));
         }

@@ -12,9 +12,6 @@ namespace caldatec.Tests
         static readonly Random Azar = new Random();
         const string Dbphash = "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;";
 
-        static void Subir(string archivo, string bucket, string carpeta) =>
-            clsUtilidades.UploadAWS(archivo, bucket, carpeta, Programa.DirConLlaves());
-
         [Fact]
         public void Paso5500FingerprintsRadioVersions()
         {
@@ -22,7 +19,7 @@ namespace caldatec.Tests
             var p = new Programa();
             string mp3 = Path.Combine(p.Home, v + ".mp3");
             Medios.Tonos(mp3, 6, v);
-            Subir(mp3, "media.example", "Audioteca/CL");
+            Programa.SubirArchivo("media.example", "Audioteca/CL", mp3);
             clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 503, 3), ({sinAudio}, 503, 3)", Dbphash);
 
             p.Run("5500");
@@ -42,7 +39,7 @@ namespace caldatec.Tests
             string mp3 = Path.Combine(p.Home, "a.mp3"), mpg = Path.Combine(p.Home, v + ".mpg");
             Medios.Tonos(mp3, 6, v);
             Medios.Ffmpeg("-f lavfi -i color=c=blue:s=160x120:r=25:d=6 -i " + mp3 + " -shortest " + mpg);
-            Subir(mpg, "media.example", "videoteca/co");
+            Programa.SubirArchivo("media.example", "videoteca/co", mpg);
             clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 504, 1)", Dbphash);
 
             p.Run("4100");

@@ -13,15 +13,6 @@ namespace caldatec.Tests
     {
         static readonly Random Azar = new Random();
 
-        static void SubirArchivo(string bucket, string carpeta, string archivo)
-        {
-            string dir = Programa.DirConLlaves();
-            clsUtilidades.UploadAWS(archivo, bucket, carpeta, dir);
-        }
-
-        static bool ExisteEnS3(string bucket, string clave) =>
-            clsUtilidades.get_S3Files(bucket, clave, Programa.DirConLlaves()).Any(t => t.Item1 == clave);
-
         [Fact]
         public void Chain2000FindsTheVersionInTheRecording()
         {
@@ -33,7 +24,7 @@ namespace caldatec.Tests
             string grabacion = Path.Combine(trabajo, "rec.mpg");
             Medios.VideoColores(grabacion, 20, IDVersion);
             Medios.Ffmpeg("-ss 6 -t 4 -i " + grabacion + " " + Path.Combine(trabajo, IDVersion + ".mpg"));
-            SubirArchivo("lanrabex.net", "mpgs/505", Path.Combine(trabajo, IDVersion + ".mpg"));
+            Programa.SubirArchivo("lanrabex.net", "mpgs/505", Path.Combine(trabajo, IDVersion + ".mpg"));
             p.Run("2100");
             DateTime inicio = DateTime.Now.AddHours(-2);
             string nombre = IDMedio + "_" + inicio.ToString("yyyyMMddHHmm") + ".mpg";
@@ -46,7 +37,7 @@ namespace caldatec.Tests
             Assert.False(Directory.Exists(p.Dir("Comprimidos", id.ToString())));
             using (var zip = ZipFile.OpenRead(p.Dir("ImagenesP90", "YaCargadas", id + "_img.zip")))
                 Assert.Equal(new[] { 90, 180, 270, 360, 450 }, zip.Entries.Select(e => clsHashColor.GetID(e.Name)).OrderBy(n => n));
-            Assert.True(ExisteEnS3("quasario", "img_programacion_zip/" + id + "_img.zip"));
+            Assert.True(Programa.ExisteEnS3("quasario", "img_programacion_zip/" + id + "_img.zip"));
             Assert.Equal(500, File.ReadAllLines(p.Dir("Huellas_Locales", "YaCargadas", id + "_all8.txt")).Length);
             Assert.True(File.Exists(p.Dir("Huellas_Programacion", id + "_all8.txt")));
             Assert.True(File.Exists(p.Dir("Huellas_Versiones", "505", IDVersion + "_all8.txt")));
@@ -109,7 +100,7 @@ namespace caldatec.Tests
 
             p.Run("1240");
 
-            Assert.True(ExisteEnS3("quasario", "img_programacion_zip/" + id + "_img.zip"));
+            Assert.True(Programa.ExisteEnS3("quasario", "img_programacion_zip/" + id + "_img.zip"));
             Assert.True(File.Exists(p.Dir("ImagenesP90", "YaCargadas", id + "_img.zip")));
             Assert.Equal("1,2,3,4", File.ReadAllText(p.Dir("Huellas_Programacion", id + "_all8.txt")));
             Assert.True(File.Exists(p.Dir("Huellas_Locales", "YaCargadas", id + "_all8.txt")));
@@ -172,13 +163,13 @@ namespace caldatec.Tests
             var p = new Programa(IDPais: 504);
             string corto = Path.Combine(p.Home, IDVersion + ".mpg");
             Medios.VideoColores(corto, 1, IDVersion);
-            SubirArchivo("lanrabex.net", "mpgs/504", corto);
+            Programa.SubirArchivo("lanrabex.net", "mpgs/504", corto);
 
             p.Run("2100");
 
-            Assert.True(ExisteEnS3("lanrabex.net", "trash/mpgs/" + IDVersion + ".mpg"));
-            Assert.False(ExisteEnS3("lanrabex.net", "mpgs/504/" + IDVersion + ".mpg"));
-            Assert.False(ExisteEnS3("quasario", "huellas_versiones_mono8/504/" + IDVersion + "_all8.txt"));
+            Assert.True(Programa.ExisteEnS3("lanrabex.net", "trash/mpgs/" + IDVersion + ".mpg"));
+            Assert.False(Programa.ExisteEnS3("lanrabex.net", "mpgs/504/" + IDVersion + ".mpg"));
+            Assert.False(Programa.ExisteEnS3("quasario", "huellas_versiones_mono8/504/" + IDVersion + "_all8.txt"));
             Assert.False(File.Exists(p.Dir("VersionesMPG", IDVersion + ".mpg")));
         }
 
@@ -189,15 +180,15 @@ namespace caldatec.Tests
             var p = new Programa(IDPais: 506);
             string video = Path.Combine(p.Home, IDVersion + ".mpg");
             Medios.VideoColores(video, 3, IDVersion);
-            SubirArchivo("lanrabex.net", "mpgs/506", video);
+            Programa.SubirArchivo("lanrabex.net", "mpgs/506", video);
 
             string salida = p.Run("", "2100500\n506\nN\n");
             Assert.Contains(IDVersion.ToString(), salida);
             Assert.Contains("versiones pendientes de procesar", salida);
-            Assert.False(ExisteEnS3("quasario", "huellas_versiones_mono8/506/" + IDVersion + "_all8.txt"));
+            Assert.False(Programa.ExisteEnS3("quasario", "huellas_versiones_mono8/506/" + IDVersion + "_all8.txt"));
 
             p.Run("", "2100500\n506\nY\n");
-            Assert.True(ExisteEnS3("quasario", "huellas_versiones_mono8/506/" + IDVersion + "_all8.txt"));
+            Assert.True(Programa.ExisteEnS3("quasario", "huellas_versiones_mono8/506/" + IDVersion + "_all8.txt"));
         }
     }
 }
