@@ -41,15 +41,9 @@ namespace libsarvmono
             return analisis;
         }
 
-        static string Conexion(string ArchivoLlaves)
-        {
-            var l = File.ReadLines(ArchivoLlaves).ToList();
-            return "server=" + l[2] + ";uid=" + l[3] + ";pwd=" + l[4] + ";database=dbphash;";
-        }
-
         public static void InsertAnalisisDB(clsSkipAnalisis analisis, string ArchivoLlaves)
         {
-            using (var connection = new MySqlConnection(Conexion(ArchivoLlaves)))
+            using (var connection = new MySqlConnection(clsUtilidades.ConexionLlaves(ArchivoLlaves)))
             {
                 connection.Open();
                 foreach (var i in analisis.Intervalos)
@@ -68,7 +62,7 @@ namespace libsarvmono
         public static clsSkipAnalisis get_AnalisisDB(ulong IDRegistro, string ArchivoLlaves)
         {
             var analisis = new clsSkipAnalisis { IDRegistro = IDRegistro };
-            using (var connection = new MySqlConnection(Conexion(ArchivoLlaves)))
+            using (var connection = new MySqlConnection(clsUtilidades.ConexionLlaves(ArchivoLlaves)))
             using (var command = new MySqlCommand("SELECT Inicio, Duracion FROM dbphash.tbl_comskip WHERE IDRegistro=@IDRegistro ORDER BY Inicio", connection))
             {
                 command.Parameters.AddWithValue("@IDRegistro", IDRegistro);

@@ -81,7 +81,7 @@ namespace libsarvmono
         }
 
         /// <summary>The central connection that the key file names.</summary>
-        static string ConexionLlaves(string ArchivoLlaves)
+        internal static string ConexionLlaves(string ArchivoLlaves)
         {
             var l = File.ReadLines(ArchivoLlaves).ToList();
             return "server=" + l[2] + ";uid=" + l[3] + ";pwd=" + l[4] + ";database=dbphash;";
