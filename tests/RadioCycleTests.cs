@@ -213,7 +213,7 @@ namespace caldatec.Tests
 
             p.Run("6510");
 
-            Assert.Equal(new[] { bueno + ".mp3" }, Directory.GetFiles(p.Dir("VideosBase")).Select(Path.GetFileName));
+            Assert.Equal(new[] { true, false, false, false }, new[] { bueno, chico, temprano, hecho }.Select(id => File.Exists(p.Dir("VideosBase", id + ".mp3"))));
             Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6510 AND IDRegistro={bueno}"));
         }
     
