@@ -131,11 +131,12 @@ namespace caldatec.Tests
         [Fact]
         public void Paso316115DownloadsAndFingerprintsYesterday()
         {
-            var p = new Programa(IDPais: 925);
+            int pais = Azar.Next(930, 1000);
+            var p = new Programa(IDPais: pais);
             p.Run("-version");
-            File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n925\n1\n0");
+            File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n" + pais + "\n1\n0");
             int m = Azar.Next(100, 900);
-            ulong bueno = Id(925, AyerUtc6, 10, m), chico = Id(925, AyerUtc6, 11, m + 1), temprano = Id(925, AyerUtc6, 5, m + 2), iniciado = Id(925, AyerUtc6, 12, m + 3);
+            ulong bueno = Id(pais, AyerUtc6, 10, m), chico = Id(pais, AyerUtc6, 11, m + 1), temprano = Id(pais, AyerUtc6, 5, m + 2), iniciado = Id(pais, AyerUtc6, 12, m + 3);
             string audio = Path.Combine(p.Home, "audio.mp3");
             Medios.Tonos(audio, 12, m);
             SubirGrabacion("quasario", bueno, audio);
@@ -198,11 +199,12 @@ namespace caldatec.Tests
         [Fact]
         public void Paso6510DownloadsTodaysRecordings()
         {
-            var p = new Programa(IDPais: 928);
+            int pais = Azar.Next(930, 1000);
+            var p = new Programa(IDPais: pais);
             p.Run("-version");
             DateTime hoy = DateTime.Now.Date;
             int m = Azar.Next(100, 900);
-            ulong bueno = Id(928, hoy, 7, m), chico = Id(928, hoy, 8, m + 1), temprano = Id(928, hoy, 5, m + 2), hecho = Id(928, hoy, 9, m + 3);
+            ulong bueno = Id(pais, hoy, 7, m), chico = Id(pais, hoy, 8, m + 1), temprano = Id(pais, hoy, 5, m + 2), hecho = Id(pais, hoy, 9, m + 3);
             string audio = Path.Combine(p.Home, "audio.mp3");
             Medios.Tonos(audio, 2, m);
             SubirGrabacion("quasario", bueno, audio);

@@ -60,12 +60,13 @@ namespace caldatec.Tests
         [Fact]
         public void Paso55500DownloadsAndFingerprintsYesterday()
         {
-            var p = new Programa(IDPais: 920);
+            int pais = Azar.Next(930, 1000);
+            var p = new Programa(IDPais: pais);
             p.Run("-version");
-            File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n920\n1\n0");
+            File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n" + pais + "\n1\n0");
             DateTime ayer = DateTime.Now.Date.AddDays(-1);
             int medio = Azar.Next(100, 900);
-            ulong Id(int hora, int n) => clsGrabacion.ConstruirIDRegistro(920, ayer, hora, 0, medio + n);
+            ulong Id(int hora, int n) => clsGrabacion.ConstruirIDRegistro(pais, ayer, hora, 0, medio + n);
             ulong bueno = Id(10, 0), chico = Id(11, 1), temprano = Id(5, 2), iniciado = Id(12, 3);
             string audio = Path.Combine(p.Home, "audio.mp3");
             Medios.Tonos(audio, 40, medio);
