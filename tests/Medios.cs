@@ -46,5 +46,12 @@ namespace caldatec.Tests
             string cadena = string.Concat(Enumerable.Range(0, archivos.Length).Select(i => "[" + i + ":a]")) + "concat=n=" + archivos.Length + ":v=0:a=1";
             Ffmpeg(entradas + "-filter_complex " + cadena + " -ac 1 -ar 44100 \"" + destino + "\"");
         }
+    
+        /// <summary>The stand-in fingerprint script's "HASH,offset" lines for the audio, written to destino.</summary>
+        public static void Huellas(string audio, string destino)
+        {
+            using (var p = Process.Start("python", "/home/sarv/sarv-radio/sarv-finger2.py \"" + audio + "\" \"" + destino + "\""))
+                p.WaitForExit();
+        }
     }
 }

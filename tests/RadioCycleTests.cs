@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using libsarvmono;
@@ -92,8 +91,7 @@ namespace caldatec.Tests
             {
                 string clip = Path.Combine(p.Home, "clip.mp3");
                 Medios.Ffmpeg($"-ss {s} -t 5 -i {audio} {clip}");
-                using (var py = Process.Start("python", $"/home/sarv/sarv-radio/sarv-finger2.py {clip} {Path.Combine(dir, id + "_" + s + ".txt")}"))
-                    py.WaitForExit();
+                Medios.Huellas(clip, Path.Combine(dir, id + "_" + s + ".txt"));
             }
         }
 
@@ -105,8 +103,7 @@ namespace caldatec.Tests
             Medios.Tonos(ver, 6, v);
             Medios.Tonos(b, 14, v + 2);
             Medios.Unir(destino, a, ver, b);
-            using (var py = Process.Start("python", $"/home/sarv/sarv-radio/sarv-finger2.py {ver} {ver}.txt"))
-                py.WaitForExit();
+            Medios.Huellas(ver, ver + ".txt");
             return ver + ".txt";
         }
 

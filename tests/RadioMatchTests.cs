@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using libsarvmono;
@@ -41,8 +40,7 @@ namespace caldatec.Tests
             File.Copy(antes, P.Dir("Huellas_Programacion", Omitido + ".mp3"));
             clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_status (IDRegistro, Paso, Tipo) VALUES ({Omitido}, 5110, 0)", Programa.Central);
 
-            using (var py = Process.Start("python", "/home/sarv/sarv-radio/sarv-finger.py " + version + " " + version + ".txt"))
-                py.WaitForExit();
+            Medios.Huellas(version, version + ".txt");
             var filas = File.ReadAllLines(version + ".txt").Select(l => l.Split(',')).ToList();
             Hashes = filas.Count;
             foreach (string db in new[] { "db_quasario_radio", "db_sarv_radio" })

@@ -156,14 +156,21 @@ namespace caldatec.Tests
             Assert.Equal(1, Programa.Scalar("SELECT COUNT(*) FROM dbphash.tbl_monitoreo3 WHERE IDVersion=9170 AND IDRegistro=" + reciente));
         }
 
+        /// <summary>A version video of some seconds at lanrabex.net/mpgs/&lt;IDPais&gt;/, still without fingerprints.</summary>
+        static int VersionPendiente(Programa p, int IDPais, int segundos)
+        {
+            int IDVersion = Azar.Next(100000, 999999);
+            string video = Path.Combine(p.Home, IDVersion + ".mpg");
+            Medios.VideoColores(video, segundos, IDVersion);
+            Programa.SubirArchivo("lanrabex.net", "mpgs/" + IDPais, video);
+            return IDVersion;
+        }
+
         [Fact]
         public void Paso2100TrashesVersionsUnderTwoSeconds()
         {
-            int IDVersion = Azar.Next(100000, 999999);
             var p = new Programa(IDPais: 504);
-            string corto = Path.Combine(p.Home, IDVersion + ".mpg");
-            Medios.VideoColores(corto, 1, IDVersion);
-            Programa.SubirArchivo("lanrabex.net", "mpgs/504", corto);
+            int IDVersion = VersionPendiente(p, 504, 1);
 
             p.Run("2100");
 
@@ -176,11 +183,8 @@ namespace caldatec.Tests
         [Fact]
         public void Paso2100500AsksBeforeProcessing()
         {
-            int IDVersion = Azar.Next(100000, 999999);
             var p = new Programa(IDPais: 506);
-            string video = Path.Combine(p.Home, IDVersion + ".mpg");
-            Medios.VideoColores(video, 3, IDVersion);
-            Programa.SubirArchivo("lanrabex.net", "mpgs/506", video);
+            int IDVersion = VersionPendiente(p, 506, 3);
 
             string salida = p.Run("", "2100500\n506\nN\n");
             Assert.Contains(IDVersion.ToString(), salida);
