@@ -45,6 +45,7 @@ namespace caldatec
 				return;
 			}
 			
+			clsLogRadio.strConnLocal = "server=" + serversql + ";uid=sarv;pwd=<DB_PASSWORD>;database=db_sarv_radio;";
 			paso_5110 pb=new paso_5110(dirprog, serversql);
 			pb.Start();
 

@@ -154,9 +154,7 @@ namespace caldatec
             if (!int.TryParse(res, out idcomp))
             {
                 Console.WriteLine("Su opcion no es permitida!!");
-                // Invalid input starts a nested setup, but afterwards this run continues with the
-                // value left at 0; the same holds for every retry below.
-                Set();
+                return Set();
             }
             objparam.TipoComputadora = idcomp;
 
@@ -175,7 +173,7 @@ namespace caldatec
             if (!int.TryParse(res, out idpais))
             {
                 Console.WriteLine("Su opcion no es permitida!!");
-                Set();
+                return Set();
             }
 
             objparam.IDPais = idpais;
@@ -193,7 +191,7 @@ namespace caldatec
                 if (!Directory.Exists(res))
                 {
                     Console.WriteLine("Su opcion no es permitida!!");
-                    Set();
+                    return Set();
                 }
                 objparam.DirGrabacion = res;
 
@@ -208,7 +206,7 @@ namespace caldatec
                     if (!int.TryParse(i_mid, out idpais))
                     {
                         Console.WriteLine("Su opcion no es permitida!!");
-                        Set();
+                        return Set();
                     }
 
                     // The IDMedios are parsed into the idpais variable, which is reused as a
@@ -234,7 +232,7 @@ namespace caldatec
                 if (!int.TryParse(res, out idpais))
                 {
                     Console.WriteLine("Su opcion no es permitida!!");
-                    Set();
+                    return Set();
                 }
 
                 objparam.DiasMPG = idpais;
@@ -247,7 +245,7 @@ namespace caldatec
                 if (!int.TryParse(res, out idpais))
                 {
                     Console.WriteLine("Su opcion no es permitida!!");
-                    Set();
+                    return Set();
                 }
                 objparam.DiasMP4 = idpais;
 
@@ -256,7 +254,7 @@ namespace caldatec
                 if (!Directory.Exists(res))
                 {
                     Console.WriteLine("Su opcion no es permitida!!");
-                    Set();
+                    return Set();
                 }
                 objparam.DirMPG_1 = res;
 
@@ -278,7 +276,7 @@ namespace caldatec
                 if (!Directory.Exists(res))
                 {
                     Console.WriteLine("Su opcion no es permitida!!");
-                    Set();
+                    return Set();
                 }
                 objparam.DirMP4_1 = res;
 
@@ -316,7 +314,7 @@ namespace caldatec
                 if (!int.TryParse(res, out idpais))
                 {
                     Console.WriteLine("Su opcion no es permitida!!");
-                    Set();
+                    return Set();
                 }
 
                 objparam.DiasMPG = idpais;
@@ -329,7 +327,7 @@ namespace caldatec
                 if (!int.TryParse(res, out idpais))
                 {
                     Console.WriteLine("Su opcion no es permitida!!");
-                    Set();
+                    return Set();
                 }
                 objparam.DiasMP4 = idpais;
 

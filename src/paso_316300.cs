@@ -90,14 +90,11 @@ namespace caldatec
                 //reportar las versiones que posee la computadora
                 clsLogRadio.ReportStatusGeneral();
 
-                // The diaIni-based start is computed and clamped, but the next assignment always
-                // overrides it with a fixed start date.
                 DateTime diaRef = DateTime.Now.ToUniversalTime().AddHours(-6).Date.AddDays(diaIni * -1);
                 if (diaRef <= new DateTime(2017, 04, 30))
                 {
                     diaRef = new DateTime(2017, 04, 30);
                 }
-                 diaRef = new DateTime(2017, 05, 01);
 
                 // The loop end uses UTC-8 with a time part, while other cycles use UTC-6 dates, so
                 // the last day included depends on the hour the job runs.

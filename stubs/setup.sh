@@ -19,6 +19,11 @@ if [ -n "$NEED" ]; then
 fi
 PY=python3
 $PY -c "import boto3" 2>/dev/null || PY=python
+# moto_server, boto3 and the aws CLI, from pip where they are missing
+if ! command -v moto_server >/dev/null || ! command -v aws >/dev/null || ! $PY -c "import boto3, moto" 2>/dev/null; then
+  $PY -m pip install -q "moto[server]" boto3 awscli
+  if command -v pyenv >/dev/null; then pyenv rehash; fi
+fi
 
 # Names the code uses, pointed at this machine
 for h in s3.amazonaws.com server.example health.example health.status.example health.dashboard.example; do

@@ -243,6 +243,9 @@ namespace caldatec.Tests
             Assert.Equal(20, Convert.ToInt32(fila["Segundo"]));
             Assert.Equal(v, Convert.ToInt32(fila["IDVersion"]));
             Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_versiones_revisadas WHERE IDRegistro={id}", GrabacionRadio.NubeQuasario));
+            var dias = Programa.Sql($"SELECT MIN(FechaHora), COUNT(*) FROM tbl_status WHERE Paso=36300 AND Tipo=0 AND IDComputadora='{p.IDComputadora}'").Rows[0];
+            Assert.Equal(AyerUtc6, Convert.ToDateTime(dias[0]));
+            Assert.InRange(Convert.ToInt32(dias[1]), 1, 2);
 
             p.Run("316300", segundos: 1200);
             Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_versiones_revisadas WHERE IDRegistro={id}", GrabacionRadio.NubeQuasario));

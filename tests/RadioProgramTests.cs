@@ -36,9 +36,13 @@ namespace caldatec.Tests
 
             Assert.Contains("Parametros recibidos, debe volver a iniciar", p.Run("", "5510\nlocalhost\n"));
             Assert.Equal("localhost", File.ReadAllText(p.Dir("param_radio_programacionp.txt")));
+            ulong id = clsGrabacion.ConstruirIDRegistro(503, DateTime.Now.Date, 9, Azar.Next(0, 60), Azar.Next(100, 999));
+            Medios.Tonos(p.Dir("Huellas_Programacion", id + ".mp3"), 12, (int)(id % 1000));
             string segunda = p.Run("", "5510\n");
-            Assert.Contains("Clase creada", segunda);
             Assert.DoesNotContain("Coloque la direccion", segunda);
+            Assert.Equal(2, Programa.Scalar("SELECT COUNT(*) FROM tbl_programacion WHERE IDRegistro=" + id, Programa.Local));
+            Assert.True(Programa.Scalar("SELECT COUNT(*) FROM tbl_hash_programacion WHERE IDRegistro=" + id, Programa.Local) > 0);
+            Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_log WHERE Paso IN (51101, 51103) AND IDComputadora='{p.IDComputadora}'", Programa.Local));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
 using libsarvmono;
@@ -53,9 +54,8 @@ namespace caldatec.Tests
             string grab = Path.Combine(p.Home, "grab");
             Directory.CreateDirectory(grab);
             File.Delete("/home/sarv/Documents/crontab.txt");
-            // A letter first: the questions start again inside; after them the first round goes on.
-            string respuestas = "x\n1\n" + p.IDComputadora + "\n503\n127.0.0.1\n" + grab + "\n15,16\n0,1\n100\n200\n"
-                + p.IDComputadora + "\n503\n127.0.0.1\n";
+            // A letter first: the questions start again, and the retry's answers are the ones kept.
+            string respuestas = "x\n1\n" + p.IDComputadora + "\n503\n127.0.0.1\n" + grab + "\n15,16\n0,1\n100\n200\n";
 
             string salida = p.Run("-version", respuestas);
 
@@ -63,7 +63,12 @@ namespace caldatec.Tests
             var json = Newtonsoft.Json.JsonConvert.DeserializeObject<clsParametrosComputadora>(File.ReadAllText(Path.Combine(p.Home, "param_generales_computadora1.txt")));
             Assert.Equal(p.IDComputadora, json.IDComputadora);
             Assert.Equal(503, json.IDPais);
-            Assert.Equal(1, Programa.Scalar("SELECT COUNT(*) FROM dbphash.tbl_computadoras_mono WHERE IDComputadora='" + p.IDComputadora + "'"));
+            Assert.Equal(1, json.TipoComputadora);
+            Assert.Equal(new[] { 15, 16 }, json.lista_medios);
+            Assert.Equal(grab, json.DirGrabacion);
+            var fila = Programa.Sql("SELECT TipoServer, ListaMedios FROM dbphash.tbl_computadoras_mono WHERE IDComputadora='" + p.IDComputadora + "'").Rows[0];
+            Assert.Equal(1, fila.Field<int>("TipoServer"));
+            Assert.Equal("15,16", fila.Field<string>("ListaMedios"));
             Assert.True(File.Exists(p.Dir("paso_100_0_100_15_G.py")));
             Assert.True(File.Exists(p.Dir("paso_100_1_200_16_G.py")));
             Assert.Contains("python " + p.Dir("paso_100_1_200_16_G.py"), File.ReadAllText("/home/sarv/Documents/crontab.txt"));
