@@ -19,7 +19,7 @@ namespace caldatec
             // The zero hour, minute and second give an IDRegistro for the start of the day; only
             // its first 8 digits are used as the S3 prefix.
             this.IDRegistro = libsarvmono.clsGrabacion.ConstruirIDRegistro(_IDPais, _Fecha, 0, 0, 0);
-            this.strConn = "server=" + ServerDB + ";uid=<DB_USER>;pwd=<DB_PASSWORD>;database=db_quasario_radio;";
+            this.strConn = "server=" + ServerDB + ";uid=<DB_USER>;pwd=<DB_PASSWORD>;database=db_sarv_radio;";
         }
         public void Start()
         {
@@ -145,7 +145,7 @@ namespace caldatec
             string strSQL = string.Empty;
             strSQL = string.Concat(new object[]
 			{
-				" Select IDRegistro from db_quasario_radio.tbl_programacion Where IDPais=",
+				" Select IDRegistro from db_sarv_radio.tbl_programacion Where IDPais=",
 				this.IDPais,
 				" and FechaHora>'",
 				this.Fecha.AddDays(-2.0).ToString("yyyy-MM-dd"),

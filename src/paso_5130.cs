@@ -24,9 +24,9 @@ namespace caldatec
         public paso_5130(int _IDPais,string _ServerDB, string _ServerHuellasVersiones)
         {           
             ServerDB = _ServerDB;
-            strConnLocal = "server=" + ServerDB + ";uid=quasario;pwd=DB_PASSWORD;database=db_quasario_radio;";
+            strConnLocal = "server=" + ServerDB + ";uid=quasario;pwd=DB_PASSWORD;database=db_sarv_radio;";
 
-            strConnNube = "server=" + _ServerHuellasVersiones + ";uid=sa;pwd=CLOUD_DB_PASSWORD;database=db_quasario_radio;";
+            strConnNube = "server=" + _ServerHuellasVersiones + ";uid=sa;pwd=CLOUD_DB_PASSWORD;database=db_sarv_radio;";
             IDPais = _IDPais;
         }
         /// <summary>
@@ -55,7 +55,13 @@ namespace caldatec
             // Both log entries use code 5132 and the same IDRegistro, so a single entry with no
             // second one marks a recording whose matching never finished.
             ProcesarIDRegistroDB(IDRegistro);
-            clsUtilidades.ExecuteSQLConn("Update tbl_programacion Set Revision=1 Where IDRegistro=" + IDRegistro, strConnLocal);
+            using (var conn = new MySqlConnection(strConnLocal))
+            {
+                var comm = new MySqlCommand("Update tbl_programacion Set Revision=1 Where IDRegistro=@IDRegistro", conn);
+                comm.Parameters.AddWithValue("@IDRegistro", IDRegistro);
+                conn.Open();
+                comm.ExecuteNonQuery();
+            }
             clsLogRadio.WriteLog(5132, IDRegistro.ToString());
             Start();
 
@@ -102,7 +108,7 @@ namespace caldatec
 
                 // Returns every current (Vigente=1) version hash for this country that also occurs
                 // in this recording second, together with its offset inside the version.
-                strSql = string.Format(" Select IDVersion, Hex(hash), offset From db_quasario_radio.tbl_hash_versiones where IDPais={0}  and Vigente=1 and hash In (Select hash from tbl_hash_programacion Where IDRegistro={1} and Segundo={2})", IDPais, dr[0], dr[1]);
+                strSql = string.Format(" Select IDVersion, Hex(hash), offset From db_sarv_radio.tbl_hash_versiones where IDPais={0}  and Vigente=1 and hash In (Select hash from tbl_hash_programacion Where IDRegistro={1} and Segundo={2})", IDPais, dr[0], dr[1]);
                 // Kept so the slow-second log file can show which query was run.
                 string strSql2 = strSql;
                 DataTable dtMatches = clsUtilidades.get_DataTableSQLConn(strSql, strConnLocal);
@@ -302,7 +308,7 @@ namespace caldatec
             // All collected rows are sent as one INSERT with several VALUES groups, so the cloud
             // server is called only once per recording.
             strSql += string.Join(",", lstSql);
-            int ires = clsUtilidades.ExecuteSQLConn(strSql, strConnNube);
+            int ires = lstSql.Count > 0 ? clsUtilidades.ExecuteSQLConn(strSql, strConnNube) : 0;
             if (ires == -1)
                 clsLogRadio.WriteLog(5130, "Error en el ingreso de monitoreo " + IDRegistro.ToString());
             else
@@ -370,7 +376,7 @@ namespace caldatec
                 Ix++;
                 Console.Write("\rProcesando IDRegistro {0}, Segundo {1}...", dr[0], dr[1]);
 
-                strSql = string.Format(" Select IDVersion, Hex(hash), offset From db_quasario_radio.tbl_hash_versiones where IDPais={0}  and Vigente=1 and hash In (Select hash from tbl_hash_programacion Where IDRegistro={1} and Segundo={2})", IDPais,dr[0],dr[1]);
+                strSql = string.Format(" Select IDVersion, Hex(hash), offset From db_sarv_radio.tbl_hash_versiones where IDPais={0}  and Vigente=1 and hash In (Select hash from tbl_hash_programacion Where IDRegistro={1} and Segundo={2})", IDPais,dr[0],dr[1]);
                 DataTable dtMatches = clsUtilidades.get_DataTableSQLConn(strSql, strConnLocal);
 
                 Idle += Watch.Elapsed.TotalSeconds; lstMsg.Add(string.Format(Ix + " Matcher A: {0:N2}", Watch.Elapsed.TotalSeconds)); Watch.Restart();
@@ -477,7 +483,7 @@ namespace caldatec
                 {
                     try { Dic.Add(dr2[0].ToString().ToUpper(), Convert.ToInt32(dr2[1])); } catch (Exception) { }
                 }
-                strSql = string.Format(" Select IDVersion, Hex(hash), offset From db_quasario_radio.tbl_hash_versiones where IDPais={0}  and Vigente=1 and IDVersion=" + IDVersion + " and hash In (Select hash from tbl_hash_programacion Where IDRegistro={1} and Segundo={2})", IDPais, dr[0], dr[1]);
+                strSql = string.Format(" Select IDVersion, Hex(hash), offset From db_sarv_radio.tbl_hash_versiones where IDPais={0}  and Vigente=1 and IDVersion=" + IDVersion + " and hash In (Select hash from tbl_hash_programacion Where IDRegistro={1} and Segundo={2})", IDPais, dr[0], dr[1]);
                 DataTable dtVersionesDifusion = clsUtilidades.get_DataTableSQLConn(strSql, strConnLocal);
                 List<int> ltmp = new List<int>();
                 foreach (DataRow drs in dtVersionesDifusion.Rows)
@@ -526,7 +532,7 @@ namespace caldatec
         /// </summary>
         public static List<tbl_hash_versiones> Compare(int IDVersion, ulong IDRegistro,string ServerDB)
         {
-            string strConnLocal = "server=" + ServerDB + ";uid=quasario;pwd=DB_PASSWORD;database=db_quasario_radio;";
+            string strConnLocal = "server=" + ServerDB + ";uid=quasario;pwd=DB_PASSWORD;database=db_sarv_radio;";
             List<tbl_hash_versiones> lsTbl = new List<tbl_hash_versiones>();
             int SampleRate = 44100, PointsPerFFT = 4096;
             double HashesPerSecond = 0.5;
@@ -548,7 +554,7 @@ namespace caldatec
                 {
                     try { Dic.Add(dr2[0].ToString().ToUpper(), Convert.ToInt32(dr2[1])); } catch (Exception) { }
                 }
-                strSql = string.Format(" Select IDVersion, Hex(hash), offset From db_quasario_radio.tbl_hash_versiones where IDPais={0}  and Vigente=1 and IDVersion=" + IDVersion + " and hash In (Select hash from tbl_hash_programacion Where IDRegistro={1} and Segundo={2})", Grabacion.IDPais, dr[0], dr[1]);
+                strSql = string.Format(" Select IDVersion, Hex(hash), offset From db_sarv_radio.tbl_hash_versiones where IDPais={0}  and Vigente=1 and IDVersion=" + IDVersion + " and hash In (Select hash from tbl_hash_programacion Where IDRegistro={1} and Segundo={2})", Grabacion.IDPais, dr[0], dr[1]);
                 DataTable dtVersionesDifusion = clsUtilidades.get_DataTableSQLConn(strSql, strConnLocal);
                 List<int> ltmp = new List<int>();
                 foreach (DataRow drs in dtVersionesDifusion.Rows)

@@ -25,8 +25,8 @@ namespace caldatec
         public paso_5140(int _IDPais,string _ServerDB, string _ServerHuellasVersiones,DateTime _FechaProcesar)
         {
             ServerDB = _ServerDB;
-            strConnLocal = "server=" + ServerDB + ";uid=quasario;pwd=YOUR_LOCAL_DB_PASSWORD;database=db_quasario_radio;";
-            strConnNube = "server=" + _ServerHuellasVersiones + ";uid=sa;pwd=YOUR_CLOUD_DB_PASSWORD;database=db_quasario_radio;";            
+            strConnLocal = "server=" + ServerDB + ";uid=quasario;pwd=YOUR_LOCAL_DB_PASSWORD;database=db_sarv_radio;";
+            strConnNube = "server=" + _ServerHuellasVersiones + ";uid=sa;pwd=YOUR_CLOUD_DB_PASSWORD;database=db_sarv_radio;";            
             IDPais = _IDPais;
             clsLogRadio.strConnLocal = strConnLocal;
             FechaProcesar = _FechaProcesar;
@@ -147,7 +147,7 @@ namespace caldatec
                 Console.Write("\rProcesando IDRegistro {0}, Segundo {1}...", dr[0], dr[1]);
                 // The country id fills both the table suffix and the IDPais filter, so it must
                 // match the suffix created by paso_5145.
-                SQL = string.Format(" Select IDVersion, Hex(hash), offset From db_quasario_radio.tbl_hash_versiones_m_{0} where IDPais={0}  and Vigente=1 and hash In (Select hash from " + TablaTmp + " Where Segundo={1})", this.IDPais,dr[1]);
+                SQL = string.Format(" Select IDVersion, Hex(hash), offset From db_sarv_radio.tbl_hash_versiones_m_{0} where IDPais={0}  and Vigente=1 and hash In (Select hash from " + TablaTmp + " Where Segundo={1})", this.IDPais,dr[1]);
                 string strSQLDebug = SQL;
                 var dtMatch = clsUtilidades.get_DataTableSQLConn(SQL, strConnLocal);
 

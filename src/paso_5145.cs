@@ -21,7 +21,7 @@ namespace caldatec
         {
             ServerDB = _ServerDB;
             IDPais = _IDPais;
-            strConnLocal = "server=" + ServerDB + ";uid=quasario;pwd=YOUR_LOCAL_DB_PASSWORD;database=db_quasario_radio;";
+            strConnLocal = "server=" + ServerDB + ";uid=quasario;pwd=YOUR_LOCAL_DB_PASSWORD;database=db_sarv_radio;";
             ServerHuellasVersiones = _ServerHuellasVersiones;
         }
 
@@ -48,7 +48,7 @@ namespace caldatec
                 Console.WriteLine("NO es necesario sincronizar versiones....");
                 return;
             }
-            strConnNube = "server=" + ServerHuellasVersiones + ";uid=sa;pwd=YOUR_CLOUD_DB_PASSWORD;database=db_quasario_radio;";
+            strConnNube = "server=" + ServerHuellasVersiones + ";uid=sa;pwd=YOUR_CLOUD_DB_PASSWORD;database=db_sarv_radio;";
             // Fails harmlessly once the column already exists; the result is not checked.
             string SQL = "Alter Table tbl_versiones add esVigente int";
             clsUtilidades.ExecuteSQLConn(SQL, strConnLocal);
@@ -146,7 +146,7 @@ namespace caldatec
             SQL = $" CREATE TABLE IF NOT EXISTS `tbl_versiones_m_{IDPais}` ENGINE=MEMORY Select * From tbl_versiones Where IDVersion =-4;";
             clsUtilidades.ExecuteSQLConn(SQL, strConnLocal);
             // Repeated runs try to add an index that already exists; that error is not checked.
-            SQL = $"ALTER TABLE `db_quasario_radio`.`tbl_hash_versiones_m_{IDPais}` ADD INDEX `PK_HASH` (`hash` ASC);";
+            SQL = $"ALTER TABLE `db_sarv_radio`.`tbl_hash_versiones_m_{IDPais}` ADD INDEX `PK_HASH` (`hash` ASC);";
             clsUtilidades.ExecuteSQLConn(SQL, strConnLocal);
 
 

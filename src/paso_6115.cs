@@ -26,7 +26,7 @@ namespace caldatec
             IDPais = _IDPais;
             Fecha = _Fecha;
             IDRegistro = clsGrabacion.ConstruirIDRegistro(_IDPais, _Fecha, 0, 0, 0);
-            strConnNube = "server=dbmysql4.example;uid=sa;pwd=<password>;database=db_quasario_radio;";
+            strConnNube = "server=dbversiones.example;uid=sa;pwd=<CLOUD_DB_PASSWORD>;database=db_sarv_radio;";
         }
         public void Start()
         {

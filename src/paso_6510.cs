@@ -22,7 +22,7 @@ namespace caldatec
         {
             IDPais = _IDPais;
             Fecha = _Fecha;
-            strConnNube = "server=db.example;uid=sa;pwd=<password>;database=db_quasario_radio;";
+            strConnNube = "server=dbversiones.example;uid=sa;pwd=<CLOUD_DB_PASSWORD>;database=db_sarv_radio;";
         }
 
         public void Start()

@@ -133,21 +133,22 @@ namespace caldatec.Tests
             p.Run("-version");
             File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n" + pais + "\n1\n0");
             int m = Azar.Next(100, 900);
-            ulong bueno = Id(pais, AyerUtc6, 10, m), chico = Id(pais, AyerUtc6, 11, m + 1), temprano = Id(pais, AyerUtc6, 5, m + 2), iniciado = Id(pais, AyerUtc6, 12, m + 3);
+            ulong bueno = Id(pais, AyerUtc6, 10, m), chico = Id(pais, AyerUtc6, 11, m + 1), temprano = Id(pais, AyerUtc6, 5, m + 2);
             string audio = Path.Combine(p.Home, "audio.mp3");
             Medios.Tonos(audio, 12, m);
             SubirGrabacion("quasario", bueno, audio);
             SubirGrabacion("quasario", chico, audio, grande: false);
             SubirGrabacion("quasario", temprano, audio);
-            SubirGrabacion("quasario", iniciado, audio);
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_status (IDRegistro, Paso, Tipo) VALUES ({iniciado}, 6115, 0)", GrabacionRadio.NubeQuasario);
 
             p.Run("316115", segundos: 900);
-
             Assert.True(File.Exists(p.Dir("Huellas_Programacion", bueno.ToString(), bueno + "_0.txt")));
-            foreach (ulong id in new[] { chico, temprano, iniciado })
+            Directory.Delete(p.Dir("Huellas_Programacion", bueno.ToString()), true);
+            p.Run("316115", segundos: 900);
+
+            foreach (ulong id in new[] { bueno, chico, temprano })
                 Assert.False(Directory.Exists(p.Dir("Huellas_Programacion", id.ToString())));
             Assert.Empty(Directory.GetFiles(p.Dir("VideosBase")));
+            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6115 AND Tipo=0 AND IDRegistro={bueno}"));
         }
 
         [Fact]
@@ -201,18 +202,20 @@ namespace caldatec.Tests
             p.Run("-version");
             DateTime hoy = DateTime.Now.Date;
             int m = Azar.Next(100, 900);
-            ulong bueno = Id(pais, hoy, 7, m), chico = Id(pais, hoy, 8, m + 1), temprano = Id(pais, hoy, 5, m + 2), hecho = Id(pais, hoy, 9, m + 3);
+            ulong bueno = Id(pais, hoy, 7, m), chico = Id(pais, hoy, 8, m + 1), temprano = Id(pais, hoy, 5, m + 2);
             string audio = Path.Combine(p.Home, "audio.mp3");
             Medios.Tonos(audio, 2, m);
             SubirGrabacion("quasario", bueno, audio);
             SubirGrabacion("quasario", chico, audio, grande: false);
             SubirGrabacion("quasario", temprano, audio);
-            SubirGrabacion("quasario", hecho, audio);
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_status (IDRegistro, Paso, Tipo) VALUES ({hecho}, 6510, 1)", GrabacionRadio.NubeQuasario);
 
             p.Run("6510");
+            Assert.Equal(new[] { true, false, false }, new[] { bueno, chico, temprano }.Select(id => File.Exists(p.Dir("VideosBase", id + ".mp3"))));
+            File.Delete(p.Dir("VideosBase", bueno + ".mp3"));
+            string segunda = p.Run("6510");
 
-            Assert.Equal(new[] { true, false, false, false }, new[] { bueno, chico, temprano, hecho }.Select(id => File.Exists(p.Dir("VideosBase", id + ".mp3"))));
+            Assert.Contains("Se descargaron 0", segunda);
+            Assert.False(File.Exists(p.Dir("VideosBase", bueno + ".mp3")));
             Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6510 AND IDRegistro={bueno}"));
         }
     

@@ -9,63 +9,62 @@ using Xunit;
 namespace caldatec.Tests
 {
     /// <summary>
-    /// One radio recording that holds a version at second 20, fingerprinted by 5555 (5110); the
-    /// version is on the versions server.
+    /// One radio recording that holds a version at second 20 and a second version at second 30,
+    /// fingerprinted by 5555 (5110); 5500 has put the first version on the versions server, the
+    /// second is left for the test that registers it.
     /// </summary>
     public class GrabacionRadio
     {
-        public const int IDPais = 919;
-        public const string LocalQuasario = "server=127.0.0.1;uid=quasario;pwd=DB_PASSWORD;database=db_quasario_radio;";
+        public const int IDPais = 505;
         public const string NubeQuasario = "server=127.0.0.2;uid=sa;pwd=<password>;database=db_quasario_radio;";
         public static readonly DateTime Inicio = DateTime.Now.Date.AddDays(-1).AddHours(10);
-        public readonly int IDVersion = new Random().Next(100000, 999999);
+        public readonly int IDVersion = new Random().Next(100000, 999998);
+        public int IDVersionNueva => IDVersion + 1;
         readonly int medio = new Random().Next(100, 900);
         public readonly ulong IDRegistro, Omitido;
-        public readonly int Hashes;
         public readonly Programa P = new Programa(IDPais: IDPais);
-        public readonly string Salida5555;
+        public readonly string Relleno;
 
         public GrabacionRadio()
         {
             IDRegistro = Id(0);
             Omitido = Id(1);
-            string dir = Path.Combine(P.Home, "audio");
-            Directory.CreateDirectory(dir);
-            string version = Path.Combine(dir, "version.mp3"), antes = Path.Combine(dir, "a.mp3"), despues = Path.Combine(dir, "b.mp3");
-            Medios.Tonos(version, 6, IDVersion);
-            Medios.Tonos(antes, 20, IDVersion + 1);
-            Medios.Tonos(despues, 14, IDVersion + 2);
+            Directory.CreateDirectory(Path.Combine(P.Home, "audio"));
+            Relleno = Path.Combine(P.Home, "audio", "a.mp3");
+            string entre = Path.Combine(P.Home, "audio", "b.mp3"), despues = Path.Combine(P.Home, "audio", "c.mp3");
+            Medios.Tonos(Version(IDVersion), 6, IDVersion);
+            Medios.Tonos(Version(IDVersionNueva), 6, IDVersionNueva);
+            Medios.Tonos(Relleno, 20, IDVersion + 2);
+            Medios.Tonos(entre, 4, IDVersion + 3);
+            Medios.Tonos(despues, 4, IDVersion + 4);
             P.Run("-version");
-            Medios.Unir(P.Dir("Huellas_Programacion", IDRegistro + ".mp3"), antes, version, despues);
-            File.Copy(antes, P.Dir("Huellas_Programacion", Omitido + ".mp3"));
+            Medios.Unir(P.Dir("Huellas_Programacion", IDRegistro + ".mp3"), Relleno, Version(IDVersion), entre, Version(IDVersionNueva), despues);
+            File.Copy(Relleno, P.Dir("Huellas_Programacion", Omitido + ".mp3"));
             clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_status (IDRegistro, Paso, Tipo) VALUES ({Omitido}, 5110, 0)", Programa.Central);
-
-            Medios.Huellas(version, version + ".txt");
-            var filas = File.ReadAllLines(version + ".txt").Select(l => l.Split(',')).ToList();
-            Hashes = filas.Count;
-            foreach (string db in new[] { "db_quasario_radio", "db_sarv_radio" })
-            {
-                string conn = "server=127.0.0.2;uid=sa;pwd=<password>;database=" + db + ";";
-                clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_versiones (IDVersion, IDPais, Huellas) VALUES ({IDVersion}, {IDPais}, {Hashes})", conn);
-                clsUtilidades.ExecuteSQLConn("INSERT INTO tbl_hash_versiones (IDVersion, `Offset`, hash, IDPais, Vigente) VALUES "
-                    + string.Join(",", filas.Select(f => $"({IDVersion}, {f[1]}, UNHEX('{f[0]}'), {IDPais}, 1)")), conn);
-            }
-            Salida5555 = P.Run("5555", segundos: 900);
+            Registrar(P, IDVersion);
+            P.Run("5555", segundos: 900);
         }
 
         public ulong Id(int n) => clsGrabacion.ConstruirIDRegistro(IDPais, Inicio, Inicio.Hour, Inicio.Minute, medio + n);
 
-        /// <summary>The recording as the radio data server holds it (db_quasario_radio), under another id.</summary>
-        public ulong Copiar(int n, int segundoMovido = -1)
+        public string Version(int v) => Path.Combine(P.Home, "audio", v + ".mp3");
+
+        /// <summary>The version's audio in the audioteca and its row in the creation log; then 5500 fingerprints it.</summary>
+        public void Registrar(Programa p, int v)
         {
-            ulong nuevo = Id(n);
-            foreach (string tabla in new[] { "tbl_hash_programacion", "tbl_programacion" })
-                clsUtilidades.ExecuteSQLConn($"DELETE FROM db_quasario_radio.{tabla} WHERE IDRegistro={nuevo}", Programa.Local);
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO db_quasario_radio.tbl_hash_programacion SELECT {nuevo}, `Offset`, hash, IDPais, FechaHora, IDMedio, "
-                + $"IF(Segundo=20 AND {segundoMovido}>0, {segundoMovido}, Segundo) FROM db_sarv_radio.tbl_hash_programacion WHERE IDRegistro={IDRegistro}", Programa.Local);
-            clsUtilidades.ExecuteSQLConn("INSERT INTO db_quasario_radio.tbl_programacion (IDRegistro, IDPais, Huellas, FechaHora, IDMedio, Segundo) "
-                + $"SELECT {nuevo}, IDPais, Huellas, FechaHora, IDMedio, IF(Segundo=20 AND {segundoMovido}>0, {segundoMovido}, Segundo) FROM db_sarv_radio.tbl_programacion WHERE IDRegistro={IDRegistro}", Programa.Local);
-            return nuevo;
+            Programa.SubirArchivo("media.example", "Audioteca/MX", Version(v));
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, {IDPais}, 3)",
+                "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;");
+            p.Run("5500");
+        }
+
+        /// <summary>One clip of a new recording at the second given, stored by paso_5110's own insert.</summary>
+        public ulong Clip(int n, int segundo, string audio)
+        {
+            ulong id = Id(n);
+            Medios.Huellas(audio, audio + ".txt");
+            new paso_5110(P.Dir("Huellas_Programacion"), "localhost").InsertHuellasSQL(audio + ".txt", clsGrabacion.GetFromIDRegistro(id), segundo);
+            return id;
         }
 
         public void Parametros(Programa p) =>
@@ -106,48 +105,52 @@ namespace caldatec.Tests
 
             p.Run("5545");
 
-            Assert.Equal(g.Hashes, Programa.Scalar($"SELECT Huellas FROM tbl_versiones WHERE IDVersion={g.IDVersion}", GrabacionRadio.LocalQuasario));
-            Assert.Equal(g.Hashes, Programa.Scalar($"SELECT COUNT(*) FROM tbl_hash_versiones_m_{GrabacionRadio.IDPais} WHERE IDVersion={g.IDVersion}", GrabacionRadio.LocalQuasario));
-            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_versiones_m_{GrabacionRadio.IDPais} WHERE IDVersion={g.IDVersion}", GrabacionRadio.LocalQuasario));
+            double huellas = Programa.Scalar($"SELECT Huellas FROM tbl_versiones WHERE IDVersion={g.IDVersion}");
+            Assert.True(huellas > 100);
+            Assert.Equal(huellas, Programa.Scalar($"SELECT Huellas FROM tbl_versiones WHERE IDVersion={g.IDVersion}", Programa.Local));
+            Assert.Equal(huellas, Programa.Scalar($"SELECT COUNT(*) FROM tbl_hash_versiones_m_{GrabacionRadio.IDPais} WHERE IDVersion={g.IDVersion}", Programa.Local));
+            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_versiones_m_{GrabacionRadio.IDPais} WHERE IDVersion={g.IDVersion}", Programa.Local));
         }
 
         [Fact]
-        public void Paso5540FindsTheVersionAtItsSecond()
+        public void Paso5540FindsTheVersionAtItsSecondOnce()
         {
             var p = Nuevo();
-            ulong id = g.Copiar(2), reciente = g.Copiar(3);
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_status (IDRegistro, Paso, Tipo) VALUES ({reciente}, 5140, 0)", GrabacionRadio.NubeQuasario);
+            string filas = $"FROM tbl_matcher WHERE IDRegistro={g.IDRegistro}";
+            double antes = Programa.Scalar("SELECT COUNT(*) " + filas);
             p.Run("5545");
 
             p.Run("5540");
+            double despues = Programa.Scalar("SELECT COUNT(*) " + filas);
+            p.Run("5540");
 
-            var fila = Programa.Sql($"SELECT Segundo, IDVersion FROM tbl_matcher WHERE IDRegistro={id} ORDER BY Confidence DESC", GrabacionRadio.NubeQuasario).Rows[0];
-            Assert.Equal(20, Convert.ToInt32(fila["Segundo"]));
-            Assert.Equal(g.IDVersion, Convert.ToInt32(fila["IDVersion"]));
-            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=5140 AND Tipo=0 AND IDRegistro={id}"));
-            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=5140 AND Tipo=1 AND IDRegistro={id}"));
-            Assert.Equal(0, Programa.Scalar($"SELECT COUNT(*) FROM tbl_matcher WHERE IDRegistro={reciente}", GrabacionRadio.NubeQuasario));
+            Assert.True(despues > antes);
+            Assert.Equal(20, Programa.Scalar($"SELECT Segundo {filas} AND IDVersion={g.IDVersion} ORDER BY Confidence DESC LIMIT 1"));
+            Assert.Equal(despues, Programa.Scalar("SELECT COUNT(*) " + filas));
+            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=5140 AND Tipo=0 AND IDRegistro={g.IDRegistro}"));
+            Assert.Equal(1, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=5140 AND Tipo=1 AND IDRegistro={g.IDRegistro}"));
         }
 
         [Fact]
-        public void Paso5560MatchesEveryRecordingOnce()
+        public void Paso5560SyncsNewVersionsAndMatchesEveryRecordingOnce()
         {
             var p = Nuevo();
-            ulong id = g.Copiar(4);
-            p.Run("5545");
+            g.Registrar(p, g.IDVersionNueva);
+            ulong vacio = g.Clip(3, 0, g.Relleno);
+            Assert.Equal(0, Programa.Scalar($"SELECT COUNT(*) FROM tbl_versiones WHERE IDVersion={g.IDVersionNueva}", Programa.Local));
 
             p.Run("5560");
 
-            Assert.Equal(g.Hashes, Programa.Scalar($"SELECT Huellas FROM tbl_versiones WHERE IDVersion={g.IDVersion}", Programa.Local));
-            Assert.Equal(g.IDVersion, Programa.Scalar($"SELECT IDVersion FROM tbl_matcher WHERE Segundo=20 AND IDRegistro={id}", GrabacionRadio.NubeQuasario));
-            Assert.Equal(0, Programa.Scalar($"SELECT COUNT(*) FROM tbl_programacion WHERE Revision=0 AND IDPais={GrabacionRadio.IDPais}", GrabacionRadio.LocalQuasario));
+            Assert.Equal(30, Programa.Scalar($"SELECT Segundo FROM tbl_matcher WHERE IDRegistro={g.IDRegistro} AND IDVersion={g.IDVersionNueva} ORDER BY Confidence DESC LIMIT 1"));
+            Assert.Equal(0, Programa.Scalar($"SELECT COUNT(*) FROM tbl_programacion WHERE Revision=0 AND IDPais={GrabacionRadio.IDPais}", Programa.Local));
+            Assert.Equal(0, Programa.Scalar($"SELECT COUNT(*) FROM tbl_log WHERE Mensaje='Error en el ingreso de monitoreo {vacio}'", Programa.Local));
         }
 
         [Fact]
         public void RaCompareReportsTheBestOffset()
         {
             var p = Nuevo();
-            ulong id = g.Copiar(5, segundoMovido: 600);
+            ulong id = g.Clip(2, 600, g.Version(g.IDVersion));
             p.Run("5545");
 
             string salida = p.Run($"RA_COMPARE {g.IDVersion} {id} localhost");
