@@ -12,6 +12,7 @@ namespace caldatec.Tests
     {
         public const string Central = "server=127.0.0.2;uid=sa;pwd=<password>;database=db_sarv_radio;";
         public const string Local = "server=127.0.0.1;uid=sarv;pwd=<password>;database=db_sarv_radio;";
+        public const string Dbphash = "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;";
 
         public string Home { get; }
         public string IDComputadora { get; }

@@ -11,7 +11,6 @@ namespace caldatec.Tests
     public class RadioCycleTests
     {
         static readonly Random Azar = new Random();
-        const string Dbphash = "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;";
 
         static int VersionEnAudioteca(Programa p, int IDPais, string pais)
         {
@@ -19,7 +18,7 @@ namespace caldatec.Tests
             string mp3 = Path.Combine(p.Home, v + ".mp3");
             Medios.Tonos(mp3, 6, v);
             Programa.SubirArchivo("media.example", "Audioteca/" + pais, mp3);
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, {IDPais}, 3)", Dbphash);
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, {IDPais}, 3)", Programa.Dbphash);
             return v;
         }
 
@@ -33,7 +32,7 @@ namespace caldatec.Tests
             p.Run("6100");
 
             Assert.True(Programa.ExisteEnS3("sarv", "radio2/huellas-versiones/502/" + v + ".txt"));
-            Assert.Equal(2, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Dbphash));
+            Assert.Equal(2, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Programa.Dbphash));
             Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6100 AND Mensaje='502' AND IDComputadora='{p.IDComputadora}'"));
         }
 

@@ -53,8 +53,7 @@ namespace caldatec.Tests
         public void Registrar(Programa p, int v)
         {
             Programa.SubirArchivo("media.example", "Audioteca/MX", Version(v));
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, {IDPais}, 3)",
-                "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;");
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, {IDPais}, 3)", Programa.Dbphash);
             p.Run("5500");
         }
 

@@ -10,7 +10,6 @@ namespace caldatec.Tests
     public class RadioVersionTests
     {
         static readonly Random Azar = new Random();
-        const string Dbphash = "server=127.0.0.2;uid=sa;pwd=<password>;database=dbphash;";
 
         [Fact]
         public void Paso5500FingerprintsRadioVersions()
@@ -20,14 +19,14 @@ namespace caldatec.Tests
             string mp3 = Path.Combine(p.Home, v + ".mp3");
             Medios.Tonos(mp3, 6, v);
             Programa.SubirArchivo("media.example", "Audioteca/CL", mp3);
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 503, 3), ({sinAudio}, 503, 3)", Dbphash);
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 503, 3), ({sinAudio}, 503, 3)", Programa.Dbphash);
 
             p.Run("5500");
 
             double hashes = Programa.Scalar("SELECT COUNT(*) FROM tbl_hash_versiones WHERE IDPais=503 AND IDVersion=" + v);
             Assert.True(hashes > 100);
             Assert.Equal(hashes, Programa.Scalar("SELECT Huellas FROM tbl_versiones WHERE IDVersion=" + v));
-            Assert.Equal(1, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Dbphash));
+            Assert.Equal(1, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Programa.Dbphash));
             Assert.Equal(-1, Programa.Scalar("SELECT Huellas FROM tbl_versiones WHERE IDVersion=" + sinAudio));
         }
 
@@ -40,7 +39,7 @@ namespace caldatec.Tests
             Medios.Tonos(mp3, 6, v);
             Medios.Ffmpeg("-f lavfi -i color=c=blue:s=160x120:r=25:d=6 -i " + mp3 + " -shortest " + mpg);
             Programa.SubirArchivo("media.example", "videoteca/co", mpg);
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 504, 1)", Dbphash);
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 504, 1)", Programa.Dbphash);
 
             p.Run("4100");
 
@@ -48,7 +47,7 @@ namespace caldatec.Tests
             double hashes = Programa.Scalar("SELECT COUNT(*) FROM tbl_hash_versiones WHERE IDPais=504 AND IDVersion=" + v, tv);
             Assert.True(hashes > 100);
             Assert.Equal(hashes, Programa.Scalar("SELECT Huellas FROM tbl_versiones WHERE IDVersion=" + v, tv));
-            Assert.Equal(1, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Dbphash));
+            Assert.Equal(1, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Programa.Dbphash));
             Assert.Empty(Directory.GetFiles(p.Dir("Huellas_Versiones", "Trabajo", "504")));
         }
     }
