@@ -48,6 +48,10 @@ namespace caldatec
         public static string strDirNoticiasCarga = string.Empty;
         public static string strDirNoticiasVideos = string.Empty;
         public static string ftp_huellas_versiones= "sarv-ra.example";
+        // Database passwords come from the environment; unset, each keeps the value the machines are installed with.
+        public static string PwdSarv = Environment.GetEnvironmentVariable("SARV_DB_PWD_SARV") ?? "<password>";
+        public static string PwdSa = Environment.GetEnvironmentVariable("SARV_DB_PWD_SA") ?? "<password>";
+        public static string PwdRoot = Environment.GetEnvironmentVariable("SARV_DB_PWD_ROOT") ?? "<DB_PASSWORD>";
 
         public clsVariables()
         { }

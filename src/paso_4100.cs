@@ -19,7 +19,7 @@ namespace caldatec
 
         public paso_4100(int _IDPais)
         {
-            strConn = "server=dbmysql4.example;uid=sarv;pwd=<password>;database=db_sarv_tv;";
+            strConn = "server=dbmysql4.example;uid=sarv;pwd=" + clsVariables.PwdSarv + ";database=db_sarv_tv;";
             IDPais = _IDPais;
             dirTrabajo = Path.Combine(clsVariables.strDirTrabajoVersiones, IDPais.ToString());
             clsUtilidades.CreateDirectory(dirTrabajo);

@@ -22,7 +22,7 @@ namespace caldatec
         public paso_6110()
         {
             DirArchivosMP3 = clsVariables.strDirGrabacion;
-            strConnNube = "server=dbmysql4.example;uid=sa;pwd=<password>;database=db_quasario_radio;";
+            strConnNube = "server=dbmysql4.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_quasario_radio;";
             NumeroProcesadores = clsUtilidades.ProcessorCount;
             // Caps parallel work at two tasks per batch, however many processors are reported.
             if (NumeroProcesadores > 2)

@@ -36,7 +36,7 @@ namespace caldatec
             IDPais = _IDPais;
             Fecha = _Fecha;
 
-            strConnNube = "server=db.example;uid=sa;pwd=<password>;database=db_sarv_radio;";
+            strConnNube = "server=db.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_sarv_radio;";
         }
 
         public void Start()

@@ -21,7 +21,7 @@ namespace caldatec
         {
             this.IDPais = _IDPais;
             this.Fecha = _Fecha;
-            this.strConnNube = "server=db.example;uid=sa;pwd=<password>;database=db_sarv_radio;";
+            this.strConnNube = "server=db.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_sarv_radio;";
         }
         public void Start()
         {

@@ -41,7 +41,7 @@ namespace caldatec
 
         private List<Tuple<ulong, string>> get_ListaArchivosPorDescargar()
         {
-            string strConn = "server=db.example;uid=sa;pwd=<password>;database=db_sarv_radio;";
+            string strConn = "server=db.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_sarv_radio;";
             // Only Status 0 rows are listed, so already downloaded files are not fetched again.
             string strQry = @"Select IDRegistro, URL from tbl_distribuidor Where Server='"+ MySqlHelper.EscapeString(this.LocalIP ?? string.Empty) + "' and Status=0";
             DataTable dt = clsUtilidades.get_DataTableSQLConn(strQry, strConn);
@@ -57,7 +57,7 @@ namespace caldatec
         private void ActualizarStatus(ulong IDRegistro)
         {
             //0.Actualizar status de la base de datos.
-            string strConnNube = "server=db.example;uid=sa;pwd=<password>;database=db_sarv_radio;";
+            string strConnNube = "server=db.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_sarv_radio;";
             string strQry = "Update tbl_distribuidor Set Status=1 Where IDRegistro=" + IDRegistro;
             clsUtilidades.ExecuteSQLConn(strQry, strConnNube);
         }

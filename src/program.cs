@@ -74,7 +74,7 @@ namespace caldatec
 			if (args[0] == "CONF0")
 			{
 				Console.WriteLine("Haciendo algunas configuraciones locales");
-				String strDatabaseConfig = "server=localhost;uid=root;pwd=<DB_PASSWORD>;";
+				String strDatabaseConfig = "server=localhost;uid=root;pwd=" + clsVariables.PwdRoot + ";";
 				clsUtilidades.ExecuteSQLConn("CREATE USER 'sarv'@'%' IDENTIFIED BY '<DB_PASSWORD>';", strDatabaseConfig);
 				clsUtilidades.ExecuteSQLConn("GRANT ALL PRIVILEGES ON * . * TO 'sarv'@'%';", strDatabaseConfig);
 				Console.WriteLine("Variables de directorio creadas!!");
@@ -394,7 +394,7 @@ namespace caldatec
 					}
 				}
 				Console.WriteLine("Haciendo algunas configuraciones locales");
-				String strDatabaseConfig = "server=localhost;uid=root;pwd=<DB_PASSWORD>;";
+				String strDatabaseConfig = "server=localhost;uid=root;pwd=" + clsVariables.PwdRoot + ";";
 				clsUtilidades.ExecuteSQLConn("CREATE USER 'sarv2'@'%' IDENTIFIED BY '<DB_PASSWORD>';", strDatabaseConfig);
 				clsUtilidades.ExecuteSQLConn("GRANT ALL PRIVILEGES ON * . * TO 'sarv2'@'%';", strDatabaseConfig);
 				Console.WriteLine("Variables de directorio creadas!!");
