@@ -71,7 +71,7 @@ namespace caldatec
 
 			Console.WriteLine("Finalizado Paso 1260 para "+GrabacionActual.IDRegistro);
 			// Duration is never updated from 0 before this status call.
-			libsarvmono.clsUtilidades.UpdateStatus("PASO 1260 FINALIZADO",GrabacionActual.IDPais,0, "start", Duration, DateTime.Now, 1255, GrabacionActual.IDRegistro, clsVariables.NombrePrograma);
+			libsarvmono.clsUtilidades.UpdateStatus("PASO 1260 FINALIZADO",GrabacionActual.IDPais,0, "start", Duration, DateTime.Now, 1260, GrabacionActual.IDRegistro, clsVariables.NombrePrograma);
 		}
 	}
 }

@@ -35,7 +35,7 @@ namespace caldatec
 
 					DirectoryInfo _diqq = new DirectoryInfo(_dirq);
 
-					_rec = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(_diqq.Name));
+					_rec = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(_diqq.Name)) ?? throw new FormatException("IDRegistro no valido: " + _diqq.Name);
 					Console.WriteLine(_rec.IDRegistro);
 
 
@@ -127,6 +127,7 @@ namespace caldatec
 			{
 				strError = ex1.Message;
 				Console.WriteLine(strError);
+				throw;
 			}
 
 		}
@@ -165,8 +166,10 @@ namespace caldatec
 
 				String strURL = "http://health.status.example/updatestatus/reporterror?Mensaje=" + Mensaje + "&IDRegistro=" + IDRegistro + "&Origen=" + _origen;
 
-				WebClient _wc = new WebClient();
-				_wc.DownloadString(strURL);
+				using (WebClient _wc = new WebClient())
+				{
+					_wc.DownloadString(strURL);
+				}
 			}
 			catch (Exception)
 			{

@@ -63,8 +63,7 @@ namespace caldatec
 
             List<int> lista_a_buscar = get_ListaVersionesBuscarTotal(IDRegistro.ToString());
             List<clsMonitoreo> lista_analisis_insert = new List<clsMonitoreo>();
-            // Each task builds its own matcher, but all add into one shared List, which is not
-            // thread-safe for concurrent writes.
+            // Each task builds its own matcher; adds to the shared List are taken under its lock.
             Parallel.ForEach(lista_a_buscar, p =>
             {
                 // The three numbers are passed as thresholds to the matcher; their meaning lies in
@@ -78,9 +77,12 @@ namespace caldatec
                 var _ = m.Monitoreo;
                 if (m.lstMonitoreo.Count > 0)
                 {
-                    foreach (var item in m.lstMonitoreo)
+                    lock (lista_analisis_insert)
                     {
-                        lista_analisis_insert.Add(item);
+                        foreach (var item in m.lstMonitoreo)
+                        {
+                            lista_analisis_insert.Add(item);
+                        }
                     }
                 }
 

@@ -100,8 +100,9 @@ namespace caldatec
 
 
             // All rows go in one INSERT, so a failure stores none of them; -1 is returned and the
-            // file still moves to YaCargados.
+            // file goes to the reprocess folder instead of YaCargados.
             int result = ExecuteSQL(sqlq, parametros);
+            if (result < 0) throw new Exception("No se ingreso el monitoreo de " + IDRegistro);
 
             clsLog.WriteLog("Respuesta del Ingreso Final ( tbl_monitoreo3 ) para " + IDRegistro + ": " + result + " ingresados");
 

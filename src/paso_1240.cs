@@ -64,7 +64,7 @@ namespace caldatec
 
                 // The file is moved before the status update, so a later failure there still
                 // counts it as uploaded and it is not retried.
-                File.Move(archivo, Path.Combine(clsVariables.strDirYaCargadasP90, fi.Name));
+                File.Move(archivo, Path.Combine(clsVariables.strDirYaCargadasP90, fi.Name), true);
 
                 // Image file names must start with "<IDRegistro>_"; the part before the first
                 // underscore is the recording ID.
@@ -108,7 +108,7 @@ namespace caldatec
 
                 double MBsec = (stopWatch.ElapsedMilliseconds > 0) ? MB / stopWatch.Elapsed.TotalSeconds : 0;
 
-                File.Move(archivo, Path.Combine(clsVariables.strDirYaCargadasHuellasP, fi.Name));
+                File.Move(archivo, Path.Combine(clsVariables.strDirYaCargadasHuellasP, fi.Name), true);
                 ulong IdArchivoHuellas = Convert.ToUInt64(fi.Name.Split('_')[0]);
                 var gb = clsGrabacion.GetFromIDRegistro(IdArchivoHuellas);
 

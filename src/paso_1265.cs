@@ -47,9 +47,9 @@ namespace caldatec
             //Saco el IDRegistro, si el nombre no tiene un guion es que salio de la asignacion de procesos
             //de lo contrario sa ldel nombre
             System.Console.WriteLine("Vamos a ver cuanto tiempo ha pasado desde que se cargo el archivo...{0}  --  {1}", f.LastWriteTime, f.LastAccessTime);
-            // The idle age is measured from the last access time, not the last write time, both in
-            // UTC. Any read of the file resets it.
-            System.TimeSpan Dif = System.DateTime.Now.ToUniversalTime() - f.LastAccessTimeUtc;
+            // The idle age is measured from the last write time, in UTC, so a file still being
+            // copied stays young.
+            System.TimeSpan Dif = System.DateTime.Now.ToUniversalTime() - f.LastWriteTimeUtc;
             System.Console.WriteLine("Han pasado {0} minutos", Dif.TotalMinutes.ToString("N0"));
 
             // Files touched less than two minutes ago are skipped, since they may still be
@@ -184,7 +184,7 @@ namespace caldatec
                         WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal,
                         UseShellExecute = true
                     };
-                    System.Diagnostics.Process cmd = System.Diagnostics.Process.Start(si);
+                    using System.Diagnostics.Process cmd = System.Diagnostics.Process.Start(si);
                     // No timeout is set, so a hung script blocks its worker for as long as it
                     // hangs.
                     cmd.WaitForExit();
@@ -324,7 +324,7 @@ namespace caldatec
 					"',",
 					IDPais,
 					",",
-					Tiempo,
+					Tiempo.ToString(System.Globalization.CultureInfo.InvariantCulture),
 					",'",
 					Escapar(url),
 					"')"

@@ -32,15 +32,22 @@ namespace caldatec.Tests
             ulong id = clsGrabacion.GetFromFileName(nombre, 503).IDRegistro;
             string noticia = p.Dir("NoticiasVideo", "503", nombre);
             string texto = p.Dir("NoticiasVideo", "503", "leeme.txt");
+            // Still being copied: written just now, though not read for five minutes.
+            string copiando = p.Dir("NoticiasVideo", "503", "16_" + hora.AddHours(1).ToString("yyyyMMddHHmmss") + ".mp4");
             Noticiero(noticia);
+            File.Copy(noticia, copiando);
             File.WriteAllText(texto, "no es un medio");
-            File.SetLastAccessTime(noticia, DateTime.Now.AddMinutes(-5));
-            File.SetLastAccessTime(texto, DateTime.Now.AddMinutes(-5));
+            File.SetLastWriteTime(noticia, DateTime.Now.AddMinutes(-5));
+            File.SetLastWriteTime(texto, DateTime.Now.AddMinutes(-5));
+            File.SetLastWriteTime(copiando, DateTime.Now);
+            File.SetLastAccessTime(copiando, DateTime.Now.AddMinutes(-5));
 
-            string salida = p.Run("1265");
+            // A culture with a decimal comma: the log rows keep their fractional times.
+            string salida = p.Run("1265", lang: "es_ES.UTF-8");
 
             Assert.Contains("no es audio o video", salida);
             Assert.True(File.Exists(texto));
+            Assert.True(File.Exists(copiando));
             Assert.False(File.Exists(noticia));
             Assert.True(File.Exists("/var/lib/sarv-stubs/ovh/noticieros/" + id + ".mp4"));
             Assert.Equal(1, Programa.Scalar("SELECT COUNT(*) FROM dbphash.tbl_comskip WHERE Duracion >= 150 AND IDRegistro=" + id));
@@ -49,7 +56,8 @@ namespace caldatec.Tests
 
             // The same recording again: the stored blocks are reused.
             File.Copy(Path.Combine("/var/lib/sarv-stubs/ovh/noticieros/", id + ".mp4"), noticia);
-            File.SetLastAccessTime(noticia, DateTime.Now.AddMinutes(-5));
+            File.Delete(copiando);
+            File.SetLastWriteTime(noticia, DateTime.Now.AddMinutes(-5));
             p.Run("1265");
             Assert.Equal(1, Programa.Scalar("SELECT COUNT(*) FROM dbphash.tbl_comskip WHERE IDRegistro=" + id));
             Assert.Equal(14, Programa.Scalar("SELECT COUNT(*) FROM db_noticias17.tbl_data WHERE IDRegistro=" + id));

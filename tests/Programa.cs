@@ -31,8 +31,8 @@ namespace caldatec.Tests
 
         public string Dir(params string[] partes) => Path.Combine(DirGeneral, Path.Combine(partes));
 
-        /// <summary>Runs the program with the arguments, the answers on standard input; returns what it printed.</summary>
-        public string Run(string argumentos, string respuestas = "", int segundos = 300)
+        /// <summary>Runs the program with the arguments, the answers on standard input, in the culture of lang; returns what it printed.</summary>
+        public string Run(string argumentos, string respuestas = "", int segundos = 300, string lang = "C.UTF-8")
         {
             var info = new ProcessStartInfo("dotnet", "\"" + typeof(clsVariables).Assembly.Location + "\" " + argumentos)
             {
@@ -44,6 +44,7 @@ namespace caldatec.Tests
             };
             info.Environment["HOME"] = Home;
             info.Environment["AWS_CONFIG_FILE"] = "/root/.aws/config";
+            info.Environment["LANG"] = lang;
             using (var p = Process.Start(info))
             {
                 var error = p.StandardError.ReadToEndAsync();

@@ -30,6 +30,8 @@ namespace caldatec.Tests
             string nombre = IDMedio + "_" + inicio.ToString("yyyyMMddHHmm") + ".mpg";
             File.Copy(grabacion, p.Dir("VideosBase", nombre));
             ulong id = clsGrabacion.ConstruirIDRegistro(505, inicio, inicio.Hour, inicio.Minute, IDMedio);
+            // A frame folder whose name is no recording id is reported and passed over.
+            Directory.CreateDirectory(p.Dir("Comprimidos", "123"));
 
             p.Run("2000");
 
@@ -97,11 +99,14 @@ namespace caldatec.Tests
             ulong id = clsGrabacion.ConstruirIDRegistro(916, DateTime.Now, 8, 0, Azar.Next(100, 999));
             File.WriteAllText(p.Dir("ImagenesP90", id + "_img.zip"), "zip");
             File.WriteAllText(p.Dir("Uploads", id + "_all8.txt"), "1,2,3,4");
+            // An earlier upload of the same name is replaced.
+            File.WriteAllText(p.Dir("ImagenesP90", "YaCargadas", id + "_img.zip"), "anterior");
 
             p.Run("1240");
 
             Assert.True(Programa.ExisteEnS3("quasario", "img_programacion_zip/" + id + "_img.zip"));
-            Assert.True(File.Exists(p.Dir("ImagenesP90", "YaCargadas", id + "_img.zip")));
+            Assert.Equal("zip", File.ReadAllText(p.Dir("ImagenesP90", "YaCargadas", id + "_img.zip")));
+            Assert.False(File.Exists(p.Dir("ImagenesP90", id + "_img.zip")));
             Assert.Equal("1,2,3,4", File.ReadAllText(p.Dir("Huellas_Programacion", id + "_all8.txt")));
             Assert.True(File.Exists(p.Dir("Huellas_Locales", "YaCargadas", id + "_all8.txt")));
             Assert.Empty(Directory.GetFiles(p.Dir("Uploads")));
