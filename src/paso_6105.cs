@@ -44,7 +44,7 @@ namespace caldatec
             string cliAWS = "s3 sync " + hl_versiones + " " + dirHuellas;
             // Runs the aws CLI as a separate process and blocks until it finishes; its exit code
             // is not checked, so a failed sync is visible only as a zero file-count change.
-            Process p = Process.Start(new ProcessStartInfo() { FileName = "aws", Arguments = cliAWS, WindowStyle = ProcessWindowStyle.Normal, UseShellExecute = true });
+            using Process p = Process.Start(new ProcessStartInfo() { FileName = "aws", Arguments = cliAWS, WindowStyle = ProcessWindowStyle.Normal, UseShellExecute = true });
             p.WaitForExit();
 
             lista = Directory.GetFiles(dirHuellas).ToList();
@@ -67,7 +67,7 @@ namespace caldatec
         /// </summary>
         public static void ReportarVersionesPresentes()
         {
-            string strConn = "server=dbmysql4.example;uid=sa;pwd=<password>;database=db_sarv_radio;";
+            string strConn = "server=dbmysql4.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_sarv_radio;";
             int limite1 = 1400;
 
             List<Tuple<int, FileInfo>> listaHuellasVersiones = new List<Tuple<int, FileInfo>>();

@@ -5,6 +5,7 @@ using libsarvmono;
 using System.IO;
 using System.Threading;
 using System.Diagnostics;
+using MySql.Data.MySqlClient;
 
 namespace caldatec
 {
@@ -86,12 +87,25 @@ namespace caldatec
                         reloj.Start();
 
                         // The Tipo 0 row is written before the download. From then on
-                        // SePuedeProcesar returns false for this ID, even if the download fails.
+                        // SePuedeProcesar returns false for this ID, until a failed download
+                        // deletes the row again.
                         clsLogRadio.WriteStatus(6115, ID, 0, 0, "");
 
                         Console.Write("\rDescargando archivo para {0}  -- {1} de {2}", ID, xxx, archivosDescargar.Count);
                         Descargados++;
                         clsUtilidades.DownloadFile(aArchivo.Url, ArchivoDestino, false);
+                        if (!File.Exists(ArchivoDestino))
+                        {
+                            Descargados--;
+                            using (var conn = new MySqlConnection(strConnNube))
+                            using (var comm = new MySqlCommand("Delete From tbl_status Where IDRegistro=@IDRegistro and Paso=6115 and Tipo=0", conn))
+                            {
+                                comm.Parameters.AddWithValue("@IDRegistro", ID);
+                                conn.Open();
+                                comm.ExecuteNonQuery();
+                            }
+                            continue;
+                        }
 
                         clsLogRadio.WriteStatus(6115, ID, reloj.Elapsed.TotalSeconds, 1, "");
                     }

@@ -33,7 +33,7 @@ namespace caldatec
         {
             IDPais = _IDPais;
             Fecha = _Fecha;
-            strConnNube = "server=db.example;uid=sa;pwd=<password>;database=db_quasario_radio;";
+            strConnNube = "server=db.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_quasario_radio;";
         }
 
         /// <summary>
@@ -364,7 +364,7 @@ namespace caldatec
                     var bestOffsetInSec = Math.Round((((k/SAMPLE_RATE)*WINDOW_SIZE)*WINDOW_OVERLAP_RATIO), 5);
 
                     MsgMonitoring = string.Format("Insert Into tbl_matcher (IDPais, IDRegistro, FechaHora,Segundo, IDMedio, IDVersion, Confidence, Offset, Posicion) Values({0},{1},'{2}',{3},{4},{5},{6},{7},{8})", IDPais,
-                        g.IDRegistro, g.HoraInicio.AddSeconds(Segundo).AddSeconds(bestOffsetInSec*-1).ToString("yyyy-MM-dd HH:mm"), Segundo, g.Canal, bestVersion, MaxCount, bestOffset, bestOffsetInSec);
+                        g.IDRegistro, g.HoraInicio.AddSeconds(Segundo).AddSeconds(bestOffsetInSec*-1).ToString("yyyy-MM-dd HH:mm:ss"), Segundo, g.Canal, bestVersion, MaxCount, bestOffset, bestOffsetInSec);
 
 
                     var rtn = clsUtilidades.ExecuteSQLConn(MsgMonitoring, strConnNube);

@@ -139,6 +139,8 @@ namespace caldatec
                     objStream.Write(buffer, 0, bytesRead);
                 }
                 objStream.Flush();
+                // Closing sends the end of the transfer; a rejection there is caught below.
+                objStream.Close();
             }
             catch (Exception ex)
             {

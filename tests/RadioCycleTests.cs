@@ -133,13 +133,19 @@ namespace caldatec.Tests
             File.WriteAllText(p.Dir("param_radio_programacion5550.txt"), "localhost\n" + pais + "\n1\n0");
             int m = Azar.Next(100, 900);
             ulong bueno = Id(pais, AyerUtc6, 10, m), chico = Id(pais, AyerUtc6, 11, m + 1), temprano = Id(pais, AyerUtc6, 5, m + 2);
+            ulong privado = Id(pais, AyerUtc6, 12, m + 3);
             string audio = Path.Combine(p.Home, "audio.mp3");
             Medios.Tonos(audio, 12, m);
             SubirGrabacion("quasario", bueno, audio);
             SubirGrabacion("quasario", chico, audio, grande: false);
             SubirGrabacion("quasario", temprano, audio);
+            // Listed but not downloadable: its claim is given back for a later run.
+            SubirGrabacion("quasario", privado, audio);
+            using (var s3 = new Amazon.S3.AmazonS3Client(new Amazon.Runtime.BasicAWSCredentials("a", "b"), new Amazon.S3.AmazonS3Config { ServiceURL = "http://127.0.0.1:5000", ForcePathStyle = true }))
+                s3.PutACLAsync(new Amazon.S3.Model.PutACLRequest { BucketName = "quasario", Key = "radio/programacion/revisados/" + privado + ".mp3", CannedACL = Amazon.S3.S3CannedACL.Private }).Wait();
 
             p.Run("316115", segundos: 900);
+            Assert.Equal(0, Programa.Scalar($"SELECT COUNT(*) FROM tbl_status WHERE Paso=6115 AND Tipo=0 AND IDRegistro={privado}"));
             Assert.True(File.Exists(p.Dir("Huellas_Programacion", bueno.ToString(), bueno + "_0.txt")));
             Directory.Delete(p.Dir("Huellas_Programacion", bueno.ToString()), true);
             p.Run("316115", segundos: 900);
