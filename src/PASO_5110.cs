@@ -21,6 +21,7 @@ namespace caldatec
 		private int NumeroProcesadores=1;
 		private int ArchivosProcesados=0;
 		private string strConnNube;
+		private List<string> ArchivosIntentados = new List<string>();
 
 		public paso_5110(string _DirArchivos, string _Server)
 		{
@@ -28,10 +29,10 @@ namespace caldatec
 			DirArchivosMP3 = _DirArchivos;
 			// The local connection carries the fingerprint inserts; the cloud connection is used
 			// only to read the status history in SePuedeProcesar.
-			strConnLocal="server="+ServerDB+ ";uid=sarv;pwd=<password>;database=db_sarv_radio;";
+			strConnLocal="server="+ServerDB+ ";uid=sarv;pwd=" + clsVariables.PwdSarv + ";database=db_sarv_radio;";
 			NumeroProcesadores=2;
 			
-			strConnNube="server=dbmysql4.radiodata.example;uid=sa;pwd=<password>;database=db_sarv_radio;";
+			strConnNube="server=dbmysql4.radiodata.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_sarv_radio;";
 			Console.WriteLine("Clase creada");
 		}
 
@@ -48,6 +49,11 @@ namespace caldatec
 			//Vamos a limpiar la lista de los archivos que no necesitamos
 			foreach(var archivo in archivos_mp3)
 			{
+				// A file already handed to ProcesarItem in this run is not taken again.
+				if(ArchivosIntentados.Contains(archivo))
+				{
+					continue;
+				}
 				var fi= new FileInfo(archivo);
 				var IDRegistroDB = Convert.ToUInt64( fi.Name.Replace(".mp3", string.Empty));
 				var btmp = SePuedeProcesar(IDRegistroDB);
@@ -79,6 +85,7 @@ namespace caldatec
 			}
 
 			clsLogRadio.WriteLog(51101, "Vamos a Procesar "+archivos_total.Count+" archivos. Procesadores = "+NumeroProcesadores);
+			ArchivosIntentados.AddRange(archivos_total);
 
 			for(int x=0; x < archivos_total.Count; x+=NumeroProcesadores)
 			{
@@ -113,9 +120,8 @@ namespace caldatec
 				Task.WaitAll(tasks);			
 			}
 			
-			// Recurses for the next batch; this only ends when ProcesarItem removes or the status
-			// check rejects every file, so one file that keeps failing before it is deleted
-			// repeats forever and deepens the stack.
+			// Recurses for the next batch; this ends when every file has been removed, rejected by
+			// the status check or tried once in this run.
 			Start();
 		}
 
@@ -292,7 +298,9 @@ namespace caldatec
 				}
 				
 				paso="2:"+q.Count;
-				sqlinsert+=  string.Join(",", q);
+				// With no hash lines only the delete runs; the programacion row is still written.
+				if(q.Count>0) sqlinsert+=  string.Join(",", q);
+				else sqlinsert= sqlinsert.Remove(sqlinsert.IndexOf(" Insert into"));
 				
 				var errordata = libsarvmono.clsUtilidades.ExecuteSQLConn(sqlinsert, strConnLocal);
 				
@@ -302,7 +310,7 @@ namespace caldatec
 				if(errordata>-1)
 				{
 					//insertamos en la programacion local para no volver a generar las huellas
-					sqlinsert= string.Format("Insert into db_sarv_radio.tbl_programacion(IDRegistro, IDPais, Huellas, FechaHora, IDMedio, Segundo) Values({0},{1},{2}, '{3}',{4}, {5})",g.IDRegistro, g.IDPais, lines.Count, g.HoraInicio.ToString("yyyy-MM-dd HH:mm"), g.Canal, Segundo);
+					sqlinsert= string.Format("Insert into db_sarv_radio.tbl_programacion(IDRegistro, IDPais, Huellas, FechaHora, IDMedio, Segundo) Values({0},{1},{2}, '{3}',{4}, {5})",g.IDRegistro, g.IDPais, q.Count, g.HoraInicio.ToString("yyyy-MM-dd HH:mm"), g.Canal, Segundo);
 					paso="4:"+q.Count;
 					libsarvmono.clsUtilidades.ExecuteSQLConn(sqlinsert, strConnLocal);
 					paso="5:"+q.Count;
@@ -323,7 +331,7 @@ namespace caldatec
 			
 			DirArchivosMP3 = dir;
 			ServerDB=_server;
-			strConnLocal="server="+ _server+ ";uid=sarv;pwd=<password>;database=db_sarv_radio;";
+			strConnLocal="server="+ _server+ ";uid=sarv;pwd=" + clsVariables.PwdSarv + ";database=db_sarv_radio;";
 			
 			Start();
 		}

@@ -26,7 +26,7 @@ namespace caldatec
 			if(File.Exists(pathmp4file))
 			{
 				var lines = File.ReadLines(pathmp4file).ToList();
-				serversql=lines[0];
+				serversql=lines.FirstOrDefault() ?? string.Empty;
 			}
 			else
 			{

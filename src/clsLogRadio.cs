@@ -148,7 +148,7 @@ namespace caldatec
                 strIP = clsUtilidades.GetLocalIPAddress();
                 // Delete then insert keeps a single machine row per country and computer.
                 var strSQL = String.Format("Delete From tbl_status_maquina Where IDPais={0} and IDComputadora='{1}'; Insert into tbl_status_maquina(IDPais, IDComputadora,MP3, Procesados,HD, Procesador, IP, VersionPrograma) Values({0}, '{1}',{2},{3},{4}, '{5}', '{6}', '{7}')",
-                    clsVariables.param.IDPais, EscapeSql(clsVariables.param.IDComputadora), mp3Tagged, Procesados, strHD, EscapeSql(strPC), EscapeSql(strIP), EscapeSql(clsVariables.NombrePrograma));
+                    clsVariables.param.IDPais, EscapeSql(clsVariables.param.IDComputadora), mp3Tagged, Procesados, strHD.ToString(System.Globalization.CultureInfo.InvariantCulture), EscapeSql(strPC), EscapeSql(strIP), EscapeSql(clsVariables.NombrePrograma));
                 var strConnNube = "server=dbversiones.example;uid=sa;pwd=<CLOUD_DB_PASSWORD>;database=db_sarv_radio;";
                 clsUtilidades.ExecuteSQLConn(strSQL, strConnNube);
             }

@@ -111,7 +111,7 @@ namespace caldatec
 			{
 				Directory.CreateDirectory(folder_trabajo);
 			}
-			strConn = "server=" + ServerDBRadio + ";uid=sa;pwd=<password>;database=db_sarv_radio;";
+			strConn = "server=" + ServerDBRadio + ";uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_sarv_radio;";
 		}
 		#endregion
 		
@@ -193,9 +193,8 @@ namespace caldatec
 				{
 					var strExe2 = clsVariables.archivo_radio_fp + " " + file_descargar + " " + archivo_huellas;
 					clsUtilidades.ExecuteShellCommand(strExe2, "python");
-					// Insertion and the reviewed flag run even if the python step wrote no
-					// fingerprint file; InsertHuellasSQL then catches the read error, but the
-					// version is still marked reviewed.
+					// When the python step wrote no usable fingerprint file, InsertHuellasSQL
+					// throws and the version is not marked reviewed.
 					InsertHuellasSQL(archivo_huellas, IDVersion.ToString());
 					UpdateProcesoVersion(IDVersion);
 				}
@@ -276,7 +275,7 @@ namespace caldatec
                 }
                 // An empty file leaves "Values" with nothing after it, and the statement fails.
                 strsql += string.Join(",", lista);
-                clsUtilidades.ExecuteSQLConn(strsql, strConn);
+                if (clsUtilidades.ExecuteSQLConn(strsql, strConn) == -1) throw new FormatException("Huellas no ingresadas: " + idVersion);
                 //Ingresamos en versiones
                 strsql = string.Format("Insert into db_sarv_radio.tbl_versiones(IDVersion, IDPais, Huellas) Values({0},{1},{2})", idVersion, IDPais, lineas.Count);
                 clsUtilidades.ExecuteSQLConn(strsql, strConn);
@@ -284,6 +283,7 @@ namespace caldatec
             catch (Exception ex)
             {
                 Console.WriteLine("No pude ingresar las huellas {0}",ex.Message);
+                throw;
             }
 			
         }
@@ -330,7 +330,7 @@ namespace caldatec
         /// </summary>
         public static void Matcher(string archivo_huellas_programacion,int IDPais)
         {
-            strConn = "server=dbmysql3.example;uid=sa;pwd=<password>;database=db_sarv_radio;";
+            strConn = "server=dbmysql3.example;uid=sa;pwd=" + clsVariables.PwdSa + ";database=db_sarv_radio;";
 			
 			//Hay Ciertos parametros que debieramos parametizar. Por ejemplo la Frecuencia
  			//Frecuencia de la señal

@@ -118,6 +118,7 @@ namespace caldatec
                     System.Console.WriteLine("Descargando {0}", HuellaI.Url);
                     string Destino = System.IO.Path.Combine(clsVariables.strDirHuellasProgramacion, HuellaI.FileName);
                     libsarvmono.clsUtilidades.DownloadFile(HuellaI.Url, Destino, false);
+                    if (!System.IO.File.Exists(Destino)) conDescargados--;
 
                     // Progress is logged every 20 downloads; the total shown includes files that
                     // were filtered out.

@@ -31,39 +31,41 @@ namespace caldatec
         }
         /// <summary>
         /// Picks one unreviewed recording out of the first ten by IDRegistro from the last 30 days,
-        /// matches it and marks it reviewed, then calls itself again; it stops when none is left.
+        /// matches it and marks it reviewed, then picks again; it stops when none is left.
         /// </summary>
         public void Start()
         {
-            clsLogRadio.WriteLog(5130, "Inicio Matcher 5130 ");
-            // Only recordings not yet marked as reviewed are picked.
-            string strSql = " Select IDRegistro, Sum(Revision) from tbl_programacion " +
-                                        "Where IDPais=" + IDPais + " and Stamp>'" + DateTime.Now.AddDays(-30).ToString("yyyy-MM-dd") + "' " +
-                                        "Group By IDRegistro Having Sum(Revision)=0 Order By IDRegistro Limit 10";
-            DataTable dtbl = clsUtilidades.get_DataTableSQLConn(strSql, strConnLocal);
+            while (true)
+            {
+                clsLogRadio.WriteLog(5130, "Inicio Matcher 5130 ");
+                // Only recordings not yet marked as reviewed are picked.
+                string strSql = " Select IDRegistro, Sum(Revision) from tbl_programacion " +
+                                            "Where IDPais=" + IDPais + " and Stamp>'" + DateTime.Now.AddDays(-30).ToString("yyyy-MM-dd") + "' " +
+                                            "Group By IDRegistro Having Sum(Revision)=0 Order By IDRegistro Limit 10";
+                DataTable dtbl = clsUtilidades.get_DataTableSQLConn(strSql, strConnLocal);
 
-            if (dtbl.Rows.Count == 0)
-            {
-                clsLogRadio.WriteLog(5130, string.Format("Finalizado Matcher: {0} IDRegistrosProcesados", RegistrosProcesados));
-                Console.WriteLine("Terminado!!!"); return;
+                if (dtbl.Rows.Count == 0)
+                {
+                    clsLogRadio.WriteLog(5130, string.Format("Finalizado Matcher: {0} IDRegistrosProcesados", RegistrosProcesados));
+                    Console.WriteLine("Terminado!!!"); return;
+                }
+                int Aleatorio = new Random().Next(dtbl.Rows.Count);
+                RegistrosProcesados++;
+                ulong IDRegistro = Convert.ToUInt64(dtbl.Rows[Aleatorio][0]);
+                Console.Write("Vamos a procesar el registro {0}", IDRegistro);
+                clsLogRadio.WriteLog(5132, IDRegistro.ToString());
+                // Both log entries use code 5132 and the same IDRegistro, so a single entry with no
+                // second one marks a recording whose matching never finished.
+                ProcesarIDRegistroDB(IDRegistro);
+                using (var conn = new MySqlConnection(strConnLocal))
+                {
+                    var comm = new MySqlCommand("Update tbl_programacion Set Revision=1 Where IDRegistro=@IDRegistro", conn);
+                    comm.Parameters.AddWithValue("@IDRegistro", IDRegistro);
+                    conn.Open();
+                    comm.ExecuteNonQuery();
+                }
+                clsLogRadio.WriteLog(5132, IDRegistro.ToString());
             }
-            int Aleatorio = new Random().Next(dtbl.Rows.Count - 1);
-            RegistrosProcesados++;
-            ulong IDRegistro = Convert.ToUInt64(dtbl.Rows[Aleatorio][0]);
-            Console.Write("Vamos a procesar el registro {0}", IDRegistro);
-            clsLogRadio.WriteLog(5132, IDRegistro.ToString());
-            // Both log entries use code 5132 and the same IDRegistro, so a single entry with no
-            // second one marks a recording whose matching never finished.
-            ProcesarIDRegistroDB(IDRegistro);
-            using (var conn = new MySqlConnection(strConnLocal))
-            {
-                var comm = new MySqlCommand("Update tbl_programacion Set Revision=1 Where IDRegistro=@IDRegistro", conn);
-                comm.Parameters.AddWithValue("@IDRegistro", IDRegistro);
-                conn.Open();
-                comm.ExecuteNonQuery();
-            }
-            clsLogRadio.WriteLog(5132, IDRegistro.ToString());
-            Start();
 
         }
 
@@ -174,10 +176,9 @@ namespace caldatec
                         double PosSec = Math.Round((Convert.ToDouble(SegundoMax) / SampleRate) * PointsPerFFT * HashesPerSecond, 5);
                         clsGrabacion G = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(dr["IDRegistro"]));                        
                         // FechaHora is the recording start plus Segundo minus PosSec, which is
-                        // when the spot would have started. Here it is formatted only to the
-                        // minute.
+                        // when the spot would have started, to the second.
                         strSql = string.Format("Insert Into tbl_matcher (IDPais, IDRegistro, FechaHora,Segundo, IDMedio, IDVersion, Confidence, Offset, Posicion) Values" +
-                                                    "({0},{1},'{2}',{3},{4},{5},{6},{7},{8})",IDPais, G.IDRegistro, G.HoraInicio.AddSeconds(Segundo).AddSeconds(PosSec * -1).ToString("yyyy-MM-dd HH:mm"),Segundo, G.Canal, Version, Max, SegundoMax, PosSec);
+                                                    "({0},{1},'{2}',{3},{4},{5},{6},{7},{8})",IDPais, G.IDRegistro, G.HoraInicio.AddSeconds(Segundo).AddSeconds(PosSec * -1).ToString("yyyy-MM-dd HH:mm:ss"),Segundo, G.Canal, Version, Max, SegundoMax, PosSec);
                         // Inserts go to the cloud connection, while reads and the Revision update
                         // go to the local server.
                         int ires = clsUtilidades.ExecuteSQLConn(strSql, strConnNube);
@@ -336,7 +337,7 @@ namespace caldatec
                 clsLogRadio.WriteLog(5130, string.Format("Finalizado Matcher: {0} IDRegistrosProcesados", RegistrosProcesados));
                 Console.WriteLine("Terminado!!!");return;
             }
-            int Aleatorio = new Random().Next(dtbl.Rows.Count - 1);
+            int Aleatorio = new Random().Next(dtbl.Rows.Count);
             RegistrosProcesados++;
             ulong IDRegistro = Convert.ToUInt64(dtbl.Rows[Aleatorio][0]);
             Console.Write("Vamos a procesar el registro {0}",IDRegistro);

@@ -83,10 +83,10 @@ namespace caldatec
                     List<String> hashs = new List<string>();
 
                     DataTable dthash = clsUtilidades.get_DataTableSQLConn(strSQL, strConnNube);
-                    // A version with no hash rows is skipped and no tbl_versiones row is written
-                    // for it, so a later run tries it again.
+                    // A version with no hash rows stops the run and no tbl_versiones row is
+                    // written for it, so the resume point stays below it and a later run tries it again.
                     if (dthash.Rows.Count == 0)
-                        continue;
+                        break;
 
                     // All hash rows of a version go into one multi-row INSERT: 3 rows give
                     // "Values(...),(...),(...)".
@@ -104,7 +104,8 @@ namespace caldatec
                         hashs.Add(hashRow);
                     }
                     strSQL += String.Join(",", hashs);
-                    clsUtilidades.ExecuteSQLConn(strSQL, strConnLocal);
+                    if (clsUtilidades.ExecuteSQLConn(strSQL, strConnLocal) == -1)
+                        break;
 
                     //Una vez hecho lo de hashs, ya podemos insertar en la tabla de verisones
 
@@ -122,8 +123,9 @@ namespace caldatec
                 }
                 catch (Exception exe)
                 {
-                    // A failing version is logged and the loop goes on to the next one.
+                    // A failing version is logged and stops the run, so the resume point does not pass it.
                     Console.WriteLine("No puedo sincronizar {0} debido a {1} ", row[0].ToString(), exe.Message);
+                    break;
                 }
 
             }

@@ -228,7 +228,7 @@ namespace caldatec
                         
                         // The detection time is the second start moved back by the offset in
                         // seconds; here it is rounded down to the minute.
-                        SQL = string.Format("Insert Into tbl_matcher (IDPais, IDRegistro, FechaHora,Segundo, IDMedio, IDVersion, Confidence, Offset, Posicion) Values({0},{1},'{2}',{3},{4},{5},{6},{7},{8})", this.IDPais, gr.IDRegistro, gr.HoraInicio.AddSeconds(Segundo).AddSeconds(offset_seg*-1).ToString("yyyy-MM-dd HH:mm"), Segundo, gr.Canal, final_segundo,confidence,final_offset,offset_seg);
+                        SQL = string.Format("Insert Into tbl_matcher (IDPais, IDRegistro, FechaHora,Segundo, IDMedio, IDVersion, Confidence, Offset, Posicion) Values({0},{1},'{2}',{3},{4},{5},{6},{7},{8})", this.IDPais, gr.IDRegistro, gr.HoraInicio.AddSeconds(Segundo).AddSeconds(offset_seg*-1).ToString("yyyy-MM-dd HH:mm:ss"), Segundo, gr.Canal, final_segundo,confidence,final_offset,offset_seg);
                         int resultado = clsUtilidades.ExecuteSQLConn(SQL, strConnNube);
                         if (resultado==-1)
                         {
@@ -314,7 +314,7 @@ namespace caldatec
 
             // Diff is version offset minus broadcast offset, grouped per version and second in the
             // next step so that aligned hits add up.
-            SQL +=  $" Create Temporary table {tmp1}  engine=Memory Select IDVersion,Hex(V.hash), P.Segundo, (V.Offset - P.offset) as Diff From tbl_hash_versiones_m_{ gr.IDPais} as V inner join {tmp4} as P on V.hash = P.hash  Where V.IDPais={gr.IDPais};";
+            SQL +=  $" Create Temporary table {tmp1}  engine=Memory Select IDVersion,Hex(V.hash), P.Segundo, (V.Offset - P.offset) as Diff From tbl_hash_versiones_m_{ gr.IDPais} as V inner join {tmp4} as P on V.hash = P.hash  Where V.IDPais={gr.IDPais} and V.Vigente=1;";
             SQL += $" Create Temporary table {tmp2} engine=Memory Select IDVersion, Diff, Segundo, Count(*) as Cuenta From {tmp1} Group By IDVersion, Diff, Segundo Order By Segundo, Count(*) DESC;";
             // Only (second, difference, version) groups with more than 12 hits survive; Max over
             // groups of one row is just that row's count.

@@ -96,9 +96,9 @@ namespace caldatec
 
                     var dt3 = clsUtilidades.get_DataTableSQLConn(SQL, strConnNube);
 
-                    // A version without fingerprints is skipped before its tbl_versiones row is
-                    // written, so it is asked for again on the next run.
-                    if (dt3.Rows.Count == 0) { continue; }
+                    // A version without fingerprints stops the run before its tbl_versiones row is
+                    // written, so the local maximum stays below it and the next run asks again.
+                    if (dt3.Rows.Count == 0) { break; }
 
                     SQL = "Insert into tbl_hash_versiones (IDVersion, IDPais, hash, offset, Vigente) Values";
 
@@ -112,10 +112,10 @@ namespace caldatec
                     }
                     SQL += string.Join(",", l);
                     Console.WriteLine("\t{0}Ingresando data localmente...", DateTime.Now.ToLongTimeString());
-                    clsUtilidades.ExecuteSQLConn(SQL, strConnLocal);
+                    if (clsUtilidades.ExecuteSQLConn(SQL, strConnLocal) == -1) { break; }
 
                     // The version row is written after its fingerprints, so a failed fingerprint
-                    // insert leaves no version row and the version is retried later.
+                    // insert leaves no version row, stops the run and the version is retried later.
                     foreach (DataRow d3 in DT2.Rows)
                     {
                         SQL = string.Format("Insert into tbl_versiones (ID, IDVersion, IDPais, Huellas, esVigente, Stamp) Values ({0},{1},{2}, {3}, {4}, '{5}')", d3["ID"].ToString(), d3["IDVersion"].ToString(), d3["IDPais"], d3["Huellas"], d3["esVigente"], Convert.ToDateTime(d3["Stamp"]).ToString("yyyy-MM-dd HH:mm:ss"));

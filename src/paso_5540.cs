@@ -56,7 +56,7 @@ namespace caldatec
             string alter = "Alter Table tbl_log add IDComputadora varchar(45)";
             clsUtilidades.ExecuteSQLConn(alter, strConn);
 
-            foreach (String strIDPais in shadowPaises.Split(new char[] { ',' }))
+            foreach (String strIDPais in shadowPaises.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 DateTime dtStart = DateTime.Now.Date.AddDays(-1 * DaysAgostStart);
                 // The range is inclusive on both ends; with 2 and 0 it covers three days.

@@ -56,7 +56,7 @@ namespace caldatec
             string alter = "Alter Table tbl_log add IDComputadora varchar(45)";
             clsUtilidades.ExecuteSQLConn(alter, strConn);
 
-            foreach (String strIDPais in shadowPaises.Split(new char[] { ',' }))
+            foreach (String strIDPais in shadowPaises.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 // No date range is passed, so DaysAgostStart and DaysAgoEnd read above go unused
                 // here.

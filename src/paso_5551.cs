@@ -53,12 +53,11 @@ namespace caldatec
             shadowPaises= System.Console.ReadLine();
 
             System.Console.WriteLine("Cuantos dias atras debe de iniciar revisarse?");
-            // A non-numeric answer throws here, after the old file is already gone and before the
-            // new one is written.
-            DaysAgostStart = Convert.ToInt32(System.Console.ReadLine());
+            // A blank or non-numeric answer keeps the default day.
+            if (!int.TryParse(System.Console.ReadLine(), out DaysAgostStart)) DaysAgostStart = 1;
 
             System.Console.WriteLine("Cuantos dias atras debe de de terminar revisarse?");
-            DaysAgoEnd = Convert.ToInt32(System.Console.ReadLine());
+            if (!int.TryParse(System.Console.ReadLine(), out DaysAgoEnd)) DaysAgoEnd = 0;
 
             // The line order must match what the other steps read: server, countries, start, end,
             // versions server.

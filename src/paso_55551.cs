@@ -47,8 +47,8 @@ namespace caldatec
                 }
             }
 
-            // Only a single country fits here; a comma-separated list makes this conversion throw.
-            int IDPais = Convert.ToInt32(shadowPaises);
+            // Only a single country fits here; no country, or a comma-separated list, gives 0.
+            int.TryParse(shadowPaises, out int IDPais);
             Console.WriteLine("El IDPais es {0}", IDPais);
 
             string[] fileEntries = Directory.GetFiles(strDirHuellasProgramacion);

@@ -60,7 +60,7 @@ namespace caldatec
             // exists the statement fails on each later run.
             clsUtilidades.ExecuteSQLConn(alter, strConn);
 
-            foreach (String strIDPais in shadowPaises.Split(new char[] { ',' }))
+            foreach (String strIDPais in shadowPaises.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 clsUtilidades.UpdateStatus("iniciando proceso", Convert.ToInt32(strIDPais), clsVariables.param.IDComputadora + " " +clsVariables.param.IPLocal, 0, 5560, 0, clsVariables.NombrePrograma);
 

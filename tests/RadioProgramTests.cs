@@ -43,6 +43,20 @@ namespace caldatec.Tests
             Assert.Equal(2, Programa.Scalar("SELECT COUNT(*) FROM tbl_programacion WHERE IDRegistro=" + id, Programa.Local));
             Assert.True(Programa.Scalar("SELECT COUNT(*) FROM tbl_hash_programacion WHERE IDRegistro=" + id, Programa.Local) > 0);
             Assert.Equal(2, Programa.Scalar($"SELECT COUNT(*) FROM tbl_log WHERE Paso IN (51101, 51103) AND IDComputadora='{p.IDComputadora}'", Programa.Local));
+
+            // No server typed: the empty file saved then still runs the step.
+            var vacio = new Programa();
+            vacio.Run("", "5510\n\n");
+            Assert.DoesNotContain("Unhandled exception", vacio.Run("", "5510\n"));
+        }
+
+        [Fact]
+        public void RadioStepsRunWithoutTheirParameterFile()
+        {
+            var p = new Programa();
+            p.Run("-version");
+            foreach (string paso in new[] { "5545", "5560", "5540", "55551" })
+                Assert.DoesNotContain("Unhandled exception", p.Run(paso));
         }
 
         [Fact]
@@ -89,7 +103,8 @@ namespace caldatec.Tests
             string salida = p.Run("55500", segundos: 1500);
 
             string Cuenta(ulong id) => Programa.Scalar("SELECT COUNT(*) FROM tbl_programacion WHERE IDRegistro=" + id, Programa.Local).ToString();
-            Assert.Equal(new[] { "4", "0", "0", "0" }, new[] { bueno, chico, temprano, iniciado }.Select(Cuenta));
+            // Seconds 0 to 30, and 40: the last instant of the audio gives no hashes, but its row is kept.
+            Assert.Equal(new[] { "5", "0", "0", "0" }, new[] { bueno, chico, temprano, iniciado }.Select(Cuenta));
             Assert.Contains("El archivo " + p.Dir("Huellas_Programacion", iniciado + ".mp3") + " no se procesa", salida);
             Assert.Empty(Directory.GetFiles(p.Dir("Huellas_Programacion")));
         }

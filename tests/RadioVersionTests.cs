@@ -14,12 +14,14 @@ namespace caldatec.Tests
         [Fact]
         public void Paso5500FingerprintsRadioVersions()
         {
-            int v = Azar.Next(100000, 999999), sinAudio = v + 1;
+            int v = Azar.Next(100000, 999999), sinAudio = v + 1, sinHuellas = v + 2;
             var p = new Programa();
             string mp3 = Path.Combine(p.Home, v + ".mp3");
             Medios.Tonos(mp3, 6, v);
             Programa.SubirArchivo("media.example", "Audioteca/CL", mp3);
-            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 503, 3), ({sinAudio}, 503, 3)", Programa.Dbphash);
+            // Not audio: the fingerprint script writes nothing for it.
+            Programa.Subir("media.example", "Audioteca/CL", sinHuellas + ".mp3", "no es audio");
+            clsUtilidades.ExecuteSQLConn($"INSERT INTO tbl_logcreacionversiones (IDVersion, IDPais, TipoMedio) VALUES ({v}, 503, 3), ({sinAudio}, 503, 3), ({sinHuellas}, 503, 3)", Programa.Dbphash);
 
             p.Run("5500");
 
@@ -28,6 +30,7 @@ namespace caldatec.Tests
             Assert.Equal(hashes, Programa.Scalar("SELECT Huellas FROM tbl_versiones WHERE IDVersion=" + v));
             Assert.Equal(1, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + v, Programa.Dbphash));
             Assert.Equal(-1, Programa.Scalar("SELECT Huellas FROM tbl_versiones WHERE IDVersion=" + sinAudio));
+            Assert.Equal(-1, Programa.Scalar("SELECT isRevisadoSARV FROM tbl_logcreacionversiones WHERE IDVersion=" + sinHuellas, Programa.Dbphash));
         }
 
         [Fact]
