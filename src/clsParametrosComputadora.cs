@@ -302,8 +302,7 @@ namespace caldatec
 
 
                 Console.WriteLine("Cual es el IDComputadora de la computadora maestra ( Padre ) ?");
-                // This answer is overwritten by the question at the end of this block.
-                objparam.IDComputadora_Reproceso = Console.ReadLine();
+                objparam.IDComputadora_Parent = Console.ReadLine();
 
 
                 Console.WriteLine("Segun el tamano de su disco duro,cuantos dias debe guardar los MPG? (Ideal 2 )");
@@ -343,12 +342,16 @@ namespace caldatec
 
 
                 Console.WriteLine("Cual es el IDComputadora de la computadora maestra ( Padre ) ?");
-                objparam.IDComputadora_Reproceso = Console.ReadLine();
+                objparam.IDComputadora_Parent = Console.ReadLine();
 
 
                 Console.WriteLine("Cuantos dias atras debe la maquina buscar por publicidad?");
-                // Non-numeric input throws here, unlike the other numeric prompts.
-                objparam.DiasAnteriores = Convert.ToInt32(Console.ReadLine());
+                if (!int.TryParse(Console.ReadLine(), out int dias))
+                {
+                    Console.WriteLine("Su opcion no es permitida!!");
+                    return Set();
+                }
+                objparam.DiasAnteriores = dias;
 
 
             }
@@ -395,8 +398,8 @@ namespace caldatec
         }
 
         /// <summary>
-        /// Registers this machine with the dashboard service by query string; values are not
-        /// URL-encoded, so commas and spaces go as typed.
+        /// Registers this machine with the dashboard service by query string; values are
+        /// URL-encoded.
         /// </summary>
         public static void CrearIDComputadora()
         {
@@ -405,11 +408,11 @@ namespace caldatec
 
                 var url = "http://health.example/DashboardQuasarioMono/CrearComputadora?";
                 url += string.Format("IDComputadora={0}&IPLocal={1}&TipoServer={2}&NombreVersion={3}&ListaMedios={4}&IDPais={5}&json={6}"
-                                    , clsVariables.param.IDComputadora
-                                    , clsVariables.param.IPLocal
+                                    , libsarvmono.UrlHelper.Encode(clsVariables.param.IDComputadora)
+                                    , libsarvmono.UrlHelper.Encode(clsVariables.param.IPLocal)
                                     , clsVariables.param.TipoComputadora
-                                    , clsVariables.NombrePrograma
-                                    , string.Join(",", clsVariables.param.lista_medios)
+                                    , libsarvmono.UrlHelper.Encode(clsVariables.NombrePrograma)
+                                    , libsarvmono.UrlHelper.Encode(string.Join(",", clsVariables.param.lista_medios))
                                     , clsVariables.param.IDPais
                                     , string.Empty
                        );

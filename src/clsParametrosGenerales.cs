@@ -83,14 +83,14 @@ namespace caldatec
 
         /// <summary>
         /// Only the country and computer ID are read; the other questions are printed without
-        /// reading answers.
+        /// reading answers. A country that is not a number keeps the current one.
         /// </summary>
         public static void StartObsoleto()
         {
             clsVariables.Start();
 
             Console.WriteLine("Indique el IDPais que este server procesa");
-            clsVariables.param.IDPais = Convert.ToInt32(Console.ReadLine());
+            if (int.TryParse(Console.ReadLine(), out int idpais)) clsVariables.param.IDPais = idpais;
 
             Console.WriteLine("Indique el tipo de server que esta configurando:");
             Console.WriteLine("1-) Server Huellas de versiones");
@@ -123,13 +123,13 @@ namespace caldatec
 
                 var url_firma = "https://s3.amazonaws.com/quasario/param_llaves.txt";
 
-                // The old parameter file is deleted first, so a failed download leaves none.
+                // The old parameter file is replaced only after the download, so a failed download keeps it.
+                wc.DownloadFile(url_firma, clsVariables.strArchivoParametros + ".tmp");
                 if (File.Exists(clsVariables.strArchivoParametros))
                 {
                     File.Delete(clsVariables.strArchivoParametros);
                 }
-
-                wc.DownloadFile(url_firma, clsVariables.strArchivoParametros);
+                File.Move(clsVariables.strArchivoParametros + ".tmp", clsVariables.strArchivoParametros);
             }
         }
 

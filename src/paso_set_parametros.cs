@@ -69,13 +69,13 @@ namespace caldatec
 
                     string uri = "https://s3.amazonaws.com/quasario/param_llaves.txt";
 
-                    // The old file is removed first; if the download then fails, no key parameters
-                    // file remains.
+                    // The old file is replaced only after the download, so a failed download keeps it.
+                    wc.DownloadFile(uri, clsVariables.strArchivoParametros + ".tmp");
                     if (File.Exists(clsVariables.strArchivoParametros))
                     {
                         File.Delete(clsVariables.strArchivoParametros);
                     }
-                    wc.DownloadFile(uri, clsVariables.strArchivoParametros);
+                    File.Move(clsVariables.strArchivoParametros + ".tmp", clsVariables.strArchivoParametros);
 
                 }
 
@@ -84,9 +84,8 @@ namespace caldatec
             using (WebClient wc = new WebClient())
             {
                 string url = "http://health.dashboard.example/DashboardQuasarioMono/CrearComputadora?";
-                // Values are inserted without URL encoding, so spaces or '&' in the operator's
-                // answers change the query string.
-                url += string.Format("IDComputadora={0}&IPLocal={1}&TipoServer={2}&NombreVersion={3}", clsVariables.param.IDComputadora, clsVariables.param.IPLocal, clsVariables.param.TipoServer, clsVariables.NombrePrograma);
+                // Values are URL-encoded, so spaces or '&' in the operator's answers stay in their value.
+                url += string.Format("IDComputadora={0}&IPLocal={1}&TipoServer={2}&NombreVersion={3}", UrlHelper.Encode(clsVariables.param.IDComputadora), UrlHelper.Encode(clsVariables.param.IPLocal), UrlHelper.Encode(clsVariables.param.TipoServer), UrlHelper.Encode(clsVariables.NombrePrograma));
 
                 string respuesta = wc.DownloadString(url);
 

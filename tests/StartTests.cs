@@ -18,7 +18,8 @@ namespace caldatec.Tests
             Directory.CreateDirectory(p.Dir("Huellas_Programacion", "170890600149"));
             File.WriteAllText(p.Dir("Huellas_Programacion", "170890600149", "170890600149_0.txt"), "A1,1");
 
-            string salida = p.Run("-version");
+            // A culture with a decimal comma: the machine row is still stored.
+            string salida = p.Run("-version", lang: "es_ES.UTF-8");
 
             Assert.Contains(clsVariables.NombrePrograma, salida);
             Assert.Contains("Local IP: ", salida);
@@ -72,6 +73,19 @@ namespace caldatec.Tests
             Assert.True(File.Exists(p.Dir("paso_100_0_100_15_G.py")));
             Assert.True(File.Exists(p.Dir("paso_100_1_200_16_G.py")));
             Assert.Contains("python " + p.Dir("paso_100_1_200_16_G.py"), File.ReadAllText("/home/sarv/Documents/crontab.txt"));
+        }
+
+        [Fact]
+        public void SettingsOfPreviousDaysAskTheDaysAgain()
+        {
+            var p = new Programa(conParametros: false);
+            string respuestas = "4\n" + p.IDComputadora + "\n503\n127.0.0.1\nPADRE\nx\n";
+
+            p.Run("-version", respuestas + respuestas.Replace("\nx\n", "\n7\n"));
+
+            var json = Newtonsoft.Json.JsonConvert.DeserializeObject<clsParametrosComputadora>(File.ReadAllText(Path.Combine(p.Home, "param_generales_computadora1.txt")));
+            Assert.Equal(4, json.TipoComputadora);
+            Assert.Equal(7, json.DiasAnteriores);
         }
 
         [Fact]
