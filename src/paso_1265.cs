@@ -1,4 +1,15 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using libsarvmono;
+using Newtonsoft.Json;
 
 namespace caldatec
 {
@@ -13,19 +24,19 @@ namespace caldatec
         //voy a cargar solo los archivos que tengan +2 minutos sin tocarlos
         public void Start(string DirectorioVideos)
         {
-            System.Console.WriteLine("Iniciamos paso 1265, el IDPais no debe importar porque lo define el IDRegistro...{0}", DirectorioVideos);
+            Console.WriteLine("Iniciamos paso 1265, el IDPais no debe importar porque lo define el IDRegistro...{0}", DirectorioVideos);
             // Scans the fixed folder names 502 to 507 under the videos directory; the folder name
             // is passed on as IDPais. A missing folder makes GetFiles throw and stops the whole
             // run.
-            for (int g = 502; g < 508; g++)
+            for (int IDPais = 502; IDPais < 508; IDPais++)
             {
-                string DirNoticias = System.IO.Path.Combine(DirectorioVideos, g.ToString());
-                System.Collections.Generic.List<string> x = System.Linq.Enumerable.ToList<string>(System.IO.Directory.GetFiles(DirNoticias));
-                System.Console.WriteLine("Hay {0} noticias en el directorio {1}", x.Count, DirNoticias);
-                foreach (string arch in x)
+                string DirNoticias = Path.Combine(DirectorioVideos, IDPais.ToString());
+                List<string> archivos = Directory.GetFiles(DirNoticias).ToList();
+                Console.WriteLine("Hay {0} noticias en el directorio {1}", archivos.Count, DirNoticias);
+                foreach (string arch in archivos)
                 {
-                    System.Console.WriteLine("Procesando noticia " + arch);
-                    this.ProcesarArchivo(arch, g);
+                    Console.WriteLine("Procesando noticia " + arch);
+                    this.ProcesarArchivo(arch, IDPais);
                 }
             }
         }
@@ -34,100 +45,95 @@ namespace caldatec
         {
             int DuracionArchivo = 30;
 
-            string cs = System.IO.Path.Combine(clsVariables.strDirGeneral, "param_llaves.txt");
-            System.IO.FileInfo f = new System.IO.FileInfo(Archivo);
+            string archivoLlaves = Path.Combine(clsVariables.strDirGeneral, "param_llaves.txt");
+            FileInfo f = new FileInfo(Archivo);
             bool EsMedio = (f.Extension.ToLower() == ".mp4" | f.Extension.ToLower() == ".mpg" | f.Extension.ToLower() == ".mp3" | f.Extension.ToLower() == ".wav" | f.Extension.ToLower() == ".ogg");
 
             if (!EsMedio)
             {
-                System.Console.WriteLine("El archivo {0} no es audio o video, no lo proceso..", Archivo);
+                Console.WriteLine("El archivo {0} no es audio o video, no lo proceso..", Archivo);
                 return;
             }
 
             //Saco el IDRegistro, si el nombre no tiene un guion es que salio de la asignacion de procesos
             //de lo contrario sa ldel nombre
-            System.Console.WriteLine("Vamos a ver cuanto tiempo ha pasado desde que se cargo el archivo...{0}  --  {1}", f.LastWriteTime, f.LastAccessTime);
+            Console.WriteLine("Vamos a ver cuanto tiempo ha pasado desde que se cargo el archivo...{0}  --  {1}", f.LastWriteTime, f.LastAccessTime);
             // The idle age is measured from the last write time, in UTC, so a file still being
             // copied stays young.
-            System.TimeSpan Dif = System.DateTime.Now.ToUniversalTime() - f.LastWriteTimeUtc;
-            System.Console.WriteLine("Han pasado {0} minutos", Dif.TotalMinutes.ToString("N0"));
+            TimeSpan Dif = DateTime.Now.ToUniversalTime() - f.LastWriteTimeUtc;
+            Console.WriteLine("Han pasado {0} minutos", Dif.TotalMinutes.ToString("N0"));
 
             // Files touched less than two minutes ago are skipped, since they may still be
             // copying; the next run picks them up.
             if (Dif.TotalMinutes < 2)
             {
-                System.Console.WriteLine("NO ha pasado suficiente tiempo para que podamos procesar el archivo {0}:  {1}", f.Name, f.LastWriteTime.ToString());
+                Console.WriteLine("NO ha pasado suficiente tiempo para que podamos procesar el archivo {0}:  {1}", f.Name, f.LastWriteTime.ToString());
                 return;
             }
 
             // A name without an underscore is taken to be a bare IDRegistro plus extension. Any
             // other text in such a name makes ToUInt64 throw.
             bool EsRemix = !f.Name.Contains("_");
-            libsarvmono.clsGrabacion g = null;
+            clsGrabacion g = null;
 
             if (EsRemix)
             {
                 string strNombre = f.Name.Replace(f.Extension, string.Empty);
                 // Replace removes every copy of the extension text, not only the trailing one.
-                g = libsarvmono.clsGrabacion.GetFromIDRegistro(System.Convert.ToUInt64(strNombre));
+                g = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(strNombre));
             }
             else
             {
-                g = libsarvmono.clsGrabacion.GetFromFileName(Archivo, IDPais);
+                g = clsGrabacion.GetFromFileName(Archivo, IDPais);
             }
 
             this.InsertLog(g.IDRegistro, 100, "Inicio de procesamiento", 0.0, g.IDPais, f.Name);
-            System.Diagnostics.Stopwatch cronTotal = new System.Diagnostics.Stopwatch();
+            Stopwatch cronTotal = new Stopwatch();
             cronTotal.Start();
-            System.Diagnostics.Stopwatch cron = new System.Diagnostics.Stopwatch();
+            Stopwatch cron = new Stopwatch();
             cron.Start();
 
             // The comskip analysis is cached per IDRegistro, so a rerun of the same recording
             // reuses it instead of analysing the video again.
             string strExisteCom = "Select Count(*) From dbphash.tbl_comskip Where IDRegistro=" + g.IDRegistro;
-            double Existe = libsarvmono.clsUtilidades.ExecuteSQL_Scalar(strExisteCom, cs);
+            double Existe = clsUtilidades.ExecuteSQL_Scalar(strExisteCom, archivoLlaves);
             bool DboExiste = Existe > 0;
 
-            libsarvmono.clsSkipAnalisis an = new libsarvmono.clsSkipAnalisis();
+            clsSkipAnalisis analisis = new clsSkipAnalisis();
             if (DboExiste)
             {
-                an = libsarvmono.clsComSkip.get_AnalisisDB(g.IDRegistro, cs);
+                analisis = clsComSkip.get_AnalisisDB(g.IDRegistro, archivoLlaves);
             }
             else
             {
-                System.Console.WriteLine("Vamos a procesar el archivo en busca de Cortes de Comerciales...");
-                an = libsarvmono.clsComSkip.get_Analisis(Archivo, g.IDRegistro);
-                libsarvmono.clsComSkip.InsertAnalisisDB(an, cs);
+                Console.WriteLine("Vamos a procesar el archivo en busca de Cortes de Comerciales...");
+                analisis = clsComSkip.get_Analisis(Archivo, g.IDRegistro);
+                clsComSkip.InsertAnalisisDB(analisis, archivoLlaves);
             }
 
             // The logged minutes only count intervals longer than 150 seconds, which are the same
             // ones cut into clips below.
-            this.InsertLog(g.IDRegistro, 110, string.Concat(new object[]
-			{
-				"Analisis de posibles comerciales hecho. Hay ",
-				an.Intervalos.Count,
-				" posibles intervalos con ",
-				System.TimeSpan.FromSeconds((from o in an.Intervalos
-				where o.Duracion > 150.0
-				select o.Duracion).Sum()).TotalMinutes.ToString("N0"),
-				"  minutos de revision"
-			}), cron.Elapsed.TotalSeconds, g.IDPais, f.Name);
+            this.InsertLog(g.IDRegistro, 110, "Analisis de posibles comerciales hecho. Hay "
+                + analisis.Intervalos.Count
+                + " posibles intervalos con "
+                + TimeSpan.FromSeconds(analisis.Intervalos.Where(o => o.Duracion > 150.0).Sum(o => o.Duracion)).TotalMinutes.ToString("N0")
+                + "  minutos de revision", cron.Elapsed.TotalSeconds, g.IDPais, f.Name);
             cron.Restart();
 
-            string Temporal = System.IO.Path.Combine(clsVariables.strDirTemporales, g.IDRegistro + ".ogg");
+            string Temporal = Path.Combine(clsVariables.strDirTemporales, g.IDRegistro + ".ogg");
             // An .ogg left from an earlier, interrupted run is reused without checking that it is
             // complete.
-            if (!System.IO.File.Exists(Temporal))
+            if (!File.Exists(Temporal))
             {
-                libsarvmono.clsFFMPEG.ExtraerAudioOGG(f.FullName, Temporal, "ffmpeg");
+                clsFFMPEG.ExtraerAudioOGG(f.FullName, Temporal, "ffmpeg");
             }
             this.InsertLog(g.IDRegistro, 120, "Extracion de audio finalizada", cron.Elapsed.TotalSeconds, g.IDPais, string.Empty);
             cron.Restart();
 
             //Ahora extraemos solo el audio inicial de cada bloque de 30 segundos de acuerdo a la informacion de Comskip
             int conI = 0;
-            System.Collections.Generic.List<System.Tuple<string, double, int>> ListaArchivos = new System.Collections.Generic.List<System.Tuple<string, double, int>>();
-            foreach (libsarvmono.clsSkipIntervalo Intervalo in an.Intervalos)
+            List<Tuple<string, double, int>> ListaArchivos = new List<Tuple<string, double, int>>();
+            foreach (clsSkipIntervalo Intervalo in analisis.Intervalos)
             {
                 // Intervals under 150 seconds are ignored. An interval of exactly 150 is kept.
                 if (Intervalo.Duracion < 150.0)
@@ -138,23 +144,17 @@ namespace caldatec
                 // Clips start every 30 seconds until the rounded duration is reached, so the last
                 // clip can run past the interval. For example, 200 s gives starts at 0, 30, ...,
                 // 180, which is seven clips, and the last one ends at 210.
-                while (DeltaSegundos < System.Convert.ToInt32(Intervalo.Duracion))
+                while (DeltaSegundos < Convert.ToInt32(Intervalo.Duracion))
                 {
                     // conI keeps counting across intervals, so clip file names stay unique for the
                     // whole recording.
                     conI++;
-                    string strArchivoI = System.IO.Path.Combine(clsVariables.strDirTemporales, string.Concat(new object[]
-					{
-						g.IDRegistro,
-						"_I_",
-						conI.ToString(),
-						".ogg"
-					}));
+                    string strArchivoI = Path.Combine(clsVariables.strDirTemporales, g.IDRegistro + "_I_" + conI.ToString() + ".ogg");
 
-                    libsarvmono.clsFFMPEG.ClipFile(Temporal, strArchivoI, Intervalo.Inicio + (double)DeltaSegundos, (double)DuracionArchivo, "ffmpeg", "-acodec libopus");
+                    clsFFMPEG.ClipFile(Temporal, strArchivoI, Intervalo.Inicio + DeltaSegundos, DuracionArchivo, "ffmpeg", "-acodec libopus");
                     // The tuple stores the interval start and the offset separately; their sum is
                     // the clip time used for FechaHora.
-                    ListaArchivos.Add(System.Tuple.Create<string, double, int>(strArchivoI, Intervalo.Inicio, DeltaSegundos));
+                    ListaArchivos.Add(Tuple.Create(strArchivoI, Intervalo.Inicio, DeltaSegundos));
                     DeltaSegundos += DuracionArchivo;
                 }
             }
@@ -162,79 +162,76 @@ namespace caldatec
             this.InsertLog(g.IDRegistro, 120, "Extracion de Clips finalizada, fueron " + ListaArchivos.Count.ToString(), cron.Elapsed.TotalSeconds, g.IDPais, f.Name);
             cron.Restart();
 
-            System.Console.WriteLine("Ahora pasamos a recolectar los textos...");
-            string archivo_curl_ibm = System.IO.Path.Combine(clsVariables.strDirSoftware, "speech-ibm.py");
-            System.Collections.Concurrent.BlockingCollection<string> lstResp = new System.Collections.Concurrent.BlockingCollection<string>();
+            Console.WriteLine("Ahora pasamos a recolectar los textos...");
+            string archivo_curl_ibm = Path.Combine(clsVariables.strDirSoftware, "speech-ibm.py");
+            BlockingCollection<string> lstResp = new BlockingCollection<string>();
 
             // The clips are transcribed in parallel with one python process each. A failure only
             // loses that clip, because the exception is caught inside the loop.
-            System.Threading.Tasks.Parallel.ForEach<System.Tuple<string, double, int>>(ListaArchivos, delegate (System.Tuple<string, double, int> archivoI)
+            Parallel.ForEach(ListaArchivos, archivoI =>
             {
                 try
                 {
-                    System.IO.FileInfo fI = new System.IO.FileInfo(archivoI.Item1);
+                    FileInfo fI = new FileInfo(archivoI.Item1);
                     // Replace swaps every ".ogg" in the full path, so the temporary directory name
                     // must not contain it.
                     string strOUT = fI.FullName.Replace(".ogg", ".json");
                     string strParams = string.Format("\"{0}\" \"{1}\" \"{2}\"", archivo_curl_ibm, archivoI.Item1, strOUT);
-                    System.Diagnostics.ProcessStartInfo si = new System.Diagnostics.ProcessStartInfo
+                    ProcessStartInfo si = new ProcessStartInfo
                     {
                         FileName = "python",
                         Arguments = strParams,
-                        WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal,
+                        WindowStyle = ProcessWindowStyle.Normal,
                         UseShellExecute = true
                     };
-                    using System.Diagnostics.Process cmd = System.Diagnostics.Process.Start(si);
+                    using Process cmd = Process.Start(si);
                     // No timeout is set, so a hung script blocks its worker for as long as it
                     // hangs.
                     cmd.WaitForExit();
 
-                    string strJSON = System.IO.File.ReadAllText(strOUT);
-                    libsarvmono.SpeechIBMResponse algo = Newtonsoft.Json.JsonConvert.DeserializeObject<libsarvmono.SpeechIBMResponse>(strJSON);
-                    System.Text.StringBuilder Transcript = new System.Text.StringBuilder();
+                    string strJSON = File.ReadAllText(strOUT);
+                    SpeechIBMResponse respuesta = JsonConvert.DeserializeObject<SpeechIBMResponse>(strJSON);
+                    StringBuilder Transcript = new StringBuilder();
 
                     // Every alternative of every result is appended, not only the first one.
-                    foreach (libsarvmono.SpeechResultIBM algoI in algo.results)
+                    foreach (SpeechResultIBM resultado in respuesta.results)
                     {
                         try
                         {
-                            foreach (libsarvmono.SpeechAlternativeIBM ga in algoI.alternatives)
+                            foreach (SpeechAlternativeIBM alternativa in resultado.alternatives)
                             {
-                                Transcript.AppendLine(ga.transcript);
+                                Transcript.AppendLine(alternativa.transcript);
                             }
                         }
-                        catch (System.Exception ex4)
+                        catch (Exception ex4)
                         {
-                            System.Console.WriteLine("Error leyendo los datos de respuesta..." + ex4.Message);
+                            Console.WriteLine("Error leyendo los datos de respuesta..." + ex4.Message);
                         }
                     }
                     // Single quotes and backslashes in the text are escaped by Escapar before they
                     // go between quotes.
-                    string sql = string.Concat(new object[]
-					{
-						"Insert into db_noticias17.tbl_data(IDPais, IDMedio, TipoMedio, FechaHora, Transcript, json, IDRegistro, Duracion) Values (",
-						g.IDPais,
-						",",
-						g.Canal,
-						",1,'",
-						g.HoraInicio.AddSeconds(archivoI.Item2 + (double)archivoI.Item3).ToString("yyyy-MM-dd HH:mm:ss"),
-						"',Quote('",
-						Escapar(Transcript.ToString()),
-						"'),Quote('",
-						Escapar(strJSON),
-						"'),",
-						g.IDRegistro,
-						",",
-						DuracionArchivo,
-						")"
-					});
+                    string sql = "Insert into db_noticias17.tbl_data(IDPais, IDMedio, TipoMedio, FechaHora, Transcript, json, IDRegistro, Duracion) Values ("
+                        + g.IDPais
+                        + ","
+                        + g.Canal
+                        + ",1,'"
+                        + g.HoraInicio.AddSeconds(archivoI.Item2 + archivoI.Item3).ToString("yyyy-MM-dd HH:mm:ss")
+                        + "',Quote('"
+                        + Escapar(Transcript.ToString())
+                        + "'),Quote('"
+                        + Escapar(strJSON)
+                        + "'),"
+                        + g.IDRegistro
+                        + ","
+                        + DuracionArchivo
+                        + ")";
                     // The SQL is built in parallel but executed later one after another. Rows can
                     // arrive in any order.
                     lstResp.Add(sql);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
-                    System.Console.WriteLine("Error ingresando {0}: {1}", archivoI.Item1, ex.Message);
+                    Console.WriteLine("Error ingresando {0}: {1}", archivoI.Item1, ex.Message);
                 }
             });
 
@@ -248,27 +245,27 @@ namespace caldatec
             foreach (string strResp in lstResp)
             {
                 conResp++;
-                System.Console.WriteLine("Ejecutando ingreso de Respuesta {0} de {1}", conResp, lstResp.Count);
-                libsarvmono.clsUtilidades.ExecuteSQL(strResp, cs);
+                Console.WriteLine("Ejecutando ingreso de Respuesta {0} de {1}", conResp, lstResp.Count);
+                clsUtilidades.ExecuteSQL(strResp, archivoLlaves);
             }
 
             this.InsertLog(g.IDRegistro, 140, "Ingreso de Textos finalizada, fueron " + ListaArchivos.Count.ToString(), cron.Elapsed.TotalSeconds, g.IDPais, f.Name);
             cron.Restart();
 
             //limpiamos los archivos
-            if (System.IO.File.Exists(Temporal))
+            if (File.Exists(Temporal))
             {
-                System.IO.File.Delete(Temporal);
+                File.Delete(Temporal);
             }
-            foreach (System.Tuple<string, double, int> archivoI in ListaArchivos)
+            foreach (Tuple<string, double, int> archivoI in ListaArchivos)
             {
                 try
                 {
-                    System.IO.File.Delete(archivoI.Item1);
+                    File.Delete(archivoI.Item1);
                 }
-                catch (System.Exception ex2)
+                catch (Exception ex2)
                 {
-                    System.Console.WriteLine("NO puedo borrar el archivo {0}:{1}", archivoI.Item1, ex2.Message);
+                    Console.WriteLine("NO puedo borrar el archivo {0}:{1}", archivoI.Item1, ex2.Message);
                 }
             }
 
@@ -278,7 +275,7 @@ namespace caldatec
 
 
             // Each clip counts as 30 seconds. For example, 40 clips log 1200 seconds.
-            this.InsertLog(g.IDRegistro, 300, "Tiempo Procesado (segundos ) " + (ListaArchivos.Count * 30).ToString(), ListaArchivos.Count * 30, g.IDPais, f.Name);
+            this.InsertLog(g.IDRegistro, 300, "Tiempo Procesado (segundos ) " + (ListaArchivos.Count * DuracionArchivo).ToString(), ListaArchivos.Count * DuracionArchivo, g.IDPais, f.Name);
             // Each clip is charged as half a minute at 0.02 per minute. For example, 40 clips log
             // 40 × 0.5 × 0.02 = 0.40.
             this.InsertLog(g.IDRegistro, 310, "Dinero Invertido (dolares ) " + (ListaArchivos.Count * 0.5 * 0.02).ToString("N2"), ListaArchivos.Count * 0.5 * 0.02, g.IDPais, f.Name);
@@ -288,10 +285,10 @@ namespace caldatec
             // .mpg originals are deleted without being archived.
             if (f.Extension.ToLower() != ".mpg")
             {
-                libsarvmono.clsUtilidades.UploadOVH(f.FullName, "noticieros", string.Empty, g.IDRegistro + f.Extension, clsVariables.strArchivoUploadOVH);
+                clsUtilidades.UploadOVH(f.FullName, "noticieros", string.Empty, g.IDRegistro + f.Extension, clsVariables.strArchivoUploadOVH);
             }
             // The original is deleted even if some clips failed. A rerun will not find it again.
-            System.IO.File.Delete(Archivo);
+            File.Delete(Archivo);
             this.InsertLog(g.IDRegistro, 150, "Archivos cargado al Server", cron.Elapsed.TotalSeconds, g.IDPais, f.Name);
             cron.Restart();
 
@@ -311,29 +308,26 @@ namespace caldatec
             // Logging failures are swallowed so that they never stop the processing.
             try
             {
-                System.Console.WriteLine(System.DateTime.Now.ToString() + ": " + comentario);
-                string cs = System.IO.Path.Combine(clsVariables.strDirGeneral, "param_llaves.txt");
-                string strSQL = string.Concat(new object[]
-				{
-					"Insert into db_noticias17.tbl_logs(IDRegistro, Paso, Comentario,IDPais,Tiempo, URL) Values (",
-					IDRegistro,
-					",",
-					Paso,
-					",'",
-					Escapar(comentario),
-					"',",
-					IDPais,
-					",",
-					Tiempo.ToString(System.Globalization.CultureInfo.InvariantCulture),
-					",'",
-					Escapar(url),
-					"')"
-				});
-                libsarvmono.clsUtilidades.ExecuteSQL(strSQL, cs);
+                Console.WriteLine(DateTime.Now.ToString() + ": " + comentario);
+                string archivoLlaves = Path.Combine(clsVariables.strDirGeneral, "param_llaves.txt");
+                string strSQL = "Insert into db_noticias17.tbl_logs(IDRegistro, Paso, Comentario,IDPais,Tiempo, URL) Values ("
+                    + IDRegistro
+                    + ","
+                    + Paso
+                    + ",'"
+                    + Escapar(comentario)
+                    + "',"
+                    + IDPais
+                    + ","
+                    + Tiempo.ToString(CultureInfo.InvariantCulture)
+                    + ",'"
+                    + Escapar(url)
+                    + "')";
+                clsUtilidades.ExecuteSQL(strSQL, archivoLlaves);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                System.Console.WriteLine("Ejecucion problematica de SQL " + ex.Message);
+                Console.WriteLine("Ejecucion problematica de SQL " + ex.Message);
             }
         }
 
@@ -344,58 +338,52 @@ namespace caldatec
         public void UploadFileNoticia(string Archivo, int IDPais, string server)
         {
             string strArchivo = Archivo;
-            System.IO.FileInfo f = new System.IO.FileInfo(Archivo);
-            libsarvmono.clsGrabacion clsNoticia = null;
+            FileInfo f = new FileInfo(Archivo);
+            clsGrabacion clsNoticia = null;
 
             bool EsRemix = !f.Name.Contains("_");
             if (EsRemix)
             {
-                System.Console.WriteLine("Vamos a cambiarle el nombre al archivo de noticias para que tenga IDRegistro....");
+                Console.WriteLine("Vamos a cambiarle el nombre al archivo de noticias para que tenga IDRegistro....");
                 string strNombre = f.Name.Replace(f.Extension, string.Empty);
-                clsNoticia = libsarvmono.clsGrabacion.GetFromIDRegistro(System.Convert.ToUInt64(strNombre));
+                clsNoticia = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(strNombre));
 
-                string strNuevoNombre = System.IO.Path.Combine(f.Directory.FullName, clsNoticia.IDRegistro + f.Extension);
-                System.IO.File.Move(f.FullName, strNuevoNombre);
+                string strNuevoNombre = Path.Combine(f.Directory.FullName, clsNoticia.IDRegistro + f.Extension);
+                File.Move(f.FullName, strNuevoNombre);
                 Archivo = strNuevoNombre;
-                f = new System.IO.FileInfo(Archivo);
+                f = new FileInfo(Archivo);
             }
             else
             {
-                clsNoticia = libsarvmono.clsGrabacion.GetFromFileName(Archivo, IDPais);
+                clsNoticia = clsGrabacion.GetFromFileName(Archivo, IDPais);
             }
 
-            System.Console.WriteLine("Archivo de Trabajo {0}", f.Name);
-            System.Diagnostics.Stopwatch cronometro = new System.Diagnostics.Stopwatch();
+            Console.WriteLine("Archivo de Trabajo {0}", f.Name);
+            Stopwatch cronometro = new Stopwatch();
 
             if (f.Extension.ToLower() == ".mpg")
             {
                 cronometro.Restart();
                 this.InsertLog(clsNoticia.IDRegistro, 5, "Conversion de Video MPG", 0.0, clsNoticia.IDPais, f.Name);
-                System.Console.WriteLine("El Archivo {0} debe ser convertido a MP4 antes de cargarlo...", f.Name);
+                Console.WriteLine("El Archivo {0} debe ser convertido a MP4 antes de cargarlo...", f.Name);
                 double Progreso = 0.0;
-                string Salida = System.IO.Path.Combine(f.Directory.FullName, clsNoticia.IDRegistro + ".mp4");
-                libsarvmono.clsFFMPEG.ConvertirArchivoMP4(f.FullName, Salida, clsVariables.strArchivoFFMPEG, ref Progreso, 3, 22);
+                string Salida = Path.Combine(f.Directory.FullName, clsNoticia.IDRegistro + ".mp4");
+                clsFFMPEG.ConvertirArchivoMP4(f.FullName, Salida, clsVariables.strArchivoFFMPEG, ref Progreso, 3, 22);
                 Archivo = Salida;
-                f = new System.IO.FileInfo(Salida);
+                f = new FileInfo(Salida);
                 this.InsertLog(clsNoticia.IDRegistro, 10, "Conversion de Video MPG Finalizad", cronometro.Elapsed.TotalSeconds, clsNoticia.IDPais, f.Name);
             }
             this.InsertLog(clsNoticia.IDRegistro, 20, "Inicio de Carga de Video", 0.0, clsNoticia.IDPais, f.Name);
             cronometro.Restart();
-            System.Console.WriteLine("Archivo de Trabajo {0}", f.Name);
-            libsarvmono.clsUtilidades.UploadFTP(f.FullName, server, "/home/quasario/SERVER_QUASARIO_MONO/NoticiasCarga", "<FTP_USER>", "<FTP_PASSWORD>");
+            Console.WriteLine("Archivo de Trabajo {0}", f.Name);
+            clsUtilidades.UploadFTP(f.FullName, server, "/home/quasario/SERVER_QUASARIO_MONO/NoticiasCarga", "<FTP_USER>", "<FTP_PASSWORD>");
             // Integer division truncates the size to whole megabytes before the N2 format is
             // applied.
             this.InsertLog(clsNoticia.IDRegistro, 25, "Carga de Video via FTP Finalizada: Tamano de Archivo " + (f.Length / 1024L / 1024L).ToString("N2"), cronometro.Elapsed.TotalSeconds, clsNoticia.IDPais, f.Name);
 
-            using (System.Net.WebClient wc = new System.Net.WebClient())
+            using (WebClient wc = new WebClient())
             {
-                string url = string.Concat(new string[]
-				{
-					"http://",
-					server,
-					"/mover_noticia.php?File=",
-					f.Name
-				});
+                string url = "http://" + server + "/mover_noticia.php?File=" + f.Name;
                 // The file name goes into the query string without URL encoding.
                 string strResp = wc.DownloadString(url);
                 this.InsertLog(clsNoticia.IDRegistro, 30, "Respuestas de MOver archivo " + strResp, cronometro.Elapsed.TotalSeconds, clsNoticia.IDPais, f.Name);
