@@ -38,7 +38,7 @@ namespace caldatec
 
 		public void Start()
 		{
-			System.Diagnostics.Stopwatch cronometro = new Stopwatch();
+			Stopwatch cronometro = new Stopwatch();
 			cronometro.Start();
 
 			// File names must be the bare numeric ID plus ".mp3"; any other name makes
@@ -127,7 +127,7 @@ namespace caldatec
 
 		public void Start_Old()
 		{
-			System.Diagnostics.Stopwatch cronometro = new Stopwatch();
+			Stopwatch cronometro = new Stopwatch();
 			cronometro.Start();
 
 			var archivos_mp3 = Directory.GetFiles(DirArchivosMP3).ToList();
@@ -167,7 +167,7 @@ namespace caldatec
 
 		public void Start_OneThread()
 		{
-			System.Diagnostics.Stopwatch cronometro = new Stopwatch();
+			Stopwatch cronometro = new Stopwatch();
 			cronometro.Start();
 			libsarvmono.clsUtilidades.UpdateStatus("Iniciando", 0, clsVariables.param.IDComputadora, 0, 5110, 0, clsVariables.NombrePrograma);
 
@@ -195,7 +195,7 @@ namespace caldatec
 		public void ProcesarItem(string Archivo)
 		{
 			Console.WriteLine("Procesando archivo {0}", Archivo);
-			System.Diagnostics.Stopwatch cronometro = new Stopwatch();
+			Stopwatch cronometro = new Stopwatch();
 			cronometro.Start();
 			try
 			{	

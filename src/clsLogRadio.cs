@@ -79,7 +79,7 @@ namespace caldatec
             catch (Exception exe)
             {
                 // Failures are only written to the console, so the calling step continues.
-                System.Console.WriteLine("error reportando los archivos presentes " + exe.Message);
+                Console.WriteLine("error reportando los archivos presentes " + exe.Message);
             }
         }
 
@@ -116,7 +116,7 @@ namespace caldatec
             }
             catch (Exception exe)
             {
-                System.Console.WriteLine("No puedo actualizar el status {0}", exe.Message);
+                Console.WriteLine("No puedo actualizar el status {0}", exe.Message);
             }
         }
 
@@ -154,7 +154,7 @@ namespace caldatec
             }
             catch (Exception exe)
             {
-                System.Console.WriteLine("Error en el reporte de datos de la maquina {0}", exe.Message);
+                Console.WriteLine("Error en el reporte de datos de la maquina {0}", exe.Message);
             }
         }
     }

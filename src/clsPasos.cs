@@ -37,7 +37,7 @@ namespace caldatec
             }
 
 
-            System.Console.WriteLine("Configurando tarjetas para Grabacion...");
+            Console.WriteLine("Configurando tarjetas para Grabacion...");
 
 
             //Buscamos el parametro
@@ -45,7 +45,7 @@ namespace caldatec
            
             var StrSqlTomas = "Select * From dbphash.tbl_computadoras_mono Where IDComputadora='" + clsVariables.param.IDComputadora + "'";
 
-            var dtParam = libsarvmono.clsUtilidades.get_DataTableSQL(StrSqlTomas, myPaso100);
+            var dtParam = clsUtilidades.get_DataTableSQL(StrSqlTomas, myPaso100);
 
             // Takes only the first row; if the computer has no row this throws. ListaMedios is a
             // comma-separated list of channel ids.
@@ -55,38 +55,38 @@ namespace caldatec
 
             if (!File.Exists(template_general_path))
             {
-                System.Console.WriteLine("NO existe el template para configurar las grabaciones");
+                Console.WriteLine("NO existe el template para configurar las grabaciones");
                 Thread.Sleep(3000);
                 return;
             }
 
             int i =0;
             var tarjetas = string.Empty;
-            System.Console.WriteLine("En esta maquina se deben grabar {0} canales. Por favor coloque la lista de tarjetas ( numeros ) que estan configuradas en esta maquina separadas por comas . Ejemplo 0,1,2,3 . Estos numeros los puede revisar en VLC", medios.Length);
+            Console.WriteLine("En esta maquina se deben grabar {0} canales. Por favor coloque la lista de tarjetas ( numeros ) que estan configuradas en esta maquina separadas por comas . Ejemplo 0,1,2,3 . Estos numeros los puede revisar en VLC", medios.Length);
             // Card numbers are paired with channels by position, so the list needs at least as
             // many entries as there are channels or the Split index throws.
-            tarjetas = System.Console.ReadLine();
+            tarjetas = Console.ReadLine();
             var template_cron = new StringBuilder();
             foreach (var m in medios)
             {
                 var tarjeta = tarjetas.Split(',')[i];
-                System.Console.WriteLine("El IDMedio {0} en que frecuencia se encuentra en esta senal de cable?", m);
-                var frecuencia = System.Console.ReadLine();
+                Console.WriteLine("El IDMedio {0} en que frecuencia se encuentra en esta senal de cable?", m);
+                var frecuencia = Console.ReadLine();
                 // The file name carries card, frequency and channel id; File.Copy throws if that
                 // name already exists.
                 var file_new = Path.Combine(clsVariables.strDirGeneral, "paso_100_" + tarjeta.ToString() + "_" + frecuencia + "_" + m + "_G.py");
-                System.Console.WriteLine("El nuevo nombre es {0}", file_new);
+                Console.WriteLine("El nuevo nombre es {0}", file_new);
                 File.Copy(template_general_path, file_new);
                 // Each script runs at minute 5 of every hour.
                 template_cron.AppendLine("5 0-23 * * * python " + file_new);
                 i += 1;
             }
 
-            System.Console.WriteLine("Los archivos estan copiados, ahora escribimos el crontab...");
+            Console.WriteLine("Los archivos estan copiados, ahora escribimos el crontab...");
             var archivo_cron = "/home/sarv/Documents/crontab.txt";
             File.WriteAllText(archivo_cron, template_cron.ToString());
-            System.Console.WriteLine("Finalizado, ahora debe escribir el comando de Ingreso a Cron:");
-            System.Console.WriteLine("crontab {0}", archivo_cron);
+            Console.WriteLine("Finalizado, ahora debe escribir el comando de Ingreso a Cron:");
+            Console.WriteLine("crontab {0}", archivo_cron);
         }
 	}
     public class paso_5010
@@ -339,7 +339,7 @@ namespace caldatec
 			var myWindowSize = 4096;
 			var myWindowsOverlapFactor = 0.5;
             var myTolerance = 20;
-            System.Console.WriteLine("Vamos a comparar las huellas...");
+            Console.WriteLine("Vamos a comparar las huellas...");
 			//Hash Contra la que tenemos que comparar. Contiene Huellas Y Offsets
 			var mysample = File.ReadAllLines(archivo_huellas_programacion);
 			var hashprog = new Dictionary<string, int>();

@@ -74,7 +74,7 @@ namespace caldatec
 
 			foreach (String _name in files)
 			{
-				if (System.IO.File.Exists(_name))
+				if (File.Exists(_name))
 				{
 					Int32 _hashid = clsHashColor.GetID(_name);
 

@@ -72,11 +72,11 @@ namespace caldatec
 
             // The external matcher writes its results to "<IDRegistro>.txt" in the insert folder,
             // which paso_1235 reads; WaitForExit keeps one run at a time.
-            Process P = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            Process P = Process.Start(new ProcessStartInfo
             {
                 FileName = "java",
                 Arguments = java1230args,
-                WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal,
+                WindowStyle = ProcessWindowStyle.Normal,
                 UseShellExecute = true
             });
 

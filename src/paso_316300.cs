@@ -46,7 +46,7 @@ namespace caldatec
 
             //AWS CREDENTIALS
 
-            libsarvmono.clsUtilidades.CrearProfileAWS();
+            clsUtilidades.CrearProfileAWS();
 
             clsLogRadio.WriteStatus(316300, 0, 0, 0, clsVariables.NombrePrograma);
             Stopwatch sw = new Stopwatch();

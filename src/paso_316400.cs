@@ -46,7 +46,7 @@ namespace caldatec
 
             //AWS CREDENTIALS
 
-            libsarvmono.clsUtilidades.CrearProfileAWS();
+            clsUtilidades.CrearProfileAWS();
 
             // Reports status under the same 316300 code as the normal cycle, so both runs share
             // one status entry.

@@ -33,15 +33,15 @@ namespace caldatec
                 File.Delete(strArchivoRadio);
             }
 
-            System.Console.WriteLine("Coloque la direccion donde esta el server de datos de Radio ( Programacion )");
-            string input = System.Console.ReadLine();
+            Console.WriteLine("Coloque la direccion donde esta el server de datos de Radio ( Programacion )");
+            string input = Console.ReadLine();
             if(!string.IsNullOrEmpty(input))
             {
                 ServerDB = input;
             }
 
-            System.Console.WriteLine("Coloque la direccion donde esta el server de huellas de versiones ( Si no lo conce, dejarlo en blanco )");
-            string inputserver = System.Console.ReadLine();
+            Console.WriteLine("Coloque la direccion donde esta el server de huellas de versiones ( Si no lo conce, dejarlo en blanco )");
+            string inputserver = Console.ReadLine();
             // A blank answer keeps the default versions server.
             if (!string.IsNullOrEmpty(inputserver))
             {
@@ -49,20 +49,20 @@ namespace caldatec
             }
 
 
-            System.Console.WriteLine("Coloque la lista de Paises que desea procesar");
-            shadowPaises= System.Console.ReadLine();
+            Console.WriteLine("Coloque la lista de Paises que desea procesar");
+            shadowPaises= Console.ReadLine();
 
-            System.Console.WriteLine("Cuantos dias atras debe de iniciar revisarse?");
+            Console.WriteLine("Cuantos dias atras debe de iniciar revisarse?");
             // A blank or non-numeric answer keeps the default day.
-            if (!int.TryParse(System.Console.ReadLine(), out DaysAgostStart)) DaysAgostStart = 1;
+            if (!int.TryParse(Console.ReadLine(), out DaysAgostStart)) DaysAgostStart = 1;
 
-            System.Console.WriteLine("Cuantos dias atras debe de de terminar revisarse?");
-            if (!int.TryParse(System.Console.ReadLine(), out DaysAgoEnd)) DaysAgoEnd = 0;
+            Console.WriteLine("Cuantos dias atras debe de de terminar revisarse?");
+            if (!int.TryParse(Console.ReadLine(), out DaysAgoEnd)) DaysAgoEnd = 0;
 
             // The line order must match what the other steps read: server, countries, start, end,
             // versions server.
             File.WriteAllText(strArchivoRadio, ServerDB + "\n" + shadowPaises + "\n" + DaysAgostStart + "\n" + DaysAgoEnd + "\n" + ServerHuellasVersiones);
-            System.Console.WriteLine("Parametros recibidos, debe volver a iniciar");
+            Console.WriteLine("Parametros recibidos, debe volver a iniciar");
 
             ConfigureLocalDataBase( ServerDB);
 

@@ -251,7 +251,7 @@ namespace caldatec
                     // The vote key is the version offset minus the recording offset. Hits from the
                     // same ad at the same alignment share one delta, so a true match piles up on a
                     // single (delta, version) pair.
-                    lstVersionesPosibles.Add(System.Tuple.Create(Convert.ToInt32(oHuella.IDVersion), oHuella.Offset - Huellas[oHuella.Huella]));
+                    lstVersionesPosibles.Add(Tuple.Create(Convert.ToInt32(oHuella.IDVersion), oHuella.Offset - Huellas[oHuella.Huella]));
                 }
 
                 //Definimos un Diccionario para contar los valores calculados en Offset de tiempo
@@ -318,7 +318,7 @@ namespace caldatec
                     }
                 }
 
-                System.Console.Write("\rProcesando {0} en el segundo {1}. Velocidad {2:N2}", IDRegistro, Segundo, swSegundo.Elapsed.TotalSeconds);
+                Console.Write("\rProcesando {0} en el segundo {1}. Velocidad {2:N2}", IDRegistro, Segundo, swSegundo.Elapsed.TotalSeconds);
             }
             // The status write with Tipo 1 marks the recording as processed. get_Procesados counts
             // these rows, so a repeat run lands in the "varias veces" path.
@@ -351,7 +351,7 @@ namespace caldatec
                     // FirstOrDefault returns 0 when the ID is absent, so a version ID of 0 or
                     // below can never be selected here.
                     Int32 encontrado = lstTempVersiones.Where(o => o == IDVersion).FirstOrDefault();
-                    if (encontrado > 0) ActualVersiones.Add(System.Tuple.Create(IDVersion, fi));
+                    if (encontrado > 0) ActualVersiones.Add(Tuple.Create(IDVersion, fi));
 
                 }
             }
@@ -419,7 +419,7 @@ namespace caldatec
                 // must be "fingerprint,offset", or Convert throws and the step fails.
                 if (Int32.TryParse(fi.Name.Replace(".txt", string.Empty), out IDVersion))
                 {
-                    ActualVersiones.Add(System.Tuple.Create(IDVersion, fi));
+                    ActualVersiones.Add(Tuple.Create(IDVersion, fi));
                 }
             }
 
@@ -428,7 +428,7 @@ namespace caldatec
             foreach (var t in ActualVersiones.OrderByDescending(o => o.Item1).Skip(Desde).Take(TamanoGrupo))
             {
                 j1++;
-                System.Console.Write("\rCargando {0} a memoria -- {1} de {2}", t.Item1, j1, TamanoGrupo);
+                Console.Write("\rCargando {0} a memoria -- {1} de {2}", t.Item1, j1, TamanoGrupo);
 
                 String[] hashes = File.ReadAllLines(t.Item2.FullName);
 
@@ -519,7 +519,7 @@ namespace caldatec
                 Int32 IDVersion = 0;
                 if (Int32.TryParse(fi.Name.Replace(".txt", string.Empty), out IDVersion))
                 {
-                    ActualVersiones.Add(System.Tuple.Create(IDVersion, fi));
+                    ActualVersiones.Add(Tuple.Create(IDVersion, fi));
                 }
             }
 
@@ -528,7 +528,7 @@ namespace caldatec
             foreach (var t in ActualVersiones.OrderByDescending(o => o.Item1).Take(UltimosDias))
             {
                 j1++;
-                System.Console.Write("\rCargando {0} a memoria -- {1} de {2}", t.Item1, j1, UltimosDias);
+                Console.Write("\rCargando {0} a memoria -- {1} de {2}", t.Item1, j1, UltimosDias);
                 String[] hashes = File.ReadAllLines(t.Item2.FullName);
 
                 //primero las cargamos a memoria... 

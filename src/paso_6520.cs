@@ -96,7 +96,7 @@ namespace caldatec
             if (bAsigno)
             {
                 var f1 = new FileInfo(item.Archivo);
-                System.IO.File.Delete(item.Archivo);
+                File.Delete(item.Archivo);
             }
         }
 
@@ -166,7 +166,7 @@ namespace caldatec
 
     class clsArchivoGrabacion
     {
-        public libsarvmono.clsGrabacion g { get; set; }
+        public clsGrabacion g { get; set; }
         public string Archivo { get; set; }
         public double Tamano { get; set; }
     }
