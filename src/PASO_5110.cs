@@ -56,8 +56,8 @@ namespace caldatec
 				}
 				var fi= new FileInfo(archivo);
 				var IDRegistroDB = Convert.ToUInt64( fi.Name.Replace(".mp3", string.Empty));
-				var btmp = SePuedeProcesar(IDRegistroDB);
-				if(btmp==false)
+				var sePuede = SePuedeProcesar(IDRegistroDB);
+				if(sePuede==false)
 				{
 					// Files rejected by the four-day rule are deleted, so each pass shrinks the
 					// folder even when nothing gets processed.
@@ -278,9 +278,9 @@ namespace caldatec
 				string sqlinsert= "Delete From db_sarv_radio.tbl_hash_programacion Where IDRegistro="+g.IDRegistro +" and Segundo="+ Segundo+ ";";
 				sqlinsert+=" Insert into db_sarv_radio.tbl_hash_programacion(IDRegistro,Offset,hash,IDPais, FechaHora, IDMedio,Segundo) Values";
 				
-				List<string> q = new List<string>();
+				List<string> valores = new List<string>();
 				var lines = File.ReadAllLines(archivo_huellas).ToList();
-				paso="1.5:"+q.Count;
+				paso="1.5:"+valores.Count;
 
 				foreach(var line in lines)
 				{
@@ -294,26 +294,26 @@ namespace caldatec
 					}
 					var hash = listline[0].Replace("\\", "\\\\").Replace("'", "''");
 					// The hash text is passed to UNHEX, so it is expected as hexadecimal.
-					q.Add(string.Format("({0},{1},UNHEX('{2}'),{3}, '{4}',{5},{6})",g.IDRegistro, offset, hash,g.IDPais, g.HoraInicio.ToString("yyyy-MM-dd HH:mm"), g.Canal,Segundo));
+					valores.Add(string.Format("({0},{1},UNHEX('{2}'),{3}, '{4}',{5},{6})",g.IDRegistro, offset, hash,g.IDPais, g.HoraInicio.ToString("yyyy-MM-dd HH:mm"), g.Canal,Segundo));
 				}
 				
-				paso="2:"+q.Count;
+				paso="2:"+valores.Count;
 				// With no hash lines only the delete runs; the programacion row is still written.
-				if(q.Count>0) sqlinsert+=  string.Join(",", q);
+				if(valores.Count>0) sqlinsert+=  string.Join(",", valores);
 				else sqlinsert= sqlinsert.Remove(sqlinsert.IndexOf(" Insert into"));
 				
 				var errordata = libsarvmono.clsUtilidades.ExecuteSQLConn(sqlinsert, strConnLocal);
 				
-				paso="3:"+q.Count;
+				paso="3:"+valores.Count;
 				// The tbl_programacion row is written only when the hash statement reports no
 				// error (-1 is taken as failure).
 				if(errordata>-1)
 				{
 					//insertamos en la programacion local para no volver a generar las huellas
-					sqlinsert= string.Format("Insert into db_sarv_radio.tbl_programacion(IDRegistro, IDPais, Huellas, FechaHora, IDMedio, Segundo) Values({0},{1},{2}, '{3}',{4}, {5})",g.IDRegistro, g.IDPais, q.Count, g.HoraInicio.ToString("yyyy-MM-dd HH:mm"), g.Canal, Segundo);
-					paso="4:"+q.Count;
+					sqlinsert= string.Format("Insert into db_sarv_radio.tbl_programacion(IDRegistro, IDPais, Huellas, FechaHora, IDMedio, Segundo) Values({0},{1},{2}, '{3}',{4}, {5})",g.IDRegistro, g.IDPais, valores.Count, g.HoraInicio.ToString("yyyy-MM-dd HH:mm"), g.Canal, Segundo);
+					paso="4:"+valores.Count;
 					libsarvmono.clsUtilidades.ExecuteSQLConn(sqlinsert, strConnLocal);
-					paso="5:"+q.Count;
+					paso="5:"+valores.Count;
 				}
 				
 			}

@@ -22,10 +22,10 @@ namespace caldatec
 			var dirprog = clsVariables.strDirHuellasProgramacion;
 			string serversql=string.Empty;
 
-			string pathmp4file= Path.Combine(clsVariables.strDirGeneral, "param_radio_programacionp.txt");
-			if(File.Exists(pathmp4file))
+			string archivoParametros= Path.Combine(clsVariables.strDirGeneral, "param_radio_programacionp.txt");
+			if(File.Exists(archivoParametros))
 			{
-				var lines = File.ReadLines(pathmp4file).ToList();
+				var lines = File.ReadLines(archivoParametros).ToList();
 				serversql=lines.FirstOrDefault() ?? string.Empty;
 			}
 			else
@@ -39,15 +39,15 @@ namespace caldatec
 					serversql=key;
 				}
 				
-				File.WriteAllText(pathmp4file, serversql);
+				File.WriteAllText(archivoParametros, serversql);
 				
 				Console.WriteLine("Parametros recibidos, debe volver a iniciar");
 				return;
 			}
 			
 			clsLogRadio.strConnLocal = "server=" + serversql + ";uid=sarv;pwd=<DB_PASSWORD>;database=db_sarv_radio;";
-			paso_5110 pb=new paso_5110(dirprog, serversql);
-			pb.Start();
+			paso_5110 paso5110=new paso_5110(dirprog, serversql);
+			paso5110.Start();
 
 		}
 	}

@@ -38,9 +38,9 @@ namespace caldatec
             {
                 // The leading newline keeps each entry on its own line, since AppendAllText adds
                 // none.
-                var v1 = string.Format("\n{0}-{1} : {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), Mensaje);
-                Console.WriteLine(v1);
-                File.AppendAllText(ArchivoLog, v1);
+                var linea = string.Format("\n{0}-{1} : {2}", DateTime.Now.ToShortDateString(), DateTime.Now.ToLongTimeString(), Mensaje);
+                Console.WriteLine(linea);
+                File.AppendAllText(ArchivoLog, linea);
             }
             catch (Exception ex)
             {

@@ -127,7 +127,7 @@ namespace caldatec
                 int mp3Tagged = 0;
                 int Procesados = 0;
                 string strPC, strIP;
-                double strHD;
+                double porcentajeHD;
 
                 List<String> fileEntries = Directory.GetFiles(clsVariables.strDirGrabacion).ToList();
                 fileEntries = fileEntries.Where(o => o.EndsWith(".mp3")).ToList();
@@ -139,16 +139,16 @@ namespace caldatec
 
                 // The drive measured is the one that holds the recordings.
                 DriveInfo d = new DriveInfo(clsVariables.strDirGrabacion);
-                strHD = ((double)d.AvailableFreeSpace * 100 / (double)d.TotalSize);
+                porcentajeHD = ((double)d.AvailableFreeSpace * 100 / (double)d.TotalSize);
                 // Stores percent used, not free: 25% free is stored as 75.
-                strHD = 100 - strHD;
+                porcentajeHD = 100 - porcentajeHD;
 
 
                 strPC = Environment.MachineName.ToString();
                 strIP = clsUtilidades.GetLocalIPAddress();
                 // Delete then insert keeps a single machine row per country and computer.
                 var strSQL = String.Format("Delete From tbl_status_maquina Where IDPais={0} and IDComputadora='{1}'; Insert into tbl_status_maquina(IDPais, IDComputadora,MP3, Procesados,HD, Procesador, IP, VersionPrograma) Values({0}, '{1}',{2},{3},{4}, '{5}', '{6}', '{7}')",
-                    clsVariables.param.IDPais, EscapeSql(clsVariables.param.IDComputadora), mp3Tagged, Procesados, strHD.ToString(System.Globalization.CultureInfo.InvariantCulture), EscapeSql(strPC), EscapeSql(strIP), EscapeSql(clsVariables.NombrePrograma));
+                    clsVariables.param.IDPais, EscapeSql(clsVariables.param.IDComputadora), mp3Tagged, Procesados, porcentajeHD.ToString(System.Globalization.CultureInfo.InvariantCulture), EscapeSql(strPC), EscapeSql(strIP), EscapeSql(clsVariables.NombrePrograma));
                 var strConnNube = "server=dbversiones.example;uid=sa;pwd=<CLOUD_DB_PASSWORD>;database=db_sarv_radio;";
                 clsUtilidades.ExecuteSQLConn(strSQL, strConnNube);
             }

@@ -433,8 +433,8 @@ namespace caldatec
 
                 if (clsVariables.param.TipoComputadora == 1 || clsVariables.param.TipoComputadora == 15)
                 {
-                    var asd = new paso_3101();
-                    asd.Start();
+                    var paso = new paso_3101();
+                    paso.Start();
 
                 }
             }
@@ -443,8 +443,8 @@ namespace caldatec
 
                 if (clsVariables.param.TipoComputadora == 1 || clsVariables.param.TipoComputadora == 15)
                 {
-                    var asd = new paso_3105();
-                    asd.Start();
+                    var paso = new paso_3105();
+                    paso.Start();
                 }
 
 

@@ -41,11 +41,11 @@ namespace caldatec
 
 
             //Buscamos el parametro
-            var myPaso100 = Path.Combine(clsVariables.strDirGeneral, "param_llaves.txt");
+            var archivoLlaves = Path.Combine(clsVariables.strDirGeneral, "param_llaves.txt");
            
             var StrSqlTomas = "Select * From dbphash.tbl_computadoras_mono Where IDComputadora='" + clsVariables.param.IDComputadora + "'";
 
-            var dtParam = clsUtilidades.get_DataTableSQL(StrSqlTomas, myPaso100);
+            var dtParam = clsUtilidades.get_DataTableSQL(StrSqlTomas, archivoLlaves);
 
             // Takes only the first row; if the computer has no row this throws. ListaMedios is a
             // comma-separated list of channel ids.
@@ -148,14 +148,14 @@ namespace caldatec
                 // reviewed; UpdateProcesoVersion sets that mark so a version is not fetched again.
                 var StrSql = "SELECT IDVersion FROM dbphash.tbl_logcreacionversiones Where IDPais=" + IDPais + " and Stamp>'" + DateTime.Now.AddDays(-120).ToString("yyyy-MM-dd") + "' and TipoMedio=3 and isRevisadoSARV is null ";
                 var StrConn = clsConexiones.Conexion1(string.Empty);
-                var dtVeriones = clsUtilidades.get_DataTableSQLConn(StrSql, StrConn);
+                var dtVersiones = clsUtilidades.get_DataTableSQLConn(StrSql, StrConn);
 
 				// If IDPais is not in the country list, mypais is null and the
 				// NullReferenceException ends up in the catch, returning an empty list.
 				var mypais = clsPais.ListaPaises().Where(o => o.IDPais == IDPais).FirstOrDefault();
 				//Buscamos en S3 si hay huellas para esta versiones
 				string prefix = "Audioteca/" + mypais.NameSmall.ToUpper();
-				foreach (DataRow drv in dtVeriones.Rows)
+				foreach (DataRow drv in dtVersiones.Rows)
 				{
 					clsS3Item myS3 = new clsS3Item();
 					myS3.Key = drv[0].ToString();
@@ -261,17 +261,17 @@ namespace caldatec
                 strsql = "Insert into db_sarv_radio.tbl_hash_versiones(IDVersion,Offset,hash,IDPais) Values";
                 List<string> lista = new List<string>();
                 var lineas = File.ReadAllLines(archivo_huellas).ToList();
-                foreach (string g in lineas)
+                foreach (string linea in lineas)
                 {
-                    string[] gg = g.Split(',');
+                    string[] partes = linea.Split(',');
                     // Only hex characters may reach the UNHEX literal; one bad line aborts the
                     // whole insert after the delete has already run.
-                    if (!Regex.IsMatch(gg[0], "^[0-9A-Fa-f]*$"))
+                    if (!Regex.IsMatch(partes[0], "^[0-9A-Fa-f]*$"))
                     {
-                        throw new FormatException("Huella no valida: " + gg[0]);
+                        throw new FormatException("Huella no valida: " + partes[0]);
                     }
                     // Example: line "A1B2,37" becomes (IDVersion,37,UNHEX('A1B2'),IDPais).
-                    lista.Add(string.Format("({0},{1},UNHEX('{2}'),{3})", idVersion, Convert.ToInt64(gg[1]), gg[0], IDPais));
+                    lista.Add(string.Format("({0},{1},UNHEX('{2}'),{3})", idVersion, Convert.ToInt64(partes[1]), partes[0], IDPais));
                 }
                 // An empty file leaves "Values" with nothing after it, and the statement fails.
                 strsql += string.Join(",", lista);
@@ -349,15 +349,15 @@ namespace caldatec
 			{
 			    try
 			    {
-			        var i=s.Split(',');
+			        var partes=s.Split(',');
 			        // Non-hex lines are skipped so they never reach the UNHEX literal; duplicate
 			        // hashes make Add throw and are dropped, keeping the first offset.
-			        if (!Regex.IsMatch(i[0], "^[0-9A-Fa-f]*$"))
+			        if (!Regex.IsMatch(partes[0], "^[0-9A-Fa-f]*$"))
 			        {
 			            continue;
 			        }
-			        hashprog.Add(i[0].ToString().ToUpper(),Convert.ToInt32(i[1]));
-			        lista_hashes.Add("UNHEX('" + i[0].ToString() + "')");
+			        hashprog.Add(partes[0].ToUpper(),Convert.ToInt32(partes[1]));
+			        lista_hashes.Add("UNHEX('" + partes[0] + "')");
 			    }
 			    catch (Exception ex)
 			    {

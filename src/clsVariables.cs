@@ -137,16 +137,16 @@ namespace caldatec
 
 
 			//Archivo de Llaves
-			var v1 = Path.Combine(strDirGeneral, "param_llaves.txt");
+			var archivoLlaves = Path.Combine(strDirGeneral, "param_llaves.txt");
 			// An old key file is removed first so a failed download leaves no stale copy behind.
 			// DownloadFile throws on failure, which aborts Start before the scripts folders are
 			// set up.
-			if (File.Exists(v1)) { File.Delete(v1); }
+			if (File.Exists(archivoLlaves)) { File.Delete(archivoLlaves); }
 			Console.WriteLine("Descargando Archivo de Llaves...");
             using (var wc = new System.Net.WebClient())
             {
                 var url = "https://s3.amazonaws.com/sarv/param_llaves.txt";
-                wc.DownloadFile(url, v1);
+                wc.DownloadFile(url, archivoLlaves);
             }
 
             // OSVersion contains "Microsoft" on Windows; anything else takes the Unix paths.

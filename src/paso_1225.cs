@@ -94,9 +94,9 @@ namespace caldatec
             foreach (string huella in huellas)
             {
                 FileInfo fi = new FileInfo(huella);
-                string versi = Path.Combine(fi.Name.Replace("_all8.txt", string.Empty));
+                string strIDVersion = fi.Name.Replace("_all8.txt", string.Empty);
                 int IDVersion = 0;
-                if (int.TryParse(versi, out IDVersion))
+                if (int.TryParse(strIDVersion, out IDVersion))
                 {
                     lista_versiones.Add(IDVersion);
                 }

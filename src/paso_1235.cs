@@ -61,13 +61,12 @@ namespace caldatec
         private string ProcesarArchivo(string Archivo)
         {
             FileInfo fi = new FileInfo(Archivo);
-            // The result file name must be "<IDRegistro>.txt"; waveFile also serves as the ID sent
+            // The result file name must be "<IDRegistro>.txt"; strIDRegistro also serves as the ID sent
             // to the status server.
-            string waveFile = fi.Name.Replace(".txt", string.Empty);
-            ulong IDRegistro = Convert.ToUInt64(waveFile);
+            string strIDRegistro = fi.Name.Replace(".txt", string.Empty);
+            ulong IDRegistro = Convert.ToUInt64(strIDRegistro);
 
-            List<clsMonitoreo> lista_monitoreo = new List<clsMonitoreo>();
-            lista_monitoreo = JsonConvert.DeserializeObject<List<clsMonitoreo>>(File.ReadAllText(Archivo));
+            List<clsMonitoreo> lista_monitoreo = JsonConvert.DeserializeObject<List<clsMonitoreo>>(File.ReadAllText(Archivo));
             // A null deserialisation result, from an empty file, throws here and sends the file to
             // reprocessing.
             if (lista_monitoreo.Count == 0)
@@ -107,7 +106,7 @@ namespace caldatec
             clsLog.WriteLog("Respuesta del Ingreso Final ( tbl_monitoreo3 ) para " + IDRegistro + ": " + result + " ingresados");
 
             
-            Popular_SistemaServidorMySQL(waveFile);
+            Popular_SistemaServidorMySQL(strIDRegistro);
            
             string strDirYaCargados = Path.Combine(clsVariables.strDirMonitoreoInsert, "YaCargados");
             if (!Directory.Exists(strDirYaCargados))

@@ -59,14 +59,14 @@ namespace caldatec
                 return;
             }
 
-            double dX = 0;
+            double segundos = 0;
 
-            // dX is filled by the conversion and reported as the step's duration.
-            clsFFMPEG.ConvertirArchivoMP4(fInfo.FullName, mp4File.FullName, clsVariables.strArchivoFFMPEG, ref dX, 3, 22);
+            // segundos is filled by the conversion and reported as the step's duration.
+            clsFFMPEG.ConvertirArchivoMP4(fInfo.FullName, mp4File.FullName, clsVariables.strArchivoFFMPEG, ref segundos, 3, 22);
 
            
 
-            clsUtilidades.UpdateStatus("PASO 1250 FINALIZADO", g.IDPais, 0, "start", dX, DateTime.Now, 1255, g.IDRegistro, clsVariables.NombrePrograma);
+            clsUtilidades.UpdateStatus("PASO 1250 FINALIZADO", g.IDPais, 0, "start", segundos, DateTime.Now, 1255, g.IDRegistro, clsVariables.NombrePrograma);
 
 
         }   

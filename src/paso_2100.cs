@@ -70,7 +70,7 @@ namespace caldatec
             try
             {
                 Console.WriteLine("Procesando version {0} ", r.IDVersion);
-                string raiz = string.Empty;
+                string strError = string.Empty;
                 string mpg_filename = Path.Combine(clsVariables.strDirVersionesMPG, r.IDVersion + ".mpg");
                 // Tamano is divided by 1,000,000, so 25,000,000 bytes prints as 25 Mb; integer
                 // types would truncate the result.
@@ -81,8 +81,8 @@ namespace caldatec
                 clsFFMPEG.ExtraerImagenes( mpg_filename, DestinationDir, "img", clsVariables.strArchivoFFMPEG);
                 
                 Console.WriteLine("\tCalculando Huellas " +  r.IDVersion);
-                var lista = clsHashColorOperations.GetHashesFromDir(DestinationDir, ref raiz);
-                Console.WriteLine("\tRespuesta : " + raiz);
+                var lista = clsHashColorOperations.GetHashesFromDir(DestinationDir, ref strError);
+                Console.WriteLine("\tRespuesta : " + strError);
 
                 // Fewer than 55 fingerprints is treated as under two seconds of video, too short
                 // to match reliably; it is trashed and its local files removed.

@@ -53,8 +53,8 @@ namespace caldatec
             sw.Start();
             clsLogRadio.ReportStatusGeneral();
 
-            paso_6560 sly = new paso_6560(clsVariables.param.IPLocal);
-            sly.Start();
+            paso_6560 paso6560 = new paso_6560(clsVariables.param.IPLocal);
+            paso6560.Start();
 
 
 

@@ -213,12 +213,12 @@ namespace caldatec
 
                 DataTable dt = new DataTable();
 
-                using (MySql.Data.MySqlClient.MySqlConnection SqliteConn = new MySql.Data.MySqlClient.MySqlConnection(conx))
+                using (MySql.Data.MySqlClient.MySqlConnection conexion = new MySql.Data.MySqlClient.MySqlConnection(conx))
                 {
 
-                    MySql.Data.MySqlClient.MySqlDataAdapter sqldr = new MySql.Data.MySqlClient.MySqlDataAdapter(comando, SqliteConn);
-                    sqldr.SelectCommand.Parameters.AddWithValue("@IDPais", clsVariables.param.IDPais);
-                    sqldr.Fill(dt);
+                    MySql.Data.MySqlClient.MySqlDataAdapter adaptador = new MySql.Data.MySqlClient.MySqlDataAdapter(comando, conexion);
+                    adaptador.SelectCommand.Parameters.AddWithValue("@IDPais", clsVariables.param.IDPais);
+                    adaptador.Fill(dt);
                 }
                 foreach (DataRow _r in dt.Rows)
                 {

@@ -69,11 +69,11 @@ namespace caldatec
                 return;
             }
 
-            var auidoFile = Path.Combine(clsVariables.strDirTrabajoVersiones, IDPais.ToString(), S3.IDVersion + ".mp3");
-            clsFFMPEG.ExtraerAudioMP3(local, auidoFile, "ffmpeg");
+            var audioFile = Path.Combine(clsVariables.strDirTrabajoVersiones, IDPais.ToString(), S3.IDVersion + ".mp3");
+            clsFFMPEG.ExtraerAudioMP3(local, audioFile, "ffmpeg");
 
 
-            if (!File.Exists(auidoFile))
+            if (!File.Exists(audioFile))
             {
                 Console.WriteLine("No puedo extraer mp3 {0}", S3.IDVersion);
                 return;
@@ -83,14 +83,14 @@ namespace caldatec
 
             // The command line is built by plain concatenation, so paths containing spaces would
             // split into extra arguments.
-            var comando = clsVariables.archivo_tv_fp + " " + auidoFile + " " + archivo_huellas;
+            var comando = clsVariables.archivo_tv_fp + " " + audioFile + " " + archivo_huellas;
             clsUtilidades.ExecuteShellCommand(comando, "python");
             InsertHuellasSQL(archivo_huellas, S3.IDVersion.ToString());
             // Temporary files are removed only after the insert step returns; InsertHuellasSQL
             // swallows its own errors, so they are deleted even when the insert failed.
             File.Delete(local);
             File.Delete(archivo_huellas);
-            File.Delete(auidoFile);
+            File.Delete(audioFile);
 
         }
 

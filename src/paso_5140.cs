@@ -94,7 +94,7 @@ namespace caldatec
         public void ProcesarIDRegistro(UInt64 IDRegistro)
         {
             var gr = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(IDRegistro));
-            List<string> l = new List<string>();
+            List<string> lstMsg = new List<string>();
             Stopwatch tt = new Stopwatch();
             tt.Start();
 
@@ -113,7 +113,7 @@ namespace caldatec
             var dt = clsUtilidades.get_DataTableSQLConn(SQL, strConnLocal);
             Console.WriteLine(" son {0}", dt.Rows.Count);
 
-            l.Add(string.Format("Recoleccion de registros a revisar {0:N2}", sw.Elapsed.TotalSeconds));
+            lstMsg.Add(string.Format("Recoleccion de registros a revisar {0:N2}", sw.Elapsed.TotalSeconds));
             sw.Restart();
             clsLogRadio.WriteLog(5130, "Vamos a procesar " + IDRegistro +"que tiene "+ dt.Rows.Count+" registros con segundos");
                        
@@ -136,7 +136,7 @@ namespace caldatec
             {
                 
                 Tiempo2RevisionRow = 0;
-                l = new List<string>();
+                lstMsg = new List<string>();
                 if (!clsUtilidades.HayInternet())
                 {
                                         continue;
@@ -152,7 +152,7 @@ namespace caldatec
                 var dtMatch = clsUtilidades.get_DataTableSQLConn(SQL, strConnLocal);
 
                 Tiempo2RevisionRow += sw.Elapsed.TotalSeconds;
-                l.Add(string.Format("{0} Matcher A: {1:N2} con {2} filas ",n,sw.Elapsed.TotalSeconds, dtMatch.Rows.Count));
+                lstMsg.Add(string.Format("{0} Matcher A: {1:N2} con {2} filas ",n,sw.Elapsed.TotalSeconds, dtMatch.Rows.Count));
                 sw.Restart();
 
                 //Vamos a determinar si hay algun seg
@@ -178,44 +178,44 @@ namespace caldatec
 
 
                     //Primero hacemos un diccionario de las ofsets.
-                    List<Tuple<int, int>> TU = new List<Tuple<int, int>>();
+                    List<Tuple<int, int>> lstDiferencia = new List<Tuple<int, int>>();
                     foreach (DataRow dro in dtMatch.Rows)
                     {
                         // Each tuple holds the version id and the time difference version offset
                         // minus broadcast offset; a true match gives the same difference for many
                         // hashes.
-                        TU.Add(Tuple.Create(Convert.ToInt32(dro[0]), Convert.ToInt32(dro[2]) - dicWeb[dro[1].ToString().ToUpper()]));
+                        lstDiferencia.Add(Tuple.Create(Convert.ToInt32(dro[0]), Convert.ToInt32(dro[2]) - dicWeb[dro[1].ToString().ToUpper()]));
                     }
 
                     Dictionary<int, Dictionary<int, int>> dic = new Dictionary<int, Dictionary<int, int>>();
                     int valorTemp = 0;
                     int confidence = 0;
                     int final_offset = 0;
-                    int final_segundo = 0;
+                    int final_IDVersion = 0;
                     // Counts hits per (difference, version) pair and keeps the pair with the most
                     // hits; on a tie the first pair to reach that count wins.
-                    foreach (Tuple<int, int> r in TU)
+                    foreach (Tuple<int, int> r in lstDiferencia)
                     {
-                        int segundo = r.Item1;
+                        int IDVersion = r.Item1;
                         int offset = r.Item2;
                         if (!dic.TryGetValue(offset, out var obj))
                         {
                             dic[offset] = new Dictionary<int, int>();
                         }
-                        if (!dic[offset].TryGetValue(segundo, out valorTemp))
+                        if (!dic[offset].TryGetValue(IDVersion, out valorTemp))
                         {
-                            dic[offset][segundo] = 1;
+                            dic[offset][IDVersion] = 1;
                         }
                         else
                         {
-                            dic[offset][segundo]++;
+                            dic[offset][IDVersion]++;
                         }
 
-                        if (dic[offset][segundo] > confidence)
+                        if (dic[offset][IDVersion] > confidence)
                         {
                             final_offset = offset;
-                            confidence = dic[offset][segundo];
-                            final_segundo = segundo;
+                            confidence = dic[offset][IDVersion];
+                            final_IDVersion = IDVersion;
                         }
                     }
 
@@ -228,7 +228,7 @@ namespace caldatec
                         
                         // The detection time is the second start moved back by the offset in
                         // seconds; here it is rounded down to the minute.
-                        SQL = string.Format("Insert Into tbl_matcher (IDPais, IDRegistro, FechaHora,Segundo, IDMedio, IDVersion, Confidence, Offset, Posicion) Values({0},{1},'{2}',{3},{4},{5},{6},{7},{8})", this.IDPais, gr.IDRegistro, gr.HoraInicio.AddSeconds(Segundo).AddSeconds(offset_seg*-1).ToString("yyyy-MM-dd HH:mm:ss"), Segundo, gr.Canal, final_segundo,confidence,final_offset,offset_seg);
+                        SQL = string.Format("Insert Into tbl_matcher (IDPais, IDRegistro, FechaHora,Segundo, IDMedio, IDVersion, Confidence, Offset, Posicion) Values({0},{1},'{2}',{3},{4},{5},{6},{7},{8})", this.IDPais, gr.IDRegistro, gr.HoraInicio.AddSeconds(Segundo).AddSeconds(offset_seg*-1).ToString("yyyy-MM-dd HH:mm:ss"), Segundo, gr.Canal, final_IDVersion,confidence,final_offset,offset_seg);
                         int resultado = clsUtilidades.ExecuteSQLConn(SQL, strConnNube);
                         if (resultado==-1)
                         {
@@ -237,18 +237,18 @@ namespace caldatec
                         }
                         else
                         {
-                            Console.WriteLine("Respuesta de comparacion para la version {3}:  Confidence {0},  Offset {1}, Offset-Seg {2}", confidence, final_offset, offset_seg,final_segundo);
+                            Console.WriteLine("Respuesta de comparacion para la version {3}:  Confidence {0},  Offset {1}, Offset-Seg {2}", confidence, final_offset, offset_seg,final_IDVersion);
                         }
                     }
 
                     Tiempo2RevisionRow += sw.Elapsed.TotalSeconds;
-                    l.Add(string.Format("{0} Matcher B: {1:N2}", n,sw.Elapsed.TotalSeconds));
+                    lstMsg.Add(string.Format("{0} Matcher B: {1:N2}", n,sw.Elapsed.TotalSeconds));
                     sw.Restart();
                 }
 
 
                 Tiempo2RevisionRow += sw.Elapsed.TotalSeconds;
-                l.Add(string.Format("{0} Matcher B: {1:N2}", n, sw.Elapsed.TotalSeconds));
+                lstMsg.Add(string.Format("{0} Matcher B: {1:N2}", n, sw.Elapsed.TotalSeconds));
                 sw.Restart();
 
                 //Finalmente, hacemos la actualizacion del registro a procesado.
@@ -256,7 +256,7 @@ namespace caldatec
                 clsUtilidades.ExecuteSQLConn(SQL, strConnLocal);
 
                 Tiempo2RevisionRow += sw.Elapsed.TotalSeconds;
-                l.Add(string.Format("{0} Matcher E: {1:N2}", n, sw.Elapsed.TotalSeconds));
+                lstMsg.Add(string.Format("{0} Matcher E: {1:N2}", n, sw.Elapsed.TotalSeconds));
                 sw.Restart();
 
                 //Ponemos un limitador para ver si estamos en una revision de mas de 20 segundos
@@ -265,7 +265,7 @@ namespace caldatec
                 {
                     Console.WriteLine("Tiempo demorado arriba de esperado {0}", Tiempo2RevisionRow);
                     StringBuilder sb = new StringBuilder();
-                    foreach (var s in l)
+                    foreach (var s in lstMsg)
                     {
                         sb.AppendLine(s);
                         Console.WriteLine(s);

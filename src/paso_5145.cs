@@ -92,7 +92,7 @@ namespace caldatec
                     var IDVersion = Convert.ToInt32(DT2.Rows[0]["IDVersion"]);
                     Console.WriteLine("\t{0}Recopilando data del server...", DateTime.Now.ToLongTimeString());
                     SQL = "Select IDVersion, IDPais, hex(hash) as hash, offset, Vigente From tbl_hash_versiones Where IDVersion=" + IDVersion;
-                    List<string> l = new List<string>();
+                    List<string> valores = new List<string>();
 
                     var dt3 = clsUtilidades.get_DataTableSQLConn(SQL, strConnNube);
 
@@ -107,10 +107,10 @@ namespace caldatec
                     {
                         // Hashes travel as hex text and are turned back into binary with UNHEX so
                         // they match the binary column.
-                        string L = string.Format("({0},{1},UNHEX('{2}'),{3}, {4})", d3["IDversion"], d3["IDPais"], d3["hash"].ToString(), d3["offset"], d3["Vigente"]);
-                        l.Add(L);
+                        string valor = string.Format("({0},{1},UNHEX('{2}'),{3}, {4})", d3["IDversion"], d3["IDPais"], d3["hash"].ToString(), d3["offset"], d3["Vigente"]);
+                        valores.Add(valor);
                     }
-                    SQL += string.Join(",", l);
+                    SQL += string.Join(",", valores);
                     Console.WriteLine("\t{0}Ingresando data localmente...", DateTime.Now.ToLongTimeString());
                     if (clsUtilidades.ExecuteSQLConn(SQL, strConnLocal) == -1) { break; }
 

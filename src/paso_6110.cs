@@ -281,8 +281,8 @@ namespace caldatec
                         }
                     }
 
-                    string NuevoDirecotrio = Path.Combine(oDir.Parent.FullName, IDPais + oDir.Name);
-                    oDir.MoveTo(NuevoDirecotrio);
+                    string NuevoDirectorio = Path.Combine(oDir.Parent.FullName, IDPais + oDir.Name);
+                    oDir.MoveTo(NuevoDirectorio);
                 }
             }
             ReparaMP3();

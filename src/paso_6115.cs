@@ -63,14 +63,14 @@ namespace caldatec
                 Console.WriteLine("{0} -{1} ", oItem.Url, oItem.FileName.Replace(".mp3", ""));
             }
 
-            int xxx = 0;
+            int contador = 0;
 
             foreach (clsS3Item aArchivo in archivosDescargar)
             {
                 try
                 {
 
-                    xxx++;
+                    contador++;
                     ulong ID = Convert.ToUInt64(aArchivo.FileName.Replace(".mp3", ""));
                     clsGrabacion oGrab = clsGrabacion.GetFromIDRegistro(ID);
 
@@ -91,7 +91,7 @@ namespace caldatec
                         // deletes the row again.
                         clsLogRadio.WriteStatus(6115, ID, 0, 0, "");
 
-                        Console.Write("\rDescargando archivo para {0}  -- {1} de {2}", ID, xxx, archivosDescargar.Count);
+                        Console.Write("\rDescargando archivo para {0}  -- {1} de {2}", ID, contador, archivosDescargar.Count);
                         Descargados++;
                         clsUtilidades.DownloadFile(aArchivo.Url, ArchivoDestino, false);
                         if (!File.Exists(ArchivoDestino))

@@ -132,10 +132,10 @@ namespace caldatec
                 // Every recording is rescanned once per group. A recording can therefore produce
                 // up to one inserted row per second for each group, with each group's best version
                 // saved separately.
-                for (int suerte = 0; suerte < Grupos; suerte++)
+                for (int grupo = 0; grupo < Grupos; grupo++)
                 {
-                    Console.WriteLine("\nHaciendo Grupo {0} de {1}", suerte, Grupos);
-                    PopularVersiones(suerte, TamanoGrupo);
+                    Console.WriteLine("\nHaciendo Grupo {0} de {1}", grupo, Grupos);
+                    PopularVersiones(grupo, TamanoGrupo);
                     foreach (UInt64 IDRegistro in lstRegistrosPrimeraVez)
                     {
                         ProcesarItem(IDRegistro);
@@ -154,10 +154,10 @@ namespace caldatec
                 TamanoGrupo = TotalVersiones / Grupos;
                 Console.WriteLine("Procedo a construir la tabla general de Huellas de versiones para los archivos que ya se han procesado antes....");
 
-                for (int suerte = 0; suerte < Grupos; suerte++)
+                for (int grupo = 0; grupo < Grupos; grupo++)
                 {
-                    Console.WriteLine("\nHaciendo Grupo {0} de {1}", suerte, Grupos);
-                    PopularVersiones(suerte, TamanoGrupo);
+                    Console.WriteLine("\nHaciendo Grupo {0} de {1}", grupo, Grupos);
+                    PopularVersiones(grupo, TamanoGrupo);
                     foreach (UInt64 IDRegistro in lstRegistrosVariasVeces)
                     {
                         ProcesarItem(IDRegistro);
@@ -206,14 +206,14 @@ namespace caldatec
 
                 Dictionary<String, Int32> Huellas = new Dictionary<String, int>();
                 List<clsTMPHuellas> lstHuellasPosibles = new List<clsTMPHuellas>();
-                IEnumerable<String> Line = File.ReadLines(file);
+                IEnumerable<String> Lineas = File.ReadLines(file);
                 FileInfo fi = new FileInfo(file);
                 // The file name is expected to be IDRegistro_Segundo.txt. For example,
                 // 503..._110.txt gives Segundo 110. Any other name makes Convert throw and aborts
                 // the whole recording.
                 Int32 Segundo = Convert.ToInt32(fi.Name.Replace(".txt", string.Empty).Replace(IDRegistro.ToString(), string.Empty).Replace("_", string.Empty));
                 //Creamos la lista con esas huellas
-                foreach (var line in Line)
+                foreach (var line in Lineas)
                 {
                     // Lines that are malformed and fingerprints that repeat are silently dropped.
                     // Dictionary.Add throws on a duplicate key, so only the first offset of a
@@ -369,13 +369,13 @@ namespace caldatec
                 foreach (string line in hashes)
                 {
                     var tmp = line.Split(',');
-                    clsTMPHuellas i = new clsTMPHuellas
+                    clsTMPHuellas huella = new clsTMPHuellas
                     {
                         IDVersion = t.Item1,
                         Huella = tmp[0],
                         Offset = Convert.ToInt32(tmp[1])
                     };
-                    lstHuellasVersiones.Add(i);
+                    lstHuellasVersiones.Add(huella);
                 }
             }
             //cerramos y mostramos las velocidades
@@ -437,13 +437,13 @@ namespace caldatec
                 foreach (string line in hashes)
                 {
                     var tmp = line.Split(',');
-                    clsTMPHuellas i = new clsTMPHuellas
+                    clsTMPHuellas huella = new clsTMPHuellas
                     {
                         IDVersion = t.Item1,
                         Huella = tmp[0],
                         Offset = Convert.ToInt32(tmp[1])
                     };
-                    lstHuellasVersiones.Add(i);
+                    lstHuellasVersiones.Add(huella);
                 }
             }
             //cerramos y mostramos las velocidades
@@ -505,7 +505,7 @@ namespace caldatec
         /// </summary>
         public static void PopularHuellasVersiones(int IDPais)
         {
-            int UltimosDias = 300;
+            int UltimasVersiones = 300;
             Stopwatch swMemoria = new Stopwatch();
             swMemoria.Start();
 
@@ -525,10 +525,10 @@ namespace caldatec
 
             //cargamos cada una de ellas...
             Int32 j1 = 0;
-            foreach (var t in ActualVersiones.OrderByDescending(o => o.Item1).Take(UltimosDias))
+            foreach (var t in ActualVersiones.OrderByDescending(o => o.Item1).Take(UltimasVersiones))
             {
                 j1++;
-                Console.Write("\rCargando {0} a memoria -- {1} de {2}", t.Item1, j1, UltimosDias);
+                Console.Write("\rCargando {0} a memoria -- {1} de {2}", t.Item1, j1, UltimasVersiones);
                 String[] hashes = File.ReadAllLines(t.Item2.FullName);
 
                 //primero las cargamos a memoria... 
@@ -536,13 +536,13 @@ namespace caldatec
                 foreach (string line in hashes)
                 {
                     var tmp = line.Split(',');
-                    clsTMPHuellas i = new clsTMPHuellas
+                    clsTMPHuellas huella = new clsTMPHuellas
                     {
                         IDVersion = t.Item1,
                         Huella = tmp[0],
                         Offset = Convert.ToInt32(tmp[1])
                     };
-                    lstHuellasVersiones.Add(i);
+                    lstHuellasVersiones.Add(huella);
                 }
             }
             //cerramos y mostramos las velocidades

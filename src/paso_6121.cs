@@ -197,8 +197,8 @@ namespace caldatec
             var dtbl = new DataTable();
             using (var conn = new MySqlConnection(strConnNube))
             {
-                var cmd = new MySqlDataAdapter(strSQL, conn);
-                cmd.Fill(dtbl);
+                var adaptador = new MySqlDataAdapter(strSQL, conn);
+                adaptador.Fill(dtbl);
             }
 
             var lstResp = new List<int>();
@@ -302,8 +302,8 @@ namespace caldatec
                     var h = key;
                     var Key1 = h.Substring(0, 6);
                     // A missing key returns an empty group from ILookup rather than throwing.
-                    var i = lstSearch[Key1];
-                    var r = i.Where(o => o.Huella == h).ToList();
+                    var candidatos = lstSearch[Key1];
+                    var r = candidatos.Where(o => o.Huella == h).ToList();
 
                     lstTemporal.AddRange(r);
                 }
@@ -353,7 +353,7 @@ namespace caldatec
 
                 // Decide that the match is legitimate if the highest histogram bin is
                 // greater than 10
-                var MsgMonitoring = string.Empty;
+                var SQLMonitoreo = string.Empty;
                 // More than 10 hits in one bin are required, so exactly 10 is not a match.
                 if (MaxCount > 10)
                 {
@@ -363,11 +363,11 @@ namespace caldatec
                     // 0.5. For example, 100 gives about 4.64399 s.
                     var bestOffsetInSec = Math.Round((((k/SAMPLE_RATE)*WINDOW_SIZE)*WINDOW_OVERLAP_RATIO), 5);
 
-                    MsgMonitoring = string.Format("Insert Into tbl_matcher (IDPais, IDRegistro, FechaHora,Segundo, IDMedio, IDVersion, Confidence, Offset, Posicion) Values({0},{1},'{2}',{3},{4},{5},{6},{7},{8})", IDPais,
+                    SQLMonitoreo = string.Format("Insert Into tbl_matcher (IDPais, IDRegistro, FechaHora,Segundo, IDMedio, IDVersion, Confidence, Offset, Posicion) Values({0},{1},'{2}',{3},{4},{5},{6},{7},{8})", IDPais,
                         g.IDRegistro, g.HoraInicio.AddSeconds(Segundo).AddSeconds(bestOffsetInSec*-1).ToString("yyyy-MM-dd HH:mm:ss"), Segundo, g.Canal, bestVersion, MaxCount, bestOffset, bestOffsetInSec);
 
 
-                    var rtn = clsUtilidades.ExecuteSQLConn(MsgMonitoring, strConnNube);
+                    var rtn = clsUtilidades.ExecuteSQLConn(SQLMonitoreo, strConnNube);
                     // A return of -1 is treated as a failed insert. The failure is logged and
                     // processing continues with the next file.
                     if (rtn == -1)

@@ -74,8 +74,8 @@ namespace caldatec
                     }
                    
 
-                    var elItem = SePuedeProcesar(IDRegistro);
-                    if (elItem == false)
+                    var sePuede = SePuedeProcesar(IDRegistro);
+                    if (sePuede == false)
                     {
                         Console.WriteLine("Arhivo {0} ya fue descargado", g.IDRegistro);
                         continue;
@@ -111,8 +111,8 @@ namespace caldatec
                 // This counts completed (Tipo=1) 6510 rows for the recording. A count of zero
                 // means it can be downloaded.
                 var Q = "Select Count(*) From tbl_status Where IDRegistro=" + IDRegistro + " and Paso=6510 and Tipo=1 Order By ID Desc ";
-                var e = clsUtilidades.ExecuteSQL_ScalarConn(Q, strConnNube);
-                return e == 0;
+                var cantidad = clsUtilidades.ExecuteSQL_ScalarConn(Q, strConnNube);
+                return cantidad == 0;
             }
             catch (Exception e1)
             {

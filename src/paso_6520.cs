@@ -108,7 +108,7 @@ namespace caldatec
         {
             FileStream objFile = null;
             Stream objStream = null;
-            var Paso = true;
+            var Exito = true;
             try
             {
                 var fileName = Archivo; 
@@ -145,7 +145,7 @@ namespace caldatec
             catch (Exception ex)
             {
                 Console.WriteLine("File upload/transfer Failed.\r\nError Message:\r\n" + ex.Message, "Succeeded");
-                Paso = false;
+                Exito = false;
             }
             finally
             {
@@ -160,7 +160,7 @@ namespace caldatec
                     objStream.Dispose();
                 }
             }
-            return Paso;
+            return Exito;
         }
     }
 
