@@ -216,7 +216,7 @@ namespace caldatec
 
 				// Clip starts step by 10 seconds (5-second clip plus 5-second gap): 0, 10, ...,
 				// 3590, giving 360 clips for one hour.
-				for(int i=0; i < Convert.ToInt32 (3600) ; i+=LargoClip+TiempoEntreFrames)
+				for(int i=0; i < 3600 ; i+=LargoClip+TiempoEntreFrames)
 				{
 					reg_insert++;
 				

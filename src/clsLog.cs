@@ -19,8 +19,8 @@ namespace caldatec
             {
                 // Rebuilds the Logs path on its own, so logging does not depend on
                 // clsVariables.Start having run.
-                string strDirGeneral = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SERVER_SARV_MONO").ToString();
-                string strDirLogs = Path.Combine(strDirGeneral, "Logs").ToString();
+                string strDirGeneral = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SERVER_SARV_MONO");
+                string strDirLogs = Path.Combine(strDirGeneral, "Logs");
                 ArchivoLog = Path.Combine(strDirLogs, "Log-" + paso + ".txt");
                 // Each run of a step begins a fresh log and drops the previous run's content.
                 if (File.Exists(ArchivoLog))

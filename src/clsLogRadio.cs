@@ -144,7 +144,7 @@ namespace caldatec
                 porcentajeHD = 100 - porcentajeHD;
 
 
-                strPC = Environment.MachineName.ToString();
+                strPC = Environment.MachineName;
                 strIP = clsUtilidades.GetLocalIPAddress();
                 // Delete then insert keeps a single machine row per country and computer.
                 var strSQL = String.Format("Delete From tbl_status_maquina Where IDPais={0} and IDComputadora='{1}'; Insert into tbl_status_maquina(IDPais, IDComputadora,MP3, Procesados,HD, Procesador, IP, VersionPrograma) Values({0}, '{1}',{2},{3},{4}, '{5}', '{6}', '{7}')",

@@ -114,7 +114,7 @@ namespace caldatec
         /// <summary>
         /// Archivo que se guarda en el directorio personal del usuario...
         /// </summary>
-        public static string ArchivoParamGenerales = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),  "param_generales_computadora1.txt").ToString();
+        public static string ArchivoParamGenerales = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),  "param_generales_computadora1.txt");
 
         /// <summary>
         /// Interactive setup that starts from the saved settings if present, asks by machine type,

@@ -52,7 +52,7 @@ namespace caldatec
         /// <summary>
         /// Archivo que se guarda en el directorio personal del usuario...
         /// </summary>
-        public static string ArchivoParamGenerales = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "param_generales.txt").ToString();
+        public static string ArchivoParamGenerales = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "param_generales.txt");
 
         /// <summary>
         /// Returns null both when the file is missing and when it cannot be read or parsed.

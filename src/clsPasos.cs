@@ -74,7 +74,7 @@ namespace caldatec
                 var frecuencia = Console.ReadLine();
                 // The file name carries card, frequency and channel id; File.Copy throws if that
                 // name already exists.
-                var file_new = Path.Combine(clsVariables.strDirGeneral, "paso_100_" + tarjeta.ToString() + "_" + frecuencia + "_" + m + "_G.py");
+                var file_new = Path.Combine(clsVariables.strDirGeneral, "paso_100_" + tarjeta + "_" + frecuencia + "_" + m + "_G.py");
                 Console.WriteLine("El nuevo nombre es {0}", file_new);
                 File.Copy(template_general_path, file_new);
                 // Each script runs at minute 5 of every hour.

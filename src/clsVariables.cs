@@ -59,45 +59,45 @@ namespace caldatec
         public static void Start()
         {
             //Directorios Generales
-            strDirGeneral = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SERVER_SARV_MONO").ToString();
-            strDirGrabacion = Path.Combine(strDirGeneral, "VideosBase").ToString();
-            strArchivoParametros = Path.Combine(strDirGeneral, "parametros_sarv_java.txt").ToString();
+            strDirGeneral = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "SERVER_SARV_MONO");
+            strDirGrabacion = Path.Combine(strDirGeneral, "VideosBase");
+            strArchivoParametros = Path.Combine(strDirGeneral, "parametros_sarv_java.txt");
             // MPG lives inside VideosBase, so strDirGrabacion has to be set before this line.
-            strDirProcesados = Path.Combine(strDirGrabacion, "MPG").ToString();
-            strDirComprimidos =Path.Combine(strDirGeneral, "Comprimidos").ToString();
-            strDirImagenesP90 = Path.Combine(strDirGeneral, "ImagenesP90").ToString();
-            strDirImagenesP30 = Path.Combine(strDirGeneral, "ImagenesP30").ToString();
-            strDirParaZIP = Path.Combine(strDirGeneral, "ParaZIP").ToString();
-            strDirUploads = Path.Combine(strDirGeneral, "Uploads").ToString();
-            strDirHuellas = Path.Combine(strDirGeneral, "Huellas_Locales").ToString();
-            strDirHuellasVersiones = Path.Combine(strDirGeneral, "Huellas_Versiones").ToString();
-            strDirHuellasProgramacion = Path.Combine(strDirGeneral, "Huellas_Programacion").ToString();
-            strDirVideosVersiones = Path.Combine(strDirGeneral, "Videos_Versiones").ToString();
+            strDirProcesados = Path.Combine(strDirGrabacion, "MPG");
+            strDirComprimidos =Path.Combine(strDirGeneral, "Comprimidos");
+            strDirImagenesP90 = Path.Combine(strDirGeneral, "ImagenesP90");
+            strDirImagenesP30 = Path.Combine(strDirGeneral, "ImagenesP30");
+            strDirParaZIP = Path.Combine(strDirGeneral, "ParaZIP");
+            strDirUploads = Path.Combine(strDirGeneral, "Uploads");
+            strDirHuellas = Path.Combine(strDirGeneral, "Huellas_Locales");
+            strDirHuellasVersiones = Path.Combine(strDirGeneral, "Huellas_Versiones");
+            strDirHuellasProgramacion = Path.Combine(strDirGeneral, "Huellas_Programacion");
+            strDirVideosVersiones = Path.Combine(strDirGeneral, "Videos_Versiones");
             // Trabajo is nested under Huellas_Versiones; paso_5010 builds its per-country RA_
             // folders inside it.
-            strDirTrabajoVersiones = Path.Combine(strDirHuellasVersiones, "Trabajo").ToString();
-            strDirMonitoreoInsert = Path.Combine(strDirGeneral, "MonitoreoInsert").ToString();
-            strDirBackUpMP4 = Path.Combine(strDirGeneral, "BackUpMP4").ToString();
-            strDirLogs = Path.Combine(strDirGeneral, "Logs").ToString();
-            strDirRespaldo = Path.Combine(strDirGeneral, "Respaldo").ToString();
-            strDirPendienteMonitoreo = Path.Combine(strDirGeneral, "PendienteMonitoreo").ToString();
-            strDirTemporales= Path.Combine(strDirGeneral, "Temporales").ToString();
-            strDirReproceso = Path.Combine(strDirGeneral, "Reproceso").ToString();
+            strDirTrabajoVersiones = Path.Combine(strDirHuellasVersiones, "Trabajo");
+            strDirMonitoreoInsert = Path.Combine(strDirGeneral, "MonitoreoInsert");
+            strDirBackUpMP4 = Path.Combine(strDirGeneral, "BackUpMP4");
+            strDirLogs = Path.Combine(strDirGeneral, "Logs");
+            strDirRespaldo = Path.Combine(strDirGeneral, "Respaldo");
+            strDirPendienteMonitoreo = Path.Combine(strDirGeneral, "PendienteMonitoreo");
+            strDirTemporales= Path.Combine(strDirGeneral, "Temporales");
+            strDirReproceso = Path.Combine(strDirGeneral, "Reproceso");
             // Both YaCargadas folders are children, so their parents must be created before them
             // in the list below.
             strDirYaCargadasP90 = Path.Combine(strDirImagenesP90, "YaCargadas");
             strDirYaCargadasHuellasP = Path.Combine(strDirHuellas, "YaCargadas");
-            strArchivoPaso1220 = Path.Combine(strDirGeneral, "paso_1220_parajava.exe").ToString();
-			strDirJobs = Path.Combine(strDirGeneral, "Jobs").ToString();
-			strDirVersionesMPG = Path.Combine(strDirGeneral, "VersionesMPG").ToString();
+            strArchivoPaso1220 = Path.Combine(strDirGeneral, "paso_1220_parajava.exe");
+			strDirJobs = Path.Combine(strDirGeneral, "Jobs");
+			strDirVersionesMPG = Path.Combine(strDirGeneral, "VersionesMPG");
             // A fixed Unix path; on Windows it is replaced further down, after it has already been
             // passed to CreateDirectory.
             strDirSoftware = "/home/sarv/server-sarv-deploy";
 			// Leading space and quoted jar path are kept so this can be appended straight after
 			// the java executable on a command line.
 			strArchivoJava1230 = " -jar \"/home/sarv/server-sarv-deploy/java/Matcher.jar\"";
-            strDirNoticiasCarga = Path.Combine(strDirGeneral, "NoticiasCarga").ToString();
-            strDirNoticiasVideos = Path.Combine(strDirGeneral, "NoticiasVideo").ToString();
+            strDirNoticiasCarga = Path.Combine(strDirGeneral, "NoticiasCarga");
+            strDirNoticiasVideos = Path.Combine(strDirGeneral, "NoticiasVideo");
 
             //Verificamos si estamos en un ambiente windows o Mac
             var myOSvar= Environment.OSVersion.ToString();
@@ -157,13 +157,13 @@ namespace caldatec
                 strDirSoftware = @"c:\server-sarv-deploy";
                 // Rebuilt from the Windows software root so the jar path matches strDirSoftware.
                 strArchivoJava1230 = " -jar \"" + strDirSoftware + @"\java\Matcher.jar""";
-                strDirScripts = Path.Combine(strDirSoftware, "scripts").ToString();
+                strDirScripts = Path.Combine(strDirSoftware, "scripts");
 
                 libsarvmono.clsUtilidades.CreateDirectory(strDirScripts);
             }
             else
             {
-                strDirScripts = Path.Combine(strDirSoftware, "scripts").ToString();
+                strDirScripts = Path.Combine(strDirSoftware, "scripts");
                 libsarvmono.clsUtilidades.CreateDirectory(strDirScripts);
             }
 

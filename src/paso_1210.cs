@@ -33,7 +33,7 @@ namespace caldatec
             {
                 Console.WriteLine("Generando Imagenes para el directorio " + _dir);
                 // GetDirectories already returns full paths, so Combine keeps _dir unchanged.
-                get_ResizedImagesFromDir(Path.Combine(clsVariables.strDirComprimidos, _dir).ToString(), 150, 100);
+                get_ResizedImagesFromDir(Path.Combine(clsVariables.strDirComprimidos, _dir), 150, 100);
             }
         }
 
@@ -43,7 +43,7 @@ namespace caldatec
 			_sw.Start();
 
 			DirectoryInfo _dir = new DirectoryInfo(directorio);
-			string _nombredir = _dir.Name.ToString();
+			string _nombredir = _dir.Name;
 			clsGrabacion _re = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(_nombredir));
 
 			if (_re == null) {
@@ -52,7 +52,7 @@ namespace caldatec
 
 			List<String> lista = new List<string>();
 
-			String dirDestinoImagenesReducidas = Path.Combine(clsVariables.strDirParaZIP, _re.IDRegistro.ToString()).ToString();
+			String dirDestinoImagenesReducidas = Path.Combine(clsVariables.strDirParaZIP, _re.IDRegistro.ToString());
 			DirectoryInfo _dirDestZip = new DirectoryInfo(dirDestinoImagenesReducidas);
 			if (!_dirDestZip.Exists)
 			{

@@ -74,7 +74,7 @@ namespace caldatec
                 // Status text is "1,seconds,MB,rate Mb/sec", for example "1,2.5,5,2.00 Mb/sec".
                 string sResponse = "1," + stopWatch.Elapsed.TotalSeconds + "," + MB + "," + MBsec.ToString("N2") + " Mb/sec";
                 int IdCanal = 0;
-                clsUtilidades.UpdateStatus($"{sResponse}", gb.IDPais, IdCanal,
+                clsUtilidades.UpdateStatus(sResponse, gb.IDPais, IdCanal,
                     "Upload File Imagenes",
                     stopWatch.Elapsed.TotalSeconds,
                     DateTime.Now,
@@ -114,7 +114,7 @@ namespace caldatec
 
                 string sResponse = "1," + stopWatch.Elapsed.TotalSeconds + "," + MB + "," + MBsec.ToString("N2") + " Mb/sec";
                 int IdCanal = 0;
-                clsUtilidades.UpdateStatus($"{sResponse}", gb.IDPais, IdCanal,
+                clsUtilidades.UpdateStatus(sResponse, gb.IDPais, IdCanal,
                     "Upload File Imagenes",
                     stopWatch.Elapsed.TotalSeconds,
                     DateTime.Now,
@@ -155,7 +155,7 @@ namespace caldatec
 
                 string sResponse = "1," + stopWatch.Elapsed.TotalSeconds + "," + MB + "," + MBsec.ToString("N2") + " Mb/sec";
                 int IdCanal = 0;
-                clsUtilidades.UpdateStatus($"{sResponse}", gb.IDPais, IdCanal,
+                clsUtilidades.UpdateStatus(sResponse, gb.IDPais, IdCanal,
                     "Upload File Imagenes",
                     stopWatch.Elapsed.TotalSeconds,
                     DateTime.Now,

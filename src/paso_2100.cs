@@ -97,7 +97,7 @@ namespace caldatec
                 }
 
                 string huellas_v = clsHashColorOperations.ListToCSV(lista);
-                string localFile = Path.Combine(clsVariables.strDirTrabajoVersiones,  r.IDVersion.ToString() + "_all8.txt").ToString();
+                string localFile = Path.Combine(clsVariables.strDirTrabajoVersiones,  r.IDVersion.ToString() + "_all8.txt");
                 // The local fingerprint file uses the same "<IDVersion>_all8.txt" name that
                 // paso_1225 later downloads and parses.
                 File.WriteAllText(localFile, huellas_v);

@@ -225,7 +225,7 @@ namespace caldatec
         /// </summary>
         public void ProcesarIDRegistroDB(ulong IDRegistro)
         {
-            clsGrabacion Grabacion = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(IDRegistro));
+            clsGrabacion Grabacion = clsGrabacion.GetFromIDRegistro(IDRegistro);
             
             List<string> lstMsg = new List<string>();
             Stopwatch Watch = new Stopwatch();

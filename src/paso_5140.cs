@@ -36,7 +36,7 @@ namespace caldatec
         {
             // The log uses code 5130 while status rows use 5140; SePuedeProcesar reads status rows
             // with Paso=5140, so that value must stay in step with WriteStatus.
-            clsLogRadio.WriteLog(5130, $"Inicio Matcher 5130 ");
+            clsLogRadio.WriteLog(5130, "Inicio Matcher 5130 ");
             //Primero debemos determinar cuales son los IDRegistros pendientes de procesar.
             var SQL = $" Select IDRegistro from tbl_programacion Where IDPais={IDPais} and FechaHora Between '{FechaProcesar.Date.ToString("yyyy-MM-dd")}' and '{FechaProcesar.Date.AddDays(1).ToString("yyyy-MM-dd")}' Group By IDRegistro Order By IDRegistro";
 
@@ -82,7 +82,7 @@ namespace caldatec
                 RegistrosProcesados++;
             }
             
-            clsLogRadio.WriteLog(5130, $"Finalizado Matcher 5130 ");
+            clsLogRadio.WriteLog(5130, "Finalizado Matcher 5130 ");
 
         }
 
@@ -93,7 +93,7 @@ namespace caldatec
         /// </summary>
         public void ProcesarIDRegistro(UInt64 IDRegistro)
         {
-            var gr = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(IDRegistro));
+            var gr = clsGrabacion.GetFromIDRegistro(IDRegistro);
             List<string> lstMsg = new List<string>();
             Stopwatch tt = new Stopwatch();
             tt.Start();
@@ -286,7 +286,7 @@ namespace caldatec
         /// </summary>
         public void ProcesarIDRegistroDB(UInt64 IDRegistro)
         {
-            var gr = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(IDRegistro));
+            var gr = clsGrabacion.GetFromIDRegistro(IDRegistro);
             
             Stopwatch sw = new Stopwatch();
             sw.Start();

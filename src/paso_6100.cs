@@ -75,7 +75,7 @@ namespace caldatec
                 {
                     clsS3Item item = new clsS3Item();
                     item.Key = row[0].ToString();
-                    item.IDVersion = Convert.ToInt32(item.Key.ToString());
+                    item.IDVersion = Convert.ToInt32(item.Key);
                     item.FileName = row[0].ToString() + ".mp3";
 
                     item.Url = "http://s3.amazonaws.com/media.example/" + key + "/" + item.FileName;

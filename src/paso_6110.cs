@@ -157,7 +157,7 @@ namespace caldatec
 
                 // Covers a fixed 3600 seconds: starts at 0, 10, …, 3590, giving 360 clips per
                 // hour.
-                for (int Inicio = 0; Inicio < Convert.ToInt32(3600); Inicio += (tamanio + separacion))
+                for (int Inicio = 0; Inicio < 3600; Inicio += (tamanio + separacion))
                 {
                     ContadorS++;
 

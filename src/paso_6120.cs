@@ -187,7 +187,7 @@ namespace caldatec
 
 
             //Obtenemos el objeto del registro
-            clsGrabacion objGrab = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(IDRegistro));
+            clsGrabacion objGrab = clsGrabacion.GetFromIDRegistro(IDRegistro);
 
             //Vemos los archivos de huellas
             DirectoryInfo di = new DirectoryInfo(Path.Combine(clsVariables.strDirHuellasProgramacion, IDRegistro.ToString()));
@@ -221,7 +221,7 @@ namespace caldatec
                     try
                     {
                         var Tmp = line.Split(',');
-                        Huellas.Add(Tmp[0].ToString(), Convert.ToInt32(Tmp[1]));
+                        Huellas.Add(Tmp[0], Convert.ToInt32(Tmp[1]));
                     }
                     catch (Exception)
                     {
@@ -251,7 +251,7 @@ namespace caldatec
                     // The vote key is the version offset minus the recording offset. Hits from the
                     // same ad at the same alignment share one delta, so a true match piles up on a
                     // single (delta, version) pair.
-                    lstVersionesPosibles.Add(Tuple.Create(Convert.ToInt32(oHuella.IDVersion), oHuella.Offset - Huellas[oHuella.Huella]));
+                    lstVersionesPosibles.Add(Tuple.Create(oHuella.IDVersion, oHuella.Offset - Huellas[oHuella.Huella]));
                 }
 
                 //Definimos un Diccionario para contar los valores calculados en Offset de tiempo

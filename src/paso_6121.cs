@@ -252,7 +252,7 @@ namespace caldatec
             var NEIGHBORHOOD_SIZE = 15;
 
             // IDRegistro is already a ulong, so this conversion leaves the value unchanged.
-            var g = clsGrabacion.GetFromIDRegistro(Convert.ToUInt64(IDRegistro));
+            var g = clsGrabacion.GetFromIDRegistro(IDRegistro);
 
             var dir = new DirectoryInfo(Path.Combine(clsVariables.strDirHuellasProgramacion, IDRegistro.ToString()));
             var Archivos = Directory.GetFiles(dir.FullName);
@@ -313,7 +313,7 @@ namespace caldatec
                 {
                     // The difference is the version offset minus the programme offset. Hits that
                     // line up in time share the same difference.
-                    lstOffset.Add(Tuple.Create(Convert.ToInt32(item1.IDVersion), (item1.Offset - dictOriginales[item1.Huella])));
+                    lstOffset.Add(Tuple.Create(item1.IDVersion, (item1.Offset - dictOriginales[item1.Huella])));
                 }
 
                 //histograma fuera de for

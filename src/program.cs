@@ -89,7 +89,7 @@ namespace caldatec
 
 			// "-version" only prints the program name. Execution still continues through every
 			// other comparison.
-			if (args[0].ToString().ToLower() == "-version")
+			if (args[0].ToLower() == "-version")
 			{
 				Console.WriteLine(clsVariables.NombrePrograma);
 			}
