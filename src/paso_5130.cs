@@ -185,7 +185,7 @@ namespace caldatec
                         // A result of -1 is treated as a failed insert; it is logged and the
                         // second is still marked as reviewed below.
                         if (ires == -1)
-                            clsLogRadio.WriteLog(5130, "Error en el ingreso de monitoreo " + dr[0].ToString());
+                            clsLogRadio.WriteLog(cEstado.MARCAS_RADIO, "Error en el ingreso de monitoreo " + dr[0].ToString());
                         else
                             Console.WriteLine("Respuesta de comparacion para la version {3}:  Confidence {0},  Offset {1}, Offset-Seg {2}" , Max, SegundoMax, PosSec,Version);                        
                     }
@@ -311,7 +311,7 @@ namespace caldatec
             strSql += string.Join(",", lstSql);
             int ires = lstSql.Count > 0 ? clsUtilidades.ExecuteSQLConn(strSql, strConnNube) : 0;
             if (ires == -1)
-                clsLogRadio.WriteLog(5130, "Error en el ingreso de monitoreo " + IDRegistro.ToString());
+                clsLogRadio.WriteLog(cEstado.MARCAS_RADIO, "Error en el ingreso de monitoreo " + IDRegistro.ToString());
             else
                 Console.WriteLine("{0} registros ingresados", ires);
             
@@ -436,7 +436,7 @@ namespace caldatec
                                                         "({0},{1},'{2}',{3},{4},{5},{6},{7},{8})", IDPais, G.IDRegistro, G.HoraInicio.AddSeconds(Segundo2).AddSeconds(PosSec * -1).ToString("yyyy-MM-dd HH:mm"), Segundo2, G.Canal, IDVersion, Max, SegundoMax, PosSec);
                             int ires = clsUtilidades.ExecuteSQLConn(strSql, strConnNube);
                             if (ires == -1)
-                                clsLogRadio.WriteLog(5130,"Error en el ingreso de monitoreo " + dr[0].ToString());
+                                clsLogRadio.WriteLog(cEstado.MARCAS_RADIO,"Error en el ingreso de monitoreo " + dr[0].ToString());
                             else
                                 Console.WriteLine("Respuesta de comparacion para la version {3}:  Confidence {0},  Offset {1}, Offset-Seg {2}", Max, SegundoMax, PosSec, IDVersion);
                         }

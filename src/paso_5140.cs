@@ -232,7 +232,7 @@ namespace caldatec
                         int resultado = clsUtilidades.ExecuteSQLConn(SQL, strConnNube);
                         if (resultado==-1)
                         {
-                            clsLogRadio.WriteLog(5130, "Error en el ingreso de monitoreo " + dr[0].ToString());
+                            clsLogRadio.WriteLog(cEstado.MARCAS_RADIO, "Error en el ingreso de monitoreo " + dr[0].ToString());
 
                         }
                         else
@@ -355,7 +355,7 @@ namespace caldatec
             int resultado = Vals.Count > 0 ? clsUtilidades.ExecuteSQLConn(SQlFinal, strConnNube) : 0;
             if (resultado == -1)
             {
-                clsLogRadio.WriteLog(5130, "Error en el ingreso de monitoreo " + IDRegistro.ToString());
+                clsLogRadio.WriteLog(cEstado.MARCAS_RADIO, "Error en el ingreso de monitoreo " + IDRegistro.ToString());
 
             }
             else

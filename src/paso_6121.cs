@@ -43,7 +43,7 @@ namespace caldatec
         /// </summary>
         public void Start(bool _esReproceso = false)
         {
-            clsLogRadio.WriteStatus(6120, 0, 0.0, 0, "INICIO DE PROCESO 6121 PARA " + Fecha, Fecha);
+            clsLogRadio.WriteStatus(cEstado.PASO_6120, 0, 0.0, 0, "INICIO DE PROCESO 6121 PARA " + Fecha, Fecha);
             paso_6110.RepararNombres();
             var sw = new Stopwatch();
             sw.Start();
@@ -77,7 +77,7 @@ namespace caldatec
             }
             Console.WriteLine("Finalizando 6121 para {0} de la fecha {1}", IDPais, Fecha);
 
-            clsLogRadio.WriteStatus(6120, 0, 0.0, 1, string.Empty, null);
+            clsLogRadio.WriteStatus(cEstado.PASO_6120, 0, 0.0, 1, string.Empty, null);
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace caldatec
                     // processing continues with the next file.
                     if (rtn == -1)
                     {
-                        clsLogRadio.WriteLog(5130, "Error en el ingreso de monitoreo " + IDRegistro);
+                        clsLogRadio.WriteLog(cEstado.MARCAS_RADIO, "Error en el ingreso de monitoreo " + IDRegistro);
                     }
                     else
                     {
@@ -387,7 +387,7 @@ namespace caldatec
             }
 
             // Each call writes a status for step 6120 with this recording's ID, once per batch.
-            clsLogRadio.WriteStatus(6120, IDRegistro, sw.Elapsed.TotalSeconds, 1, string.Empty, null);
+            clsLogRadio.WriteStatus(cEstado.PASO_6120, IDRegistro, sw.Elapsed.TotalSeconds, 1, string.Empty, null);
         }
 
         #endregion
