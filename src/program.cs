@@ -96,7 +96,7 @@ namespace caldatec
 
 			if (args[0] == "0")
 			{
-				clsParametrosComputadora _ss = clsParametrosComputadora.Set();
+				clsParametrosComputadora.Set();
 			}
 
 			if (args[0] == "6510")
@@ -174,14 +174,14 @@ namespace caldatec
 
 			if (args[0] == "3101")
 			{
-				paso_3101 _83101 = new paso_3101();
-				_83101.Start();
+				paso_3101 _p3101 = new paso_3101();
+				_p3101.Start();
 			}
 
 			if (args[0] == "3102")
 			{
-				paso_3102 _83102 = new paso_3102();
-				_83102.Start();
+				paso_3102 _p3102 = new paso_3102();
+				_p3102.Start();
 			}
 
             if (args[0] == "3200")
@@ -230,9 +230,9 @@ namespace caldatec
 			if (args[0] == "4100")
 			{
 				// Runs paso_4100 for the codes 502 through 506. The upper bound 507 is exclusive.
-				for (int ii = 502; ii < 507; ii++)
+				for (int IDPais = 502; IDPais < 507; IDPais++)
 				{
-					paso_4100 _paso_4100 = new paso_4100(ii);
+					paso_4100 _paso_4100 = new paso_4100(IDPais);
 					_paso_4100.Start();
 				}
 			}
@@ -348,11 +348,11 @@ namespace caldatec
             // waits for Enter.
             if (args[0] == "RA_COMPARE")
             {
-                int p1 = Convert.ToInt32(args[1]);
-                ulong p2 = Convert.ToUInt64(args[2]);
-                string p3 = args[3];
+                int IDVersion = Convert.ToInt32(args[1]);
+                ulong IDRegistro = Convert.ToUInt64(args[2]);
+                string ServerDB = args[3];
 
-                List<tbl_hash_versiones> _tag = paso_5130.Compare(p1, p2, p3);
+                List<tbl_hash_versiones> _tag = paso_5130.Compare(IDVersion, IDRegistro, ServerDB);
 
                 foreach(tbl_hash_versiones _v  in _tag.OrderBy(o => o.Segundo)) {
                     Console.WriteLine("{0}, {1}, {2}, {3}, {4}",_v.FechaHora, _v.Segundo,_v.Confidence, _v.Offset, _v.Posicion);
@@ -403,7 +403,7 @@ namespace caldatec
 			}
 			if (strComando == "0")
 			{
-				clsParametrosComputadora _ss = clsParametrosComputadora.Set();
+				clsParametrosComputadora.Set();
 			}
 
 			if (strComando == "2100")
@@ -495,8 +495,8 @@ namespace caldatec
 				// ending the process.
 				try
 				{
-					paso_3101 _83101 = new paso_3101();
-					_83101.Start();
+					paso_3101 _p3101 = new paso_3101();
+					_p3101.Start();
 				}
 				catch (Exception ex)
 				{
@@ -507,15 +507,15 @@ namespace caldatec
 
 			if (strComando == "3102")
 			{
-				paso_3102 _83102 = new paso_3102();
-				_83102.Start();
+				paso_3102 _p3102 = new paso_3102();
+				_p3102.Start();
 
 			}
 
 			if (strComando == "3200")
 			{
-				paso_3200 _83200 = new paso_3200();
-				_83200.Start();
+				paso_3200 _p3200 = new paso_3200();
+				_p3200.Start();
 
             }
 
