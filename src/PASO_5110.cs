@@ -203,7 +203,7 @@ namespace caldatec
 				ulong IDRegistroDB = Convert.ToUInt64( fi.Name.Replace(".mp3", string.Empty));
 
 
-				clsLogRadio.WriteStatus(5110, IDRegistroDB,0,0, string.Empty, default(DateTime?));
+				clsLogRadio.WriteStatus(5110, IDRegistroDB,0,0, string.Empty, null);
 				//Segundos a cortar
 				int LargoClip=5;
 				int TiempoEntreFrames=5;
@@ -258,7 +258,7 @@ namespace caldatec
 				// the finish status (type 1) is written.
 				Directory.Delete(DirGenerarHuellas,true);
 				File.Delete(Archivo);
-				clsLogRadio.WriteStatus(5110, IDRegistroDB,cronometro.Elapsed.TotalSeconds,1, string.Empty, default(DateTime?));
+				clsLogRadio.WriteStatus(5110, IDRegistroDB,cronometro.Elapsed.TotalSeconds,1, string.Empty, null);
 			}
 			catch(Exception ex)
 			{

@@ -26,10 +26,10 @@ namespace caldatec
             // vamos a buscar las huellas que hay en la maquina local
             List<int> huellas_en_local = get_HuellasLocal(IDPais);
             // comparamos y tenemos las que debemos descargar
-            List<int> list_to_download = huellas_en_la_nube.Except(huellas_en_local).ToList<int>();
+            List<int> list_to_download = huellas_en_la_nube.Except(huellas_en_local).ToList();
 
             int i = 0;
-            if (list_to_download.Count() == 0)
+            if (list_to_download.Count == 0)
             {
                 Console.WriteLine("No hay huellas de versiones para descargar");
             }

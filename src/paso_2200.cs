@@ -56,7 +56,7 @@ namespace caldatec
                 return;
             }
             Console.WriteLine("SI");
-            caldatec.paso_1230.ProcesarArchivo(Archivo);
+            paso_1230.ProcesarArchivo(Archivo);
         }
     }
 }

@@ -108,8 +108,7 @@ namespace caldatec
                 // The final MAXVALUE partition takes any rows beyond the last daily limit.
                 lstAlter.Add("Partition p" + ipart + " Values Less Than MaxValue ENGINE=InnoDB");
                 strAlter.AppendLine("( " + string.Join(",", lstAlter) + " );");
-                var s = strAlter.ToString();
-                clsUtilidades.ExecuteSQLConn(s, strConn);
+                clsUtilidades.ExecuteSQLConn(strAlter.ToString(), strConn);
             }
 
             Console.WriteLine("Revision de DB finalizada");

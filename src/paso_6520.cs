@@ -95,7 +95,6 @@ namespace caldatec
             var bAsigno = UploadFTP(item.Archivo,Server,"/home/quasario/SERVER_QUASARIO_MONO/VideosBase", "quasario", "<ftp-password>", item.g.IDRegistro.ToString() + ".mp3");
             if (bAsigno)
             {
-                var f1 = new FileInfo(item.Archivo);
                 File.Delete(item.Archivo);
             }
         }
@@ -112,11 +111,9 @@ namespace caldatec
             try
             {
                 var fileName = Archivo; 
-                var fileToUpload = new FileInfo(fileName).Name;
 
                 //open the file  
                 objFile = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-                var nombrearchivo = new FileInfo(Archivo);
 
 
                 //Create the URI

@@ -46,13 +46,13 @@ namespace libsarvmono
             using (var connection = new MySqlConnection(clsUtilidades.ConexionLlaves(ArchivoLlaves)))
             {
                 connection.Open();
-                foreach (var i in analisis.Intervalos)
+                foreach (var intervalo in analisis.Intervalos)
                 {
                     using (var command = new MySqlCommand("INSERT INTO dbphash.tbl_comskip (IDRegistro, Inicio, Duracion) VALUES (@IDRegistro, @Inicio, @Duracion)", connection))
                     {
                         command.Parameters.AddWithValue("@IDRegistro", analisis.IDRegistro);
-                        command.Parameters.AddWithValue("@Inicio", i.Inicio);
-                        command.Parameters.AddWithValue("@Duracion", i.Duracion);
+                        command.Parameters.AddWithValue("@Inicio", intervalo.Inicio);
+                        command.Parameters.AddWithValue("@Duracion", intervalo.Duracion);
                         command.ExecuteNonQuery();
                     }
                 }

@@ -83,8 +83,8 @@ namespace libsarvmono
         /// <summary>The central connection that the key file names.</summary>
         internal static string ConexionLlaves(string ArchivoLlaves)
         {
-            var l = File.ReadLines(ArchivoLlaves).ToList();
-            return "server=" + l[2] + ";uid=" + l[3] + ";pwd=" + l[4] + ";database=dbphash;";
+            var lineas = File.ReadLines(ArchivoLlaves).ToList();
+            return "server=" + lineas[2] + ";uid=" + lineas[3] + ";pwd=" + lineas[4] + ";database=dbphash;";
         }
 
         public static int ExecuteSQL(string sql, string ArchivoLlaves)
@@ -187,9 +187,9 @@ namespace libsarvmono
 
         static AmazonS3Client ClienteS3(string dirGeneral)
         {
-            var l = File.ReadLines(Path.Combine(dirGeneral, "param_llaves.txt")).ToList();
+            var lineas = File.ReadLines(Path.Combine(dirGeneral, "param_llaves.txt")).ToList();
             var config = new AmazonS3Config { ForcePathStyle = true };
-            return new AmazonS3Client(new BasicAWSCredentials(l[0].Trim(), l[1].Trim()), config);
+            return new AmazonS3Client(new BasicAWSCredentials(lineas[0].Trim(), lineas[1].Trim()), config);
         }
 
         /// <summary>Key, last modified and size of every object under the prefix.</summary>
@@ -244,8 +244,8 @@ namespace libsarvmono
         public static string CrearProfileAWS()
         {
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var l = File.ReadLines(Path.Combine(caldatec.clsVariables.strDirGeneral, "param_llaves.txt")).ToList();
-            string texto = "[default]\naws_access_key_id = " + l[0].Trim() + "\naws_secret_access_key = " + l[1].Trim() + "\n";
+            var lineas = File.ReadLines(Path.Combine(caldatec.clsVariables.strDirGeneral, "param_llaves.txt")).ToList();
+            string texto = "[default]\naws_access_key_id = " + lineas[0].Trim() + "\naws_secret_access_key = " + lineas[1].Trim() + "\n";
             Directory.CreateDirectory(Path.Combine(home, ".aws"));
             File.WriteAllText(Path.Combine(home, ".aws", "credentials"), texto);
             return texto;
