@@ -46,7 +46,7 @@ namespace caldatec
                 FileInfo oF = new FileInfo(a);
                 // Each file name minus ".mp3" must parse as an unsigned number. Otherwise Convert
                 // throws here, outside any try, and Start stops before any processing.
-                ulong iD = Convert.ToUInt64(oF.Name.Replace(".mp3", ""));
+                ulong IDRegistro = Convert.ToUInt64(oF.Name.Replace(".mp3", ""));
 
                 bool DebeProcesar = true;
 
@@ -138,19 +138,19 @@ namespace caldatec
             {
 
                 FileInfo oF = new FileInfo(Archivo);
-                ulong iD = Convert.ToUInt64(oF.Name.Replace(".mp3", ""));
-                string DirHuellaArchivo = Path.Combine(clsVariables.strDirHuellasProgramacion, iD.ToString());
+                ulong IDRegistro = Convert.ToUInt64(oF.Name.Replace(".mp3", ""));
+                string DirHuellaArchivo = Path.Combine(clsVariables.strDirHuellasProgramacion, IDRegistro.ToString());
                 clsUtilidades.CreateDirectory(DirHuellaArchivo);
 
-                clsLogRadio.WriteStatus(6110, iD, 0, 0, "");
+                clsLogRadio.WriteStatus(6110, IDRegistro, 0, 0, "");
 
                 // Clips are 5 seconds long and start every 10 seconds.
                 int tamanio = 5;
                 int separacion = 5;
 
-                clsGrabacion oGrabacion = clsGrabacion.GetFromIDRegistro(iD);
+                clsGrabacion oGrabacion = clsGrabacion.GetFromIDRegistro(IDRegistro);
 
-                string DirClips = Path.Combine(clsVariables.strDirHuellasProgramacion, "RA_" + iD.ToString());
+                string DirClips = Path.Combine(clsVariables.strDirHuellasProgramacion, "RA_" + IDRegistro.ToString());
                 clsUtilidades.CreateDirectory(DirClips);
 
                 int ContadorS = 0;
@@ -169,11 +169,11 @@ namespace caldatec
                         Stopwatch oReloj2 = new Stopwatch();
                         oReloj2.Start();
 
-                        string ArchivoClip1 = Path.Combine(DirClips, iD.ToString() + "_" + Inicio + ".mp3");
+                        string ArchivoClip1 = Path.Combine(DirClips, IDRegistro.ToString() + "_" + Inicio + ".mp3");
                         clsFFMPEG.ClipFile(Archivo, ArchivoClip1, Inicio, tamanio);
                         tiempos.Add(string.Format("Clip en {0:N2}", oReloj2.Elapsed.TotalSeconds));
 
-                        string ArchivoHuella = Path.Combine(DirHuellaArchivo, iD.ToString() + "_" + Inicio + ".txt");
+                        string ArchivoHuella = Path.Combine(DirHuellaArchivo, IDRegistro.ToString() + "_" + Inicio + ".txt");
                         string strComando = clsVariables.archivo_radio_fp2 + " " + ArchivoClip1 + " " + ArchivoHuella;
 
                         clsUtilidades.ExecuteShellCommand(strComando, "python");
@@ -198,7 +198,7 @@ namespace caldatec
                 Directory.Delete(DirClips, true);
                 File.Delete(Archivo);
 
-                clsLogRadio.WriteStatus(6110, iD, oReloj.Elapsed.TotalSeconds, 1, "");
+                clsLogRadio.WriteStatus(6110, IDRegistro, oReloj.Elapsed.TotalSeconds, 1, "");
             }
             catch (Exception x)
             {
