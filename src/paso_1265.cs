@@ -379,7 +379,7 @@ namespace caldatec
             clsUtilidades.UploadFTP(f.FullName, server, "/home/quasario/SERVER_QUASARIO_MONO/NoticiasCarga", "<FTP_USER>", "<FTP_PASSWORD>");
             // Integer division truncates the size to whole megabytes before the N2 format is
             // applied.
-            this.InsertLog(clsNoticia.IDRegistro, 25, "Carga de Video via FTP Finalizada: Tamano de Archivo " + (f.Length / 1024L / 1024L).ToString("N2"), cronometro.Elapsed.TotalSeconds, clsNoticia.IDPais, f.Name);
+            this.InsertLog(clsNoticia.IDRegistro, 25, "Carga de Video via FTP Finalizada: Tamano de Archivo " + (f.Length / 1024 / 1024).ToString("N2"), cronometro.Elapsed.TotalSeconds, clsNoticia.IDPais, f.Name);
 
             using (WebClient wc = new WebClient())
             {

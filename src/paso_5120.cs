@@ -35,7 +35,7 @@ namespace caldatec
             string strPrefijo = strDirTV + strIDRegistro;
             List<Tuple<string, DateTime, long>> strLst = clsUtilidades.get_S3Files("quasario", strPrefijo, clsVariables.strDirGeneral);
             List<clsS3Item> lstHuellas = new List<clsS3Item>();
-            foreach (Tuple<string, DateTime, long> strItem in strLst.Where(o => o.Item3 > 10485760L))
+            foreach (Tuple<string, DateTime, long> strItem in strLst.Where(o => o.Item3 > 10485760))
             {
                 clsS3Item Huella = new clsS3Item();
                 Huella.Key = strItem.Item1;
