@@ -61,8 +61,8 @@ namespace caldatec
         private string ProcesarArchivo(string Archivo)
         {
             FileInfo fi = new FileInfo(Archivo);
-            // The result file name must be "<IDRegistro>.txt"; strIDRegistro also serves as the ID sent
-            // to the status server.
+            // The result file name must be "<IDRegistro>.txt"; strIDRegistro also serves as the ID
+            // sent to the status server.
             string strIDRegistro = fi.Name.Replace(".txt", string.Empty);
             ulong IDRegistro = Convert.ToUInt64(strIDRegistro);
 
